@@ -1,0 +1,9 @@
+namespace FrameworkExtensions
+{
+    /// <summary>
+    /// Internal placeholder with no members.
+    /// </summary>
+    class DispatcherObjectExtensions
+    {
+    }
+}

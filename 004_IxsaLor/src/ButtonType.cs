@@ -1,0 +1,7 @@
+namespace IxsaLor
+{
+  /// <summary>
+  /// Values follow declaration order starting at 0; reordering changes them.
+  /// </summary>
+  public enum ButtonType {Shoe, Wireless, Power}
+}

@@ -1,0 +1,13 @@
+namespace IxsaLor
+{
+  /// <summary>
+  /// Values follow declaration order from Idle = 0; reordering changes them.
+  /// </summary>
+  public enum ChannelState
+  {
+    Idle,
+    Initializing,
+    Operational,
+    Disposed
+  }
+}

@@ -1,0 +1,14 @@
+using FrameworkExtensions;
+using IxsaLor.Legacy;
+using System;
+
+namespace IxsaLor
+{
+    public interface IButtonSource
+    {
+        /// <summary>
+        /// Reports which button changed and how it was pressed.
+        /// </summary>
+        event Action<ButtonType, ButtonPress> ButtonEvent;
+    }
+}
