@@ -299,6 +299,18 @@ namespace FrameworkExtensions
 		/// <returns>An integral value</returns>
 		public uint ReadUInt()
 		{ return (uint)this.ReadBits(bits: BitsPerInt, unsigned: true); }
+
+		/// <summary>
+		/// Reads a signed long integral value from the stream and advances the cursor
+		/// </summary>
+		public long ReadLong()
+		{ return this.ReadBits(bits: BitsPerLong, unsigned: false); }
+
+		/// <summary>
+		/// Reads an unsigned long integral value from the stream and advances the cursor
+		/// </summary>
+		public ulong ReadULong()
+		{ return (ulong)this.ReadBits(bits: BitsPerLong, unsigned: true); }
 		#endregion
 
 		#region Peek
@@ -379,6 +391,18 @@ namespace FrameworkExtensions
 		/// <returns>An integral value</returns>
 		public uint PeekUInt()
 		{ return (uint)this.PeekBits(bits: BitsPerInt, unsigned: true); }
+
+		/// <summary>
+		/// Reads a signed long integral value from the stream without advancing the cursor
+		/// </summary>
+		public long PeekLong()
+		{ return this.PeekBits(bits: BitsPerLong, unsigned: false); }
+
+		/// <summary>
+		/// Reads an unsigned long integral value from the stream without advancing the cursor
+		/// </summary>
+		public ulong PeekULong()
+		{ return (ulong)this.PeekBits(bits: BitsPerLong, unsigned: true); }
 		#endregion
 
 		#region Write
@@ -452,6 +476,18 @@ namespace FrameworkExtensions
 		/// <param name="value">Value to write</param>
 		public void WriteUInt(long value)
 		{ this.WriteBits(value, bits: BitsPerInt); }
+
+		/// <summary>
+		/// Writes a 64-bit integral value to the backing store and advances the cursor
+		/// </summary>
+		public void WriteLong(long value)
+		{ this.WriteBits(value, bits: BitsPerLong); }
+
+		/// <summary>
+		/// Writes a 64-bit integral value to the backing store and advances the cursor
+		/// </summary>
+		public void WriteULong(ulong value)
+		{ this.WriteBits((long)value, bits: BitsPerLong); }
 		#endregion
 
 		#region String
@@ -492,6 +528,37 @@ namespace FrameworkExtensions
 		{
 			int bitsOccupied;
 			return this.PeekString(out bitsOccupied, position);
+		}
+
+		/// <summary>
+		/// Reads a length-prefixed UTF-8 string (ByteStream's format) without advancing the cursor
+		/// </summary>
+		/// <param name="bitsOccupied">Outputs the number of bits taken by the length prefix and the text</param>
+		/// <param name="position">Position in the stream to start reading (-1 means current position)</param>
+		public string PeekString(out int bitsOccupied, int position)
+		{
+			if (position < 0)
+			{
+				position = this.Cursor;
+			}
+
+			int prefixBits;
+			int size = (int)this.PeekLength(out prefixBits, position);
+
+			bitsOccupied = prefixBits + (size * BitsPerByte);
+			return Encoding.UTF8.GetString(this.PeekBytes(size, position + prefixBits));
+		}
+
+		/// <summary>
+		/// Writes a string as its UTF-8 byte length followed by its UTF-8 bytes and advances the cursor
+		/// </summary>
+		/// <param name="str">The string to write; null is written as empty</param>
+		public void WriteString(string str)
+		{
+			byte[] bytes = Encoding.UTF8.GetBytes(str ?? string.Empty);
+
+			this.WriteLength((uint)bytes.Length);
+			this.WriteBytes(bytes);
 		}
 
 		/// <summary>
@@ -542,7 +609,7 @@ namespace FrameworkExtensions
 		/// <param name="bitCount">Number of bits to search from the start offset</param>
 		/// <returns>The bit offset of the beginning of the pattern in the stream, or -1 if the 
 		/// pattern was not found</returns>
-		public int FindBits(uint value, int bits, int start = -1, int bitCount = -1)
+		public int FindBits(long value, int bits, int start = -1, int bitCount = -1)
 		{
 			Diagnostics.Assert(bits > 0);
 
@@ -565,6 +632,13 @@ namespace FrameworkExtensions
 
 			return -1;
 		}
+
+		/// <summary>
+		/// Returns the bit offset of a bytes-wide value, searching every bytes * 8 bits; start and
+		/// count are in bits, as for FindBits
+		/// </summary>
+		public int Find(long value, int bytes, int start = -1, int count = -1)
+		{ return this.FindBits(value, bytes * BitsPerByte, start, count); }
 
 		/// <summary>
 		/// Writes a string to the backing store - including an appended terminator - and advances the cursor
@@ -726,6 +800,65 @@ namespace FrameworkExtensions
 		}
 		#endregion
 
+		#region Length
+
+		/// <summary>
+		/// Writes a length in ByteStream's format and advances the cursor: 7 bits per byte, lowest
+		/// group first, with bit 7 set on every byte but the last (300 writes 0xAC 0x02)
+		/// </summary>
+		public void WriteLength(uint length)
+		{
+			while (length > 0x7f)
+			{
+				this.WriteByte((length & 0x7f) | 0x80);
+				length >>= 7;
+			}
+
+			this.WriteByte(length);
+		}
+
+		/// <summary>
+		/// Reads a length written by WriteLength and advances the cursor
+		/// </summary>
+		public uint ReadLength()
+		{
+			int bitsOccupied;
+			uint length = this.PeekLength(out bitsOccupied, this.Cursor);
+
+			this.Cursor += bitsOccupied;
+			return length;
+		}
+
+		/// <summary>
+		/// Reads a length written by WriteLength without advancing the cursor
+		/// </summary>
+		/// <param name="bitsOccupied">Outputs the number of bits the encoded length takes (a multiple of 8)</param>
+		/// <param name="position">Position in the stream to start reading (-1 means current position)</param>
+		public uint PeekLength(out int bitsOccupied, int position = -1)
+		{
+			if (position < 0)
+			{
+				position = this.Cursor;
+			}
+
+			int start = position;
+			uint length = 0;
+			long group;
+			int shift = 0;
+			do
+			{
+				group = this.PeekBits(position, BitsPerByte, true);
+				position += BitsPerByte;
+				length |= (uint)(group & 0x7f) << shift;
+				shift += 7;
+			}
+			while (group > 0x7f);
+
+			bitsOccupied = position - start;
+			return length;
+		}
+		#endregion
+
 		#region Typed Arrays
 		/// <summary>
 		/// Reads an array of integral values from the backing store and advances the cursor
@@ -767,6 +900,18 @@ namespace FrameworkExtensions
 
 			return array;
 		}
+
+		/// <summary>
+		/// Reads an array of bytes-wide integral values from the backing store and advances the cursor
+		/// </summary>
+		public long[] ReadArray(int count, int bytes = 4, bool unsigned = false)
+		{ return this.ReadArrayBits(count, bytes * BitsPerByte, unsigned); }
+
+		/// <summary>
+		/// Reads an array of bytes-wide integral values from the backing store without advancing the cursor
+		/// </summary>
+		public long[] PeekArray(int count, int bytes = 4, bool unsigned = false, int position = -1)
+		{ return this.PeekArrayBits(count, bytes * BitsPerByte, unsigned, position); }
 		#endregion
 
 		#region Byte Arrays
@@ -897,6 +1042,18 @@ namespace FrameworkExtensions
 		}
 
 		/// <summary>
+		/// Reads a bytes-wide value at the cursor without advancing the cursor
+		/// </summary>
+		public long Peek(int bytes, bool unsigned = false)
+		{ return this.PeekBits(bytes * BitsPerByte, unsigned); }
+
+		/// <summary>
+		/// Reads a bytes-wide value at the given bit offset without advancing the cursor
+		/// </summary>
+		public long Peek(int position, int bytes, bool unsigned)
+		{ return this.PeekBits(position, bytes * BitsPerByte, unsigned); }
+
+		/// <summary>
 		/// Writes a value to the backing store and advances the cursor
 		/// </summary>
 		/// <param name="value">A value to write to the stream</param>
@@ -930,6 +1087,18 @@ namespace FrameworkExtensions
 		{ this.PokeBits(this.Cursor, value, bits); }
 
 		/// <summary>
+		/// Writes a bytes-wide value at the cursor, but does not advance the cursor
+		/// </summary>
+		public void Poke(long value, int bytes)
+		{ this.Poke(this.Cursor, value, bytes); }
+
+		/// <summary>
+		/// Writes a bytes-wide value at the given bit offset, but does not advance the cursor
+		/// </summary>
+		public void Poke(int position, long value, int bytes)
+		{ this.PokeBits(position, value, bytes * BitsPerByte); }
+
+		/// <summary>
 		/// Reads a value from the backing store without advancing the cursor
 		/// </summary>
 		/// <param name="position">Bit offset in the stream to start reading</param>
@@ -942,12 +1111,12 @@ namespace FrameworkExtensions
 			Diagnostics.Assert((position + bits) <= this.Count);
 			Diagnostics.Assert(bits > 0 && bits <= BitsPerLong);
 
-			int value = 0;
+			long value = 0;
 			int shl = 0;
 
 			if (unsigned == false)
 			{
-				shl = BitsPerInt - bits;
+				shl = BitsPerLong - bits;
 			}
 
 			// Bits are taken most significant first, so the bit at the lowest position ends up
@@ -964,10 +1133,10 @@ namespace FrameworkExtensions
 
 			if (shl > 0)
 			{
-				// For signed reads the field's top bit is moved to bit 31 and shifted back
+				// For signed reads the field's top bit is moved to bit 63 and shifted back
 				// arithmetically, which copies it into every higher bit. For 4 bits holding 1110
-				// (14), shl is 28, 14 << 28 is 0xE0000000, and >> 28 gives -2. A 32-bit signed
-				// read has shl 0 and needs no extension.
+				// (14), shl is 60, 14 << 60 is 0xE000000000000000, and >> 60 gives -2. A 64-bit
+				// signed read has shl 0 and needs no extension.
 				value = (value << shl) >> shl;
 			}
 

@@ -7,6 +7,7 @@ namespace FrameworkExtensions
 {
 	public interface IDataStream : ICloneable<IDataStream>
 	{
+		byte[] ToArray();
 		bool IsReadOnly { get; }
 		int Cursor { get; set; }
 		int Count { get; }

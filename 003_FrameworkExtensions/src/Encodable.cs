@@ -22,7 +22,7 @@ namespace FrameworkExtensions
             stream.WriteLong(time.Ticks);
         }
 
-        protected void Decode(IDataStream stream, out DateTime time)
+        protected void Decode(IDataStream stream, ref DateTime time)
         {
             time = new DateTime(stream.ReadLong());
         }
@@ -32,7 +32,7 @@ namespace FrameworkExtensions
             stream.WriteInt(number);
         }
 
-        protected void Decode(IDataStream stream, out int number)
+        protected void Decode(IDataStream stream, ref int number)
         {
             number = stream.ReadInt();
         }
@@ -88,7 +88,7 @@ namespace FrameworkExtensions
             }
         }
 
-        protected void Decode(IDataStream stream, out String value, bool asChars)
+        protected void Decode(IDataStream stream, ref String value, bool asChars)
         {
             if (asChars)
             {
@@ -193,7 +193,7 @@ namespace FrameworkExtensions
             IDataStream stream,
             byte id,
             string value,
-            bool asChars)
+            bool asChars = false)
         {
             if (value.IsNotDefaultValue())
             {
@@ -213,8 +213,8 @@ namespace FrameworkExtensions
         protected void Decode(
             IDataStream stream,
             int limit,
-            out String value,
-            bool asChars)
+            ref String value,
+            bool asChars = false)
         {
             if (asChars)
             {
@@ -269,7 +269,7 @@ namespace FrameworkExtensions
             }
         }
 
-        protected void Decode(IDataStream stream, int limit, out uint value)
+        protected void Decode(IDataStream stream, int limit, ref uint value)
         {
             value = stream.ReadUInt();
         }
@@ -299,7 +299,7 @@ namespace FrameworkExtensions
             }
         }
 
-        protected void Decode<T>(IDataStream stream, int limit, out T value)
+        protected void Decode<T>(IDataStream stream, int limit, ref T value)
             where T : IEncodable, new()
         {
             value = new T();
