@@ -144,9 +144,7 @@ namespace Platform
             catch (Exception e)
             {
                 Console.WriteLine("Could not get the request stream.");
-                // Completed is invoked directly here, unlike the response callback which uses
-                // Fire.
-                state.Completed(e);
+                state.Completed.Fire(e);
             }
         }
 

@@ -381,8 +381,8 @@ namespace WindowsExtensions
                         this.portReadSemaphore.Release();
                     }
 
-                    // Only name, baud rate, data bits, stop bits, parity and handshake carry over
-                    // to the replacement port.
+                    // Only name, baud rate, data bits, stop bits, parity, handshake and the error
+                    // handler carry over to the replacement port.
                     if (this.port.IsOpen)
                     {
                         // Close() is synchronous and takes a while to return.  We make this call
@@ -415,6 +415,7 @@ namespace WindowsExtensions
                             Parity = this.port.Parity,
                             Handshake = this.port.Handshake
                         };
+                        this.port.ErrorReceived += this.OnPortErrorReceived;
                     }
 
                     // Reported as Disconnected at once, even though the old port may still be
@@ -466,7 +467,7 @@ namespace WindowsExtensions
                             {
                                 Diagnostics.Fail("First time this has happend");
                                 var bytesReadArray = new byte[bytesRead];
-                                bytes.CopyTo(bytesReadArray, 0);
+                                Array.Copy(bytes, bytesReadArray, bytesRead);
                                 bytes = bytesReadArray;
                             }
 

@@ -325,7 +325,9 @@ namespace Platform.Windows
     {
       lock (workingLock)
       {
-        if (IsDisposed)
+        // IsDisposed is already true while DisposeNative runs, so the state tells a finished
+        // disposal apart from the one that calls this to close the link.
+        if (DisposeState == DisposeState.IsDisposed)
         {
           return new ConnectionResult { Problem = new Problem { Message = "Disconnection attempt after disposal" } };
         }

@@ -120,8 +120,10 @@ namespace Platform.Windows
                 }
 
                 // The connect callback completes this source and clears the field, so it stays
-                // non-null only while BeginConnect is outstanding.
+                // non-null only while BeginConnect is outstanding. The callback may run before
+                // BeginConnect returns, so the task is kept aside for the return below.
                 pendingOperation = new TaskCompletionSource<IConnectionResult>();
+                var connecting = pendingOperation.Task;
 
                 try
                 {
@@ -150,7 +152,7 @@ namespace Platform.Windows
                             pendingOperation = null;
                         }, (object)null);
 
-                    return pendingOperation.Task;
+                    return connecting;
                 }
                 catch (Exception e)
                 {
@@ -271,6 +273,10 @@ namespace Platform.Windows
             {
                 base.NotifyProblem(e.ToProblem());
             }
+
+            // The far end closed or the link failed: the device reports Disconnected. After a
+            // DisconnectAsync this finds it Disconnected already and does nothing.
+            DisconnectAsync();
         }
 
         private void OnConnectionError(ConnectionError error)

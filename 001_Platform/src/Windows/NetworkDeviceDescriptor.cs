@@ -12,6 +12,7 @@ namespace Platform.Windows
         public NetworkDeviceDescriptor(string hostName, int port)
         {
             Device = new NetworkDevice(hostName, port);
+            ConnectionStateProperty = Device.ConnectionStateProperty;
         }
 
         public IDevice Device { get; private set; }
@@ -22,7 +23,7 @@ namespace Platform.Windows
         }
 
         /// <summary>
-        /// This property is never assigned in the code shown, so it stays null.
+        /// The device's own property, so subscribers follow the device's connection state.
         /// </summary>
         public Property<ConnectionState> ConnectionStateProperty { get; private set; }
 

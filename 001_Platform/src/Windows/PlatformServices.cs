@@ -40,8 +40,8 @@ namespace Platform.Windows
         public string ApplicationName { get; set; }
 
         /// <summary>
-        /// Builds the path as ApplicationData\[CompanyName]\[ApplicationName]\Cache\name, leaving
-        /// out any blank name part. Any storage type other than Cache throws.
+        /// Builds the path as ApplicationData\[CompanyName]\[ApplicationName]\Cache\name (System
+        /// for system storage), leaving out any blank name part. Any other storage type throws.
         /// </summary>
         private string GetDesktopPath(StorageType type, string name, bool create)
         {
@@ -56,6 +56,7 @@ namespace Platform.Windows
             switch (type)
             {
                 case StorageType.Cache:     path = Path.Combine(path, "Cache"); break;
+                case StorageType.System:    path = Path.Combine(path, "System"); break;
                 default:                    throw new InvalidOperationException("Unsupported storage type");
             }
 
