@@ -11,8 +11,8 @@ namespace Tests
 		{
 			lock (gate)
 			{
-				if (!(global::FrameworkExtensions.Platform.Services is global::Platform.Windows.PlatformServices))
-					global::FrameworkExtensions.Platform.Services = new global::Platform.Windows.PlatformServices();
+				if (!(FrameworkExtensions.Platform.Services is global::Platform.Windows.PlatformServices))
+					FrameworkExtensions.Platform.Services = new global::Platform.Windows.PlatformServices();
 			}
 		}
 	}

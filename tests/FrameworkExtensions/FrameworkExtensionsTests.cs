@@ -4,7 +4,7 @@ using System.ComponentModel;
 using FrameworkExtensions;
 using Xunit;
 
-namespace Tests.FrameworkExtensions
+namespace Tests.Extensions
 {
 	public class FrameworkExtensionsTests
 	{
