@@ -39,7 +39,7 @@ namespace IxsaLor.Session
         IButtonSource ButtonSource { get; }
 
         //Events
-        event Action<DisconnectionReason> Disconnecting;
+        event Action<DisconnectReason> Disconnecting;
 
         /// <summary>
         /// Set only. Decides how the session responds to each connection error it meets.
@@ -63,5 +63,11 @@ namespace IxsaLor.Session
         CommunicationsError,
         InternalError,
         ModeSwitch
+    }
+
+    public enum ConnectionErrorResponse
+    {
+        Ignore,
+        Disconnect
     }
 }
