@@ -410,7 +410,7 @@ namespace IxsaLor
         var split = bytes.Split(decoder.Delimiter);
         split.SubscribeEx(frame =>
         {
-          var encodedMessage = decoder.Decode(frame, decodeHeader: true);
+          var encodedMessage = decoder.Decode(frame, unscape: true);
           if (encodedMessage.IsNullOrEmpty()) return;
 
           var result = codec.DecodeMessage(encodedMessage);

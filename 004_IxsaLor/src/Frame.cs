@@ -257,6 +257,42 @@ namespace IxsaLor
       }
 
     /// <summary>
+    /// The list forms of Enscape and Unscape, for codecs that work on whole frames.
+    /// </summary>
+    public static List<byte> Enscape ( this IList<byte> source, byte delimiter, byte escape, byte mask )
+      {
+      var result = new List<byte> ( source.Count + 2 );
+
+      foreach ( var value in source )
+        if ( value == delimiter || value == escape )
+          {
+          result.Add ( escape );
+          result.Add ( (byte)( value ^ mask ) );
+          }
+        else
+          result.Add ( value );
+
+      return result;
+      }
+
+    public static List<byte> Unscape ( this IList<byte> source, byte escape, byte mask )
+      {
+      var result = new List<byte> ( source.Count );
+      var unmaskNext = false;
+
+      foreach ( var value in source )
+        if ( value == escape )
+          unmaskNext = true;
+        else
+          {
+          result.Add ( unmaskNext ? (byte)( value ^ mask ) : value );
+          unmaskNext = false;
+          }
+
+      return result;
+      }
+
+    /// <summary>
     /// Frame layout: sequence high byte, low byte, payload, then one check byte that is the XOR of
     /// all the bytes before it. An empty payload still gives the two sequence bytes and the check.
     /// </summary>

@@ -1,5 +1,4 @@
 using FrameworkExtensions;
-using IxsaLor.Legacy;
 using System;
 
 namespace IxsaLor

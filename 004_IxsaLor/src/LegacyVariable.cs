@@ -7,13 +7,6 @@ using FrameworkExtensions;
 
 namespace IxsaLor
 {
-    public enum VariableBinding
-    {
-        VariableSetsProperty,
-        PropertySetsVariable,
-        TwoWay
-    }
-
     /// <summary>
     /// The numeric values are fixed codes, so existing members must keep their numbers; INVALID
     /// always sorts after the last real code.
@@ -29,7 +22,8 @@ namespace IxsaLor
         Timestamp6 = 6,
         Timestamp7 = 7,
         Timespan = 8,
-        INVALID
+        INVALID,
+        MaxValue = INVALID
     }
 
     public interface IVariableTracker
@@ -82,12 +76,12 @@ namespace IxsaLor
         /// <summary>
         /// With no ids given, the params array is empty rather than null.
         /// </summary>
-        Task FetchSharedVariableValuesAsync(params Byte[] ids);
+        Task FetchSharedVariableValuesAsync(params Byte[] variableIds);
 
         /// <summary>
         /// Turns subscription on or off for every listed id in one request.
         /// </summary>
-        Task SubscribeSharedVariabesAsync(Boolean enabled, params Byte[] ids);
+        Task SubscribeSharedVariabesAsync(Boolean enabled, params Byte[] variableIds);
 
     }
 

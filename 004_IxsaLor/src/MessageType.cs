@@ -78,6 +78,14 @@ namespace IxsaLor
         ProtoTimeSync = 62,
         ProtoEvent = 63,
         /// <summary>
+        /// The names a recording reader (PlieFile) switches on for what PlieDecoder sends; labels
+        /// come only from a Plie 3 (version 6) file, which such a reader refuses.
+        /// </summary>
+        DecodeError = ProtoLabels,
+        Definition = ProtoSignalDefinitions,
+        Signals = ProtoSignals,
+        Event = ProtoEvent,
+        /// <summary>
         /// INVALID is 64, one past the highest real code, so a range check against it accepts every
         /// defined type.
         /// </summary>

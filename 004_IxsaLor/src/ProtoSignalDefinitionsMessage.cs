@@ -26,12 +26,12 @@ namespace IxsaLor
       {
       var buffer = new System.Text.StringBuilder();
 
-      buffer.Append ( Objects.Dump ( this, indent: Environment.NewLine + "   " ) );
+      buffer.Append ( Objects.Dump ( this, delimiter: Environment.NewLine + "   " ) );
       buffer.Append ( Environment.NewLine );
 
       foreach( var sig in Signals )
         {
-        buffer.Append ( "   " + Objects.Dump ( sig, indent: Environment.NewLine + "      " ) );
+        buffer.Append ( "   " + Objects.Dump ( sig, delimiter: Environment.NewLine + "      " ) );
         buffer.Append ( Environment.NewLine );
         }
 

@@ -46,6 +46,7 @@ namespace IxsaLor
     public enum RecordStatusCode
     {
         Erased = 0,
+        Ready = Erased,
         Recorded = 1,
         Recording = 2,
         Erasing = 3,

@@ -43,6 +43,8 @@ namespace IxsaLor
         /// <summary>
         /// INVALID follows the last unit, which makes it 6.
         /// </summary>
-        INVALID
+        INVALID,
+        REGISTER = INVALID,
+        MaxValue = INVALID
     }
 }

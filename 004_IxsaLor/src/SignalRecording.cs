@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace IxsaLor
 {
-	public class SignalRecording : Encodable
+	public class SignalRecording : Encodable, IEncodable
 	{
 		public DateTime StartTimeUtc;
 		public int Period;
@@ -378,7 +378,7 @@ namespace IxsaLor
 			return sb.ToString();
 		}
 
-		public class Signal : Encodable
+		public class Signal : Encodable, IEncodable
 		{
 			public byte Id;
 			public string Name;
@@ -450,7 +450,7 @@ namespace IxsaLor
 			}
 		}
 
-		public class Setting : Encodable
+		public class Setting : Encodable, IEncodable
 		{
 			public byte Id;
 			public string Name;

@@ -10,7 +10,7 @@ using IxsaLor.Session;
 
 namespace IxsaLor
 {
-  public abstract class SimulatedDevice : DisposableObservable<IList<byte>>,IStreamDevice,IDeviceSimulator,ISignalValuesCodec
+  public abstract class SimulatedDevice : DisposableObservable<IList<byte>>,IStreamDevice,IDeviceSimulator,ISignalValuesCodec,ILogSource,IProblemSource
   {
     #region Data Types
 

@@ -30,14 +30,14 @@ namespace IxsaLor.Session
         /// Reads count units starting at start. Pitch sets the spacing between units, and progress
         /// is reported as a fraction.
         /// </summary>
-        Task<IDataTransferResult> GetAsync(DataTransferBuffer buffer, Action<float> progress, CancellationToken cancellation, uint start, uint count, ushort pitch);
+        Task<IDataTransferResult> GetAsync(DataTransferBuffer buffer, Action<float> progressCallback, CancellationToken cancellationToken, uint start = 0, uint count = 0, ushort pitch = 0);
 
         /// <summary>
         /// Writes data into the buffer beginning at offset start.
         /// </summary>
-        Task<IDataTransferResult> SetAsync(DataTransferBuffer buffer, Action<float> progress, CancellationToken cancellation, uint start, IList<byte> data);
+        Task<IDataTransferResult> SetAsync(DataTransferBuffer buffer, Action<float> progressCallback, CancellationToken cancellationToken, uint start, IList<byte> data);
 
-        Task<IDataTransferResult> SetAsync(SignalRecording recording, Action<float> progress, CancellationToken cancellation);
+        Task<IDataTransferResult> SetAsync(SignalRecording recording, Action<float> progressCallback, CancellationToken cancellationToken);
 
         /// <summary>
         /// Has no progress or cancellation parameters, so a storage read cannot be cancelled.

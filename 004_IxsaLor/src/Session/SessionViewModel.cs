@@ -710,12 +710,12 @@ namespace IxsaLor.Session
             });
 
             UserInterface.ModalUserMessage(
-                callback: _callback,
+                handler: _callback,
                 title: "{0} Recording".Using(action),
-                question: "Are you sure you want to {0} the recording?".Using(
+                message: "Are you sure you want to {0} the recording?".Using(
                     action.ToString().ToLower()),
                 cancel: "Cancel",
-                others: new[] { "OK" } );
+                options: new[] { "OK" } );
         }
 
         async void DoSignalRecordAction(SignalRecordAction action)
@@ -806,10 +806,10 @@ namespace IxsaLor.Session
                     };
 
                     var _error = _recording.FromRaw(_result.Data, 
-                        sampleCount: _info.SampleCount,
+                        samples: _info.SampleCount,
                         signals: _signals,
-                        events: null, 
-                        vars: variables);
+                        signalIds: null, 
+                        variables: variables);
 
                     if (_error == null)
                     {
@@ -915,8 +915,8 @@ namespace IxsaLor.Session
                                 // selected or not.
                                 _error = _recording.FromSensorCsv(InputFileData.ToCharString(),
                                     signals: GetSignalDefs(),
-                                    times: false,
-                                    version2: true);
+                                    matchAllSensors: false,
+                                    skipBadSamples: true);
 
                                 if (_error != null)
                                 {
