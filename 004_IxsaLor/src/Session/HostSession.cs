@@ -305,7 +305,11 @@ namespace IxsaLor.Session
             lock (properties)
                 properties.Clear();
 
-            var summary = await RequestAsync(Query(QueryCode.ProductSummary), message => message is ProductSummaryMessage).ConfigureAwait(false) as ProductSummaryMessage;
+            // A channel drops what comes before its first frame delimiter, which can be the first
+            // answer after a reconnect, so the summary is asked for up to three times.
+            ProductSummaryMessage summary = null;
+            for (int attempt = 0; summary == null && attempt < 3 && isActive; attempt++)
+                summary = await RequestAsync(Query(QueryCode.ProductSummary), message => message is ProductSummaryMessage).ConfigureAwait(false) as ProductSummaryMessage;
             if (summary == null)
                 return false;
 
@@ -437,14 +441,16 @@ namespace IxsaLor.Session
 
             try
             {
+                // The message is handled before any waiter is answered, so an answered request
+                // finds its values in place.
+                OnMessage(message);
+
                 Waiter[] current;
                 lock (waiters)
                     current = waiters.ToArray();
                 foreach (var waiter in current)
                     if (waiter.IsAnswer(message))
                         waiter.Source.TrySetResult(message);
-
-                OnMessage(message);
             }
             catch (Exception e)
             {
