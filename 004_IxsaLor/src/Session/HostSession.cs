@@ -278,19 +278,19 @@ namespace IxsaLor.Session
 
             var learned = LearnProductAsync().Result;
 
-            if (!IsRunning(run) || SessionState != SessionState.Initializing)
-                return;
+            // Under the lock, so a session stopped meanwhile stays stopped.
+            lock (stateLock)
+            {
+                if (!IsRunning(run) || SessionState != SessionState.Initializing)
+                    return;
+
+                SessionState = learned ? SessionState.Operational : SessionState.Failed;
+            }
 
             if (learned)
-            {
                 OnLog("{0} {1} is operational".Using(Product, GetProductProperty(ProductPropertyName.Serial)));
-                SessionState = SessionState.Operational;
-            }
             else
-            {
                 OnProblem(new CommunicationsProblem { Message = "The product did not describe itself" });
-                SessionState = SessionState.Failed;
-            }
         }
 
         /// <summary>
