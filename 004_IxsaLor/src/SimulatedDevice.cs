@@ -116,9 +116,9 @@ namespace IxsaLor
       ResetState();
       
       // load application storage
-      if (LocalStorage.Has(StorageType.System, AppStoreName))
+      if (LocalStorage.Has(StorageType.Cache, AppStoreName))
       { OnLog("Loading app storage");
-        ApplicationStorage = LocalStorage.Get(StorageType.System, AppStoreName, false).Obfuscated(0);
+        ApplicationStorage = LocalStorage.Get(StorageType.Cache, AppStoreName, false).Obfuscated(0);
       }
       
       // wire up encoding, codec and handler for message parsing 
@@ -370,12 +370,13 @@ namespace IxsaLor
     { base.OnPropertyChanged(propertyName);
       // Entering Connected sends the greeting as raw bytes, bypassing the message codec; the
       // doubled braces give a literal pair of braces around the stream encoding number, e.g.
-      // "Freedom X {2}".
+      // "Freedom X {2}"; HermesGen3 firmware tags its greeting {a} instead.
       if (propertyName == "ConnectionState")
       { if (ConnectionState == ConnectionState.Connected)
         { string message;
           switch(StreamEncoding)
-          { case StreamEncodingCode.Plie : message = "Unknown Command"; break;
+          { case StreamEncodingCode.Plie : message = "Invalid Command"; break;
+            case StreamEncodingCode.HermesGen3 : message = "Freedom {0} {{a}}\r\n".Using(Product); break;
             default: message = "Freedom {0} {{{1}}}\r\n".Using(Product,(int)StreamEncoding); break;
           }
           
@@ -1155,7 +1156,7 @@ namespace IxsaLor
             bytes.WriteUShort(GetHash(ApplicationStorage));
             transferComplete.BufferInfo = bytes.ToArray();
             OnLog("Saving app storage");
-            LocalStorage.Set(StorageType.System,AppStoreName,ApplicationStorage.Obfuscated(0),false);
+            LocalStorage.Set(StorageType.Cache,AppStoreName,ApplicationStorage.Obfuscated(0),false);
             break;
 
           case DataTransferBufferCode.Recording:            
@@ -1445,7 +1446,7 @@ namespace IxsaLor
         var store = stream.ToArray();
 
         store.Obfuscate(VariableStoreSeed);
-        LocalStorage.Set(StorageType.System,VariableStoreName,store,true);
+        LocalStorage.Set(StorageType.Cache,VariableStoreName,store,true);
       }
       catch (Exception e) { OnProblem(e.ToProblem()); }
       finally { Backgrounding.EndBackgroundTask(token); }
@@ -1456,7 +1457,7 @@ namespace IxsaLor
     // load the variables that are not write only.
     protected void LoadVariables()
     { try
-      { var store = LocalStorage.Get(StorageType.System,VariableStoreName,true);
+      { var store = LocalStorage.Get(StorageType.Cache,VariableStoreName,true);
         // The same call that hides the data on save restores it on load, so the seed must match
         // between the two.
         store.Obfuscate(VariableStoreSeed);
