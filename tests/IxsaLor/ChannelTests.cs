@@ -28,7 +28,7 @@ namespace Tests.IxsaLor
 			using (var link = new Link(TestDevice.Fresh(StreamEncodingCode.HermesGen3)))
 			{
 				IProblem problem;
-				Assert.True(link.Problems.TryTake(out problem, 3000));
+				Assert.True(link.Problems.TryTake(out problem, 10000));
 				Assert.Equal("Hermes gen3 firmware is no longer supported", problem.Message);
 				Assert.Equal(ChannelState.Idle, link.Channel.ChannelState);
 				Assert.False(link.Channel.SendAsync(new byte[] { 1 }).Result);

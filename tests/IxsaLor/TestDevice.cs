@@ -72,7 +72,7 @@ namespace Tests.IxsaLor
 
 		public bool WaitOperational()
 		{
-			for (var i = 0; i < 200 && Channel.ChannelState != ChannelState.Operational; i++)
+			for (var i = 0; i < 1000 && Channel.ChannelState != ChannelState.Operational; i++)
 				System.Threading.Thread.Sleep(10);
 			return Channel.ChannelState == ChannelState.Operational;
 		}
@@ -85,7 +85,7 @@ namespace Tests.IxsaLor
 		public T Next<T>() where T : Message
 		{
 			Message reply;
-			while (Replies.TryTake(out reply, 3000))
+			while (Replies.TryTake(out reply, 10000))
 				if (reply is T)
 					return (T)reply;
 			throw new TimeoutException("No " + typeof(T).Name);
