@@ -850,14 +850,18 @@ namespace IxsaLor
 			return new ByteStream(stream) { ByteOrder = ByteOrder };
 		}
 
+		/// <summary>
+		/// Bit streams run most significant bit first whatever the protocol's byte order, which
+		/// BitStream refuses to change.
+		/// </summary>
 		public IDataStream CreateBitStream()
 		{
-			return new BitStream() { ByteOrder = ByteOrder };
+			return new BitStream();
 		}
 
 		public IDataStream CreateBitStream(IList<byte> stream)
 		{
-			return new BitStream(stream) { ByteOrder = ByteOrder };
+			return new BitStream(stream);
 		}
 
 
