@@ -101,7 +101,7 @@ namespace IxsaLor
           case DiagnosticVersionCode.v2014_06_28:
             // The checksum covers everything except its own trailing two bytes.
             var expectedBytes = bytes.Slice(0, bytes.Count - 2);
-            var expectedChecksum = stream.Peek(expectedBytes.Count);
+            var expectedChecksum = stream.Peek(expectedBytes.Count, sizeof(ushort), true);
             if (expectedBytes.Fletcher16() != expectedChecksum)
               return new Exception("Incomplete or corrupted data.");
 
@@ -300,6 +300,8 @@ namespace IxsaLor
 
         foreach (var b in bytes)
           pipe.OnNext(b);
+        // Completing the input lets the decoder read the last page, which no marker follows.
+        pipe.OnCompleted();
 
         if (error != null) return error;
         // A recording is added even when no samples were decoded.

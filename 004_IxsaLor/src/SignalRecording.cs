@@ -279,7 +279,8 @@ namespace IxsaLor
 			var columnIndexes = new List<int>();
 			for (var i = 0; i < columns.Length; i ++)
 			{
-				var col = columns[i];
+				// Titles may be quoted, as ToCsv writes them.
+				var col = columns[i].Trim(' ', '"');
 				// A column matching several definitions adds a signal for each one, all reading
 				// that same column index.
 				foreach (var signal in signals)

@@ -12,7 +12,7 @@ namespace Tests.IxsaLor
 	{
 		// The 41-byte v5 recording of ../shared/notes/recording-format.md: one 3W frame, STATECHG 10,
 		// four 1W frames, STATECHG 10.
-		static readonly byte[] V5 = "25 25 76 65 72 20 35 0d 0a 25 25 70 61 67 65 20 31 0a 00 00 00 00 e8 23 c8 00 e8 03 0a c8 f0 01 f0 01 f0 01 f0 01 0a c8 0a"
+		internal static readonly byte[] V5 = "25 25 76 65 72 20 35 0d 0a 25 25 70 61 67 65 20 31 0a 00 00 00 00 e8 23 c8 00 e8 03 0a c8 f0 01 f0 01 f0 01 f0 01 0a c8 0a"
 			.Split(' ').Select(h => Convert.ToByte(h, 16)).ToArray();
 
 		/// <summary>
