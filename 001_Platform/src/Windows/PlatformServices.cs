@@ -56,7 +56,6 @@ namespace Platform.Windows
             switch (type)
             {
                 case StorageType.Cache:     path = Path.Combine(path, "Cache"); break;
-                case StorageType.System:    path = Path.Combine(path, "System"); break;
                 default:                    throw new InvalidOperationException("Unsupported storage type");
             }
 
