@@ -335,7 +335,7 @@ namespace IxsaLor
 
     void Forget(Task task)
     {
-      task.ContinueWith(done => session.OnVariableProblem(this, done.Exception), TaskContinuationOptions.OnlyOnFaulted);
+      session.Forget(task, this);
     }
 
     async Task<T> WithTimeout<T>(TaskCompletionSource<T> pending)

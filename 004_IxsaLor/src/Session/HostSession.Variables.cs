@@ -114,19 +114,14 @@ namespace IxsaLor.Session
             }
         }
 
-        internal async Task<Boolean> RequestSharedVariableValuesAsync(params Byte[] ids)
+        internal Task<Boolean> RequestSharedVariableValuesAsync(params Byte[] ids)
         {
-            return await SendAsync(new VariableValuesRequestMessage { VariableIds = ids }).ConfigureAwait(false);
+            return SendAsync(new VariableValuesRequestMessage { VariableIds = ids });
         }
 
         internal Task<Boolean> SendSharedVariableValueAsync(Variable value)
         {
             return SendAsync(new VariableValuesMessage { Variables = new List<Variable> { value } });
-        }
-
-        internal void OnVariableProblem(SharedVariable variable, Exception e)
-        {
-            OnProblem(e, "Variable {0}".Using(variable.Definition.Name), variable);
         }
 
         private SharedVariable FindSharedVariable(Byte id)

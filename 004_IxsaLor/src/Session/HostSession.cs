@@ -29,7 +29,7 @@ namespace IxsaLor.Session
             ProductStatusFlagsProperty = Property.Capture(this, () => ProductStatusFlags);
 
             this.channel.ChannelStateProperty.HasChangedTo += OnChannelStateChanged;
-            channelSubscription = this.channel.SubscribeEx(OnBlockReceived, error => OnProblem(error, "Channel error"), null, OnProblem);
+            channelSubscription = this.channel.SubscribeEx(OnBlockReceived);
         }
 
         protected override void DisposeManaged()
@@ -317,15 +317,12 @@ namespace IxsaLor.Session
             codec.MessageProtocol = summary.Protocol;
             Product = summary.Product;
 
-            var answered = await RequestAsync(Query(QueryCode.Properties), message =>
+            if (!await ListAsync<PropertyMessage, PropertiesEndMessage>(QueryCode.Properties, property =>
             {
-                var property = message as PropertyMessage;
-                if (property != null && property.Name != null)
+                if (property.Name != null)
                     lock (properties)
                         properties[property.Name] = property.Value;
-                return message is PropertiesEndMessage;
-            }).ConfigureAwait(false);
-            if (answered == null)
+            }).ConfigureAwait(false))
                 return false;
 
             lock (properties)
@@ -336,25 +333,11 @@ namespace IxsaLor.Session
                     properties[ProductPropertyName.Serial.ToString()] = summary.ProductSerial;
             }
 
-            answered = await RequestAsync(Query(QueryCode.VariableDefinitions), message =>
-            {
-                var definition = message as VariableDefinitionMessage;
-                if (definition != null)
-                    Define(definition.Definition);
-                return message is VariableDefinitionsEndMessage;
-            }).ConfigureAwait(false);
-            if (answered == null)
+            if (!await ListAsync<VariableDefinitionMessage, VariableDefinitionsEndMessage>(QueryCode.VariableDefinitions, definition => Define(definition.Definition)).ConfigureAwait(false))
                 return false;
 
             var signals = new List<SignalDefinition>();
-            answered = await RequestAsync(Query(QueryCode.SignalDefinitions), message =>
-            {
-                var definition = message as SignalDefinitionMessage;
-                if (definition != null)
-                    signals.Add(definition.Definition);
-                return message is SignalDefinitionsEndMessage;
-            }).ConfigureAwait(false);
-            if (answered == null)
+            if (!await ListAsync<SignalDefinitionMessage, SignalDefinitionsEndMessage>(QueryCode.SignalDefinitions, definition => signals.Add(definition.Definition)).ConfigureAwait(false))
                 return false;
 
             lock (signalDefinitions)
@@ -369,6 +352,21 @@ namespace IxsaLor.Session
         private static QueryMessage Query(QueryCode code)
         {
             return new QueryMessage { QueryCode = (Byte)code };
+        }
+
+        /// <summary>
+        /// Queries a list: each item is added as it comes, and the end message completes it.
+        /// </summary>
+        private async Task<Boolean> ListAsync<TItem, TEnd>(QueryCode code, Action<TItem> add) where TItem : Message where TEnd : Message
+        {
+            var end = await RequestAsync(Query(code), message =>
+            {
+                if (message is TItem)
+                    add((TItem)message);
+                return message is TEnd;
+            }).ConfigureAwait(false);
+
+            return end != null;
         }
         #endregion
 
@@ -580,9 +578,12 @@ namespace IxsaLor.Session
             return !message.IsHighFrequency || Settings.IsLoggingHighFrequency;
         }
 
-        private void Forget(Task task)
+        /// <summary>
+        /// Lets the task run on and reports its failure as a problem about the subject.
+        /// </summary>
+        internal void Forget(Task task, Object subject = null)
         {
-            task.ContinueWith(done => OnProblem(done.Exception), TaskContinuationOptions.OnlyOnFaulted);
+            task.ContinueWith(done => OnProblem(done.Exception, null, subject), TaskContinuationOptions.OnlyOnFaulted);
         }
         #endregion
 
@@ -625,6 +626,7 @@ namespace IxsaLor.Session
         private readonly SemaphoreSlim wake = new SemaphoreSlim(0);
         private readonly List<Waiter> waiters = new List<Waiter>();
         private readonly Dictionary<String, String> properties = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
+        // The signal definitions the product gave, for the signal source to come.
         private readonly List<SignalDefinition> signalDefinitions = new List<SignalDefinition>();
 
         private volatile Boolean isActive;
