@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace IxsaLor
 {
-	public class SignalRecording : Encodable
+	public class SignalRecording : Encodable, IEncodable
 	{
 		public DateTime StartTimeUtc;
 		public int Period;
@@ -279,7 +279,8 @@ namespace IxsaLor
 			var columnIndexes = new List<int>();
 			for (var i = 0; i < columns.Length; i ++)
 			{
-				var col = columns[i];
+				// Titles may be quoted, as ToCsv writes them.
+				var col = columns[i].Trim(' ', '"');
 				// A column matching several definitions adds a signal for each one, all reading
 				// that same column index.
 				foreach (var signal in signals)
@@ -378,7 +379,7 @@ namespace IxsaLor
 			return sb.ToString();
 		}
 
-		public class Signal : Encodable
+		public class Signal : Encodable, IEncodable
 		{
 			public byte Id;
 			public string Name;
@@ -450,7 +451,7 @@ namespace IxsaLor
 			}
 		}
 
-		public class Setting : Encodable
+		public class Setting : Encodable, IEncodable
 		{
 			public byte Id;
 			public string Name;
