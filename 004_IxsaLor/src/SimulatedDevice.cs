@@ -116,9 +116,9 @@ namespace IxsaLor
       ResetState();
       
       // load application storage
-      if (LocalStorage.Has(StorageType.Cache, AppStoreName))
+      if (LocalStorage.Has(StorageType.System, AppStoreName))
       { OnLog("Loading app storage");
-        ApplicationStorage = LocalStorage.Get(StorageType.Cache, AppStoreName, false).Obfuscated(0);
+        ApplicationStorage = LocalStorage.Get(StorageType.System, AppStoreName, false).Obfuscated(0);
       }
       
       // wire up encoding, codec and handler for message parsing 
@@ -1156,7 +1156,7 @@ namespace IxsaLor
             bytes.WriteUShort(GetHash(ApplicationStorage));
             transferComplete.BufferInfo = bytes.ToArray();
             OnLog("Saving app storage");
-            LocalStorage.Set(StorageType.Cache,AppStoreName,ApplicationStorage.Obfuscated(0),false);
+            LocalStorage.Set(StorageType.System,AppStoreName,ApplicationStorage.Obfuscated(0),false);
             break;
 
           case DataTransferBufferCode.Recording:            
@@ -1446,7 +1446,7 @@ namespace IxsaLor
         var store = stream.ToArray();
 
         store.Obfuscate(VariableStoreSeed);
-        LocalStorage.Set(StorageType.Cache,VariableStoreName,store,true);
+        LocalStorage.Set(StorageType.System,VariableStoreName,store,true);
       }
       catch (Exception e) { OnProblem(e.ToProblem()); }
       finally { Backgrounding.EndBackgroundTask(token); }
@@ -1457,7 +1457,7 @@ namespace IxsaLor
     // load the variables that are not write only.
     protected void LoadVariables()
     { try
-      { var store = LocalStorage.Get(StorageType.Cache,VariableStoreName,true);
+      { var store = LocalStorage.Get(StorageType.System,VariableStoreName,true);
         // The same call that hides the data on save restores it on load, so the seed must match
         // between the two.
         store.Obfuscate(VariableStoreSeed);

@@ -46,8 +46,8 @@ namespace Tests.IxsaLor
 		public static TestDevice Fresh(StreamEncodingCode encoding)
 		{
 			TestPlatform.Ensure();
-			LocalStorage.Set(StorageType.Cache, "SIMVARSK", null, false);
-			LocalStorage.Set(StorageType.Cache, "SMAPSTK", null, false);
+			LocalStorage.Set(StorageType.System, "SIMVARSK", null, false);
+			LocalStorage.Set(StorageType.System, "SMAPSTK", null, false);
 			return new TestDevice(encoding);
 		}
 	}
