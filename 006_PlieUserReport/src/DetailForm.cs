@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -424,6 +426,181 @@ namespace PlieUserReport
         private void textBoxAge_TextAlignChanged(object sender, EventArgs e)
         {
             this.dob = textBoxDob.Text;
+        }
+
+        /// <summary>
+        /// Loads each recording present in the session folder and prints the cadence report. Browse
+        /// calls it with null sender and arguments, so neither is used.
+        /// </summary>
+        private void button1_Click(object sender, EventArgs e)
+        {
+            // The last name is the one field the report needs; without it nothing is loaded or
+            // printed.
+            if (string.IsNullOrEmpty(this.lastName))
+            {
+                MessageBox.Show(sEnterPatientInfo, sCadenceReport);
+                return;
+            }
+
+            // Only the last name, date of birth and side are captured by handlers; the other
+            // fields are taken from their text boxes here.
+            this.firstName = textBoxFirstName.Text;
+            this.height = textBoxHeight.Text;
+            this.weight = textBoxWeight.Text;
+            this.company = textBoxCompany.Text;
+            this.practitionerLastName = textBoxPractitionerLastName.Text;
+            this.practitionerFirstName = textBoxPractitionerFirstName.Text;
+            this.street1 = textBoxStreet1.Text;
+            this.city = textBoxCity.Text;
+            this.state = textBoxState.Text;
+            this.zip = textBoxZip.Text;
+
+            // The recorded date is taken from the first recording that loads.
+            this.bRecordDT = false;
+            double meanSlow, meanSelf, meanFast;
+            int stdSlow, stdSelf, stdFast;
+            LoadRecording("Slow_*.kdfx", out fileNameSlow, out filePathSlow, out meanSlow, out stdSlow, out dataSlow, out chartableSlow, out stepsSlow);
+            LoadRecording("SelfSelected_*.kdfx", out fileNameSelf, out filePathSelf, out meanSelf, out stdSelf, out dataSelf, out chartableSelf, out stepsSelf);
+            LoadRecording("Fast_*.kdfx", out fileNameFast, out filePathFast, out meanFast, out stdFast, out dataFast, out chartableFast, out stepsFast);
+            if (fileNameSlow == null && fileNameSelf == null && fileNameFast == null)
+                return;
+
+            PrintDocument document = new PrintDocument();
+            document.DocumentName = sCadenceReport;
+            document.PrintPage += (s, args) =>
+            {
+                Graphics g = args.Graphics;
+                Rectangle bounds = args.MarginBounds;
+                Font font = new Font("Arial", 10);
+                Font bold = new Font("Arial", 10, FontStyle.Bold);
+                Font titleFont = new Font("Arial", 16, FontStyle.Bold);
+                float lineHeight = font.GetHeight(g) + 2;
+                float x = bounds.Left;
+                float y = bounds.Top;
+                float half = bounds.Left + bounds.Width / 2;
+
+                g.DrawString(pageOneText, font, Brushes.Black, x, y);
+                y += lineHeight;
+                g.DrawString(reportTitle, titleFont, Brushes.Black, x, y);
+                y += titleFont.GetHeight(g) + 4;
+                DateTime now = DateTime.Now;
+                g.DrawString(printed + string.Format(pageTwoText, now.ToShortDateString(), now.ToShortTimeString()), font, Brushes.Black, x, y);
+                y += lineHeight;
+                if (bRecordDT)
+                {
+                    g.DrawString(recorded + " " + string.Format(pageTwoText, recordedDT.ToShortDateString(), recordedDT.ToShortTimeString()), font, Brushes.Black, x, y);
+                    y += lineHeight;
+                }
+                y += lineHeight;
+
+                // Patient on the left, practitioner on the right.
+                float top = y;
+                g.DrawString(patient, bold, Brushes.Black, x, y);
+                y += lineHeight;
+                foreach (string line in new[] { lastName + ", " + firstName, labelDOB.Text + " " + dob,
+                    labelHeight.Text + " " + height, labelWeight.Text + " " + weight, labelSide.Text + " " + side })
+                {
+                    g.DrawString(line, font, Brushes.Black, x, y);
+                    y += lineHeight;
+                }
+                float left = y;
+                y = top;
+                g.DrawString(practitioner, bold, Brushes.Black, half, y);
+                y += lineHeight;
+                foreach (string line in new[] { company, practitionerLastName + ", " + practitionerFirstName, street1, city + " " + state + " " + zip })
+                {
+                    g.DrawString(line, font, Brushes.Black, half, y);
+                    y += lineHeight;
+                }
+                y = Math.Max(left, y) + lineHeight;
+
+                y = PrintWalk(g, slowWalking, fileNameSlow, meanSlow, stdSlow, dataSlow, stepsSlow, font, bold, lineHeight, bounds, y);
+                y = PrintWalk(g, normalWalking, fileNameSelf, meanSelf, stdSelf, dataSelf, stepsSelf, font, bold, lineHeight, bounds, y);
+                y = PrintWalk(g, fastWalking, fileNameFast, meanFast, stdFast, dataFast, stepsFast, font, bold, lineHeight, bounds, y);
+                args.HasMorePages = false;
+            };
+            document.Print();
+            document.Dispose();
+        }
+
+        /// <summary>
+        /// Decodes the recording in the session folder that matches the filter. A missing
+        /// recording, or one that fails to load, leaves the file name null; a failure is shown
+        /// in a message box.
+        /// </summary>
+        private void LoadRecording(string searchFilter, out string fileName, out string filePath, out double mean, out int std,
+            out List<double> data, out List<int> chartable, out int steps)
+        {
+            fileName = null;
+            filePath = Directory.GetFiles(this.sessionDir, searchFilter).OrderBy(f => f).LastOrDefault();
+            mean = 0;
+            std = 0;
+            data = null;
+            chartable = null;
+            steps = 0;
+            if (filePath == null)
+                return;
+
+            try
+            {
+                Exception ex = new PlieFile().Load(filePath, out mean, out std, out data, out chartable, out steps);
+                if (ex != null)
+                    throw ex;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                return;
+            }
+            fileName = Path.GetFileName(filePath);
+            if (!this.bRecordDT)
+            {
+                this.recordedDT = File.GetLastWriteTime(filePath);
+                this.bRecordDT = true;
+            }
+        }
+
+        /// <summary>
+        /// Prints one walking speed: its file and figures on the left, a column chart of the
+        /// strides per minute of each kept stride on the right. Returns the next line's position.
+        /// </summary>
+        private float PrintWalk(Graphics g, string title, string fileName, double mean, int std, List<double> data, int steps,
+            Font font, Font bold, float lineHeight, Rectangle bounds, float y)
+        {
+            if (fileName == null)
+                return y;
+
+            float x = bounds.Left;
+            float top = y;
+            // The seconds are the walking time the kept strides cover.
+            double walkSeconds = data.Sum(d => 60d / d);
+            g.DrawString(title + " " + fileName, bold, Brushes.Black, x, y);
+            y += lineHeight;
+            g.DrawString(totalStridesInFile + " " + steps, font, Brushes.Black, x, y);
+            y += lineHeight;
+            g.DrawString(totalStepsDuringWalk + " " + (steps * 2) + " (" + walkSeconds.ToString("0.0") + " " + seconds + ")", font, Brushes.Black, x, y);
+            y += lineHeight;
+            g.DrawString(avgStepsPerMinuteBothSides + " " + (mean * 2).ToString("0.0"), font, Brushes.Black, x, y);
+            y += lineHeight;
+            g.DrawString(avgStepsPerMinute + " " + mean.ToString("0.0") + " +/- " + std, font, Brushes.Black, x, y);
+            y += lineHeight;
+
+            // Columns-2D chart, the one chart type there is.
+            RectangleF chart = new RectangleF(bounds.Left + bounds.Width / 2, top, bounds.Width / 2, 5 * lineHeight);
+            g.DrawString(Properties.Resources.StridesPerMinute, font, Brushes.Black, chart.Left, chart.Top);
+            RectangleF plot = new RectangleF(chart.Left + 30, chart.Top + lineHeight, chart.Width - 30, chart.Height - lineHeight);
+            double max = data.Count > 0 ? data.Max() * 1.1 : 1;
+            g.DrawString(max.ToString("0"), font, Brushes.Black, chart.Left, plot.Top);
+            g.DrawLine(Pens.Black, plot.Left, plot.Top, plot.Left, plot.Bottom);
+            g.DrawLine(Pens.Black, plot.Left, plot.Bottom, plot.Right, plot.Bottom);
+            float width = data.Count > 0 ? plot.Width / data.Count : 0;
+            for (int index = 0; index < data.Count; index++)
+            {
+                float h = (float)(data[index] / max * plot.Height);
+                g.FillRectangle(Brushes.SteelBlue, plot.Left + index * width + width * 0.1f, plot.Bottom - h, width * 0.8f, h);
+            }
+
+            return Math.Max(y, chart.Bottom) + lineHeight;
         }
 
         private void button2_Click(object sender, EventArgs e)

@@ -78,6 +78,8 @@ namespace PlieUserReport
             }
 
             InitializeComponent();
+            // A recording dropped on the log box is decoded into the log.
+            Log.Dropped = LoadFile;
 
             // The window only hosts the log box. The real interface is the modal DetailForm, so
             // the window stays hidden.
