@@ -82,7 +82,7 @@ namespace PlieUserReport
             this.groupBox1.Controls.Add(this.comboBoxSide);
             this.groupBox1.Location = new System.Drawing.Point(12, 45);
             this.groupBox1.Name = "groupBox1";
-            this.groupBox1.Size = new System.Drawing.Size(536, 140);
+            this.groupBox1.Size = new System.Drawing.Size(536, 115);
             this.groupBox1.TabIndex = 2;
             this.groupBox1.TabStop = false;
             this.groupBox1.Text = "Patient:";
@@ -197,7 +197,7 @@ namespace PlieUserReport
             this.groupBox2.Controls.Add(this.textBoxState);
             this.groupBox2.Controls.Add(this.labelZip);
             this.groupBox2.Controls.Add(this.textBoxZip);
-            this.groupBox2.Location = new System.Drawing.Point(12, 195);
+            this.groupBox2.Location = new System.Drawing.Point(12, 170);
             this.groupBox2.Name = "groupBox2";
             this.groupBox2.Size = new System.Drawing.Size(536, 150);
             this.groupBox2.TabIndex = 3;
@@ -345,22 +345,23 @@ namespace PlieUserReport
             // labelChartType
             // 
             this.labelChartType.AutoSize = true;
-            this.labelChartType.Location = new System.Drawing.Point(12, 354);
+            this.labelChartType.Location = new System.Drawing.Point(12, 329);
             this.labelChartType.Name = "labelChartType";
             this.labelChartType.Size = new System.Drawing.Size(110, 13);
             this.labelChartType.Text = "Chart Type";
+            this.labelChartType.Visible = false;
             // 
             // comboBoxChartType
             // 
             this.comboBoxChartType.FormattingEnabled = true;
-            this.comboBoxChartType.Location = new System.Drawing.Point(130, 350);
+            this.comboBoxChartType.Location = new System.Drawing.Point(130, 325);
             this.comboBoxChartType.Name = "comboBoxChartType";
             this.comboBoxChartType.Size = new System.Drawing.Size(200, 21);
             this.comboBoxChartType.TabIndex = 4;
             // 
             // labelInstructions
             // 
-            this.labelInstructions.Location = new System.Drawing.Point(12, 380);
+            this.labelInstructions.Location = new System.Drawing.Point(12, 355);
             this.labelInstructions.Name = "labelInstructions";
             this.labelInstructions.Size = new System.Drawing.Size(536, 60);
             this.labelInstructions.Text = "";
@@ -368,14 +369,14 @@ namespace PlieUserReport
             // label1
             // 
             this.label1.BorderStyle = System.Windows.Forms.BorderStyle.Fixed3D;
-            this.label1.Location = new System.Drawing.Point(12, 450);
+            this.label1.Location = new System.Drawing.Point(12, 425);
             this.label1.Name = "label1";
             this.label1.Size = new System.Drawing.Size(536, 2);
             this.label1.Text = "";
             // 
             // PrintBtn
             // 
-            this.PrintBtn.Location = new System.Drawing.Point(362, 462);
+            this.PrintBtn.Location = new System.Drawing.Point(362, 437);
             this.PrintBtn.Name = "PrintBtn";
             this.PrintBtn.Size = new System.Drawing.Size(90, 28);
             this.PrintBtn.TabIndex = 5;
@@ -385,7 +386,7 @@ namespace PlieUserReport
             // 
             // ExitBtn
             // 
-            this.ExitBtn.Location = new System.Drawing.Point(458, 462);
+            this.ExitBtn.Location = new System.Drawing.Point(458, 437);
             this.ExitBtn.Name = "ExitBtn";
             this.ExitBtn.Size = new System.Drawing.Size(90, 28);
             this.ExitBtn.TabIndex = 6;
@@ -397,7 +398,7 @@ namespace PlieUserReport
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(560, 502);
+            this.ClientSize = new System.Drawing.Size(560, 477);
             this.Controls.Add(this.ExitBtn);
             this.Controls.Add(this.PrintBtn);
             this.Controls.Add(this.label1);

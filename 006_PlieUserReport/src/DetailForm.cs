@@ -469,12 +469,16 @@ namespace PlieUserReport
             document.DocumentName = sCadenceReport;
             document.PrintPage += (s, args) =>
             {
+                // Drawn in points (libgdiplus places text in points whatever the page unit);
+                // MarginBounds comes in hundredths of an inch.
                 Graphics g = args.Graphics;
-                Rectangle bounds = args.MarginBounds;
+                g.PageUnit = GraphicsUnit.Point;
+                Rectangle margins = args.MarginBounds;
+                RectangleF bounds = new RectangleF(margins.X * 0.72f, margins.Y * 0.72f, margins.Width * 0.72f, margins.Height * 0.72f);
                 Font font = new Font("Arial", 10);
                 Font bold = new Font("Arial", 10, FontStyle.Bold);
                 Font titleFont = new Font("Arial", 16, FontStyle.Bold);
-                float lineHeight = font.GetHeight(g) + 2;
+                float lineHeight = font.GetHeight(g) + 4;
                 float x = bounds.Left;
                 float y = bounds.Top;
                 float half = bounds.Left + bounds.Width / 2;
@@ -565,7 +569,7 @@ namespace PlieUserReport
         /// strides per minute of each kept stride on the right. Returns the next line's position.
         /// </summary>
         private float PrintWalk(Graphics g, string title, string fileName, double mean, int std, List<double> data, int steps,
-            Font font, Font bold, float lineHeight, Rectangle bounds, float y)
+            Font font, Font bold, float lineHeight, RectangleF bounds, float y)
         {
             if (fileName == null)
                 return y;
@@ -586,7 +590,7 @@ namespace PlieUserReport
             y += lineHeight;
 
             // Columns-2D chart, the one chart type there is.
-            RectangleF chart = new RectangleF(bounds.Left + bounds.Width / 2, top, bounds.Width / 2, 5 * lineHeight);
+            RectangleF chart = new RectangleF(bounds.Left + bounds.Width * 0.6f, top, bounds.Width * 0.4f, 5 * lineHeight);
             g.DrawString(Properties.Resources.StridesPerMinute, font, Brushes.Black, chart.Left, chart.Top);
             RectangleF plot = new RectangleF(chart.Left + 30, chart.Top + lineHeight, chart.Width - 30, chart.Height - lineHeight);
             double max = data.Count > 0 ? data.Max() * 1.1 : 1;
