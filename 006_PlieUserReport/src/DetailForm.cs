@@ -522,6 +522,9 @@ namespace PlieUserReport
                 y = PrintWalk(g, normalWalking, fileNameSelf, meanSelf, stdSelf, dataSelf, stepsSelf, font, bold, lineHeight, bounds, y);
                 y = PrintWalk(g, fastWalking, fileNameFast, meanFast, stdFast, dataFast, stepsFast, font, bold, lineHeight, bounds, y);
                 args.HasMorePages = false;
+                font.Dispose();
+                bold.Dispose();
+                titleFont.Dispose();
             };
             document.Print();
             document.Dispose();
@@ -593,11 +596,11 @@ namespace PlieUserReport
             RectangleF chart = new RectangleF(bounds.Left + bounds.Width * 0.6f, top, bounds.Width * 0.4f, 5 * lineHeight);
             g.DrawString(Properties.Resources.StridesPerMinute, font, Brushes.Black, chart.Left, chart.Top);
             RectangleF plot = new RectangleF(chart.Left + 30, chart.Top + lineHeight, chart.Width - 30, chart.Height - lineHeight);
-            double max = data.Count > 0 ? data.Max() * 1.1 : 1;
+            double max = data.Max() * 1.1;
             g.DrawString(max.ToString("0"), font, Brushes.Black, chart.Left, plot.Top);
             g.DrawLine(Pens.Black, plot.Left, plot.Top, plot.Left, plot.Bottom);
             g.DrawLine(Pens.Black, plot.Left, plot.Bottom, plot.Right, plot.Bottom);
-            float width = data.Count > 0 ? plot.Width / data.Count : 0;
+            float width = plot.Width / data.Count;
             for (int index = 0; index < data.Count; index++)
             {
                 float h = (float)(data[index] / max * plot.Height);

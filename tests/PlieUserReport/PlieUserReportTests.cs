@@ -172,28 +172,33 @@ namespace Tests.PlieUserReport
 			}
 		}
 
-		[Fact]
-		public void PrintClickPrintsPatientAndEachSpeedsFigures()
+		/// <summary>Enters the patient, clicks Print and returns the text of the PDF printed.</summary>
+		string PrintAndRead(string lastName)
 		{
-			WriteAll();
 			var before = Pdfs();
 			RunDialog("en-US", form =>
 			{
 				Assert.True(Control<Button>(form, "PrintBtn").Enabled);
-				Control<TextBox>(form, "textBoxLastName").Text = "Gonzalez";
+				Control<TextBox>(form, "textBoxLastName").Text = lastName;
 				Control<TextBox>(form, "textBoxFirstName").Text = "Maria";
 				Control<Button>(form, "PrintBtn").PerformClick();
 			});
-			Assert.Empty(messages);
-
-			string pdf = null;
-			for (int i = 0; i < 300 && pdf == null; i++)
+			for (int i = 0; i < 300; i++)
 			{
+				var pdf = Pdfs().Except(before).FirstOrDefault(f => PdfText(f).Contains(lastName));
+				if (pdf != null)
+					return PdfText(pdf);
 				Thread.Sleep(200);
-				pdf = Pdfs().Except(before).FirstOrDefault(f => PdfText(f).Contains("Gonzalez"));
 			}
-			Assert.True(pdf != null, "no report PDF in " + PdfFolder);
-			var text = PdfText(pdf);
+			throw new Exception("no report PDF in " + PdfFolder);
+		}
+
+		[Fact]
+		public void PrintClickPrintsPatientAndEachSpeedsFigures()
+		{
+			WriteAll();
+			var text = PrintAndRead("Gonzalez");
+			Assert.Empty(messages);
 			Assert.Contains("Gonzalez, Maria", text);
 			Assert.Contains("Plie Cadence Report", text);
 
@@ -211,6 +216,17 @@ namespace Tests.PlieUserReport
 				Assert.Contains("Average Steps Per Minute (Both Sides): " + (mean * 2).ToString("0.0"), text);
 				Assert.Contains("Average Steps Per Minute: " + mean.ToString("0.0") + " +/- " + std, text);
 			}
+		}
+
+		[Fact]
+		public void RecordingThatFailsToLoadIsReportedAndLeftOut()
+		{
+			WriteAll();
+			Write("Slow_1.kdfx"); // one heel strike: no stride
+			var text = PrintAndRead("Okafor");
+			Assert.Single(messages);
+			Assert.DoesNotContain("Slow Walking", text);
+			Assert.Contains("Normal Walking: SelfSelected_1.kdfx", text);
 		}
 
 		[Fact]
