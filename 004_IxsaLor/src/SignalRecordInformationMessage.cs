@@ -5,7 +5,10 @@ using FrameworkExtensions;
 
 namespace IxsaLor
   {
-  internal class SignalRecordInformationMessage : Message
+  /// <summary>
+  /// Also the record information the session shows for the device's recording.
+  /// </summary>
+  internal class SignalRecordInformationMessage : Message, Session.ISignalRecordInformation
     {
     public override MessageType MessageType
       {
@@ -46,6 +49,14 @@ namespace IxsaLor
       {
       get;
       set;
+      }
+
+    DateTime Session.ISignalRecordInformation.StartTimeUtc
+      {
+      get
+        {
+        return StartTime;
+        }
       }
 
     public uint TotalBytes

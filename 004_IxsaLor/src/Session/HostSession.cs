@@ -27,6 +27,9 @@ namespace IxsaLor.Session
 
             SessionStateProperty = Property.Capture(this, () => SessionState);
             ProductStatusFlagsProperty = Property.Capture(this, () => ProductStatusFlags);
+            SignalRecordStatusProperty = Property.Capture(this, () => SignalRecordStatus);
+            SignalRecordProgressProperty = Property.Capture(this, () => SignalRecordProgress);
+            SignalRecordInformationProperty = Property.Capture(this, () => SignalRecordInformation);
 
             this.channel.ChannelStateProperty.HasChangedTo += OnChannelStateChanged;
             channelSubscription = this.channel.SubscribeEx(OnBlockReceived);
@@ -104,9 +107,9 @@ namespace IxsaLor.Session
 
         public ISharedVariableSource SharedVariableSource { get { return this; } }
 
-        // Signals, data transfer and firmware update are not served by this session yet.
-        public ISignalSource SignalSource { get { return null; } }
+        public ISignalSource SignalSource { get { return this; } }
 
+        // Data transfer and firmware update are not served by this session yet.
         public IDataTransfer DataTransfer { get { return null; } }
 
         public IFirmwareUpdate FirmwareUpdate { get { return null; } }
@@ -301,7 +304,7 @@ namespace IxsaLor.Session
         {
             // The summary tells the protocol; until then the codec speaks Universal, which every
             // product understands.
-            codec = new MessageCodec();
+            codec = new MessageCodec { SignalValuesCodec = this };
             lock (properties)
                 properties.Clear();
 
@@ -345,6 +348,9 @@ namespace IxsaLor.Session
                 signalDefinitions.Clear();
                 signalDefinitions.AddRange(signals);
             }
+
+            // The record status comes in its own time, and with a recording its information.
+            Forget(SendAsync(Query(QueryCode.SignalRecordStatus)));
 
             return true;
         }
@@ -471,6 +477,16 @@ namespace IxsaLor.Session
                 case MessageType.ButtonState:
                     var button = message as ButtonStateMessage;
                     ButtonEvent.Fire(button.ButtonType, button.ButtonPress);
+                    break;
+
+                case MessageType.SignalStreamResponse:
+                case MessageType.SignalStreamSByteValues:
+                case MessageType.SignalStreamShortValues:
+                case MessageType.SignalStreamIntValues:
+                case MessageType.SignalStreamValues:
+                case MessageType.SignalRecordStatus:
+                case MessageType.SignalRecordInformation:
+                    OnSignalMessage(message);
                     break;
 
                 case MessageType.VariableValues:
@@ -626,7 +642,7 @@ namespace IxsaLor.Session
         private readonly SemaphoreSlim wake = new SemaphoreSlim(0);
         private readonly List<Waiter> waiters = new List<Waiter>();
         private readonly Dictionary<String, String> properties = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
-        // The signal definitions the product gave, for the signal source to come.
+        // The signal definitions the product gave, which the signal source serves.
         private readonly List<SignalDefinition> signalDefinitions = new List<SignalDefinition>();
 
         private volatile Boolean isActive;
