@@ -79,10 +79,10 @@ namespace Tests.Session
 		public readonly List<SessionState> States = new List<SessionState>();
 		public readonly List<DisconnectReason> Reasons = new List<DisconnectReason>();
 
-		public Rig(bool activate = true)
+		public Rig(bool activate = true, Func<TestDevice> device = null)
 		{
 			TestPlatform.Ensure();
-			Device = new TestDevice();
+			Device = device == null ? new TestDevice() : device();
 			Channel = new StreamBlockChannel(Device, true);
 			Session = new HostSession(Channel, new SessionSettings());
 			Session.SessionStateProperty.HasChangedTo += state => { lock (States) States.Add(state); };
