@@ -30,6 +30,8 @@ namespace IxsaLor.Session
             SignalRecordStatusProperty = Property.Capture(this, () => SignalRecordStatus);
             SignalRecordProgressProperty = Property.Capture(this, () => SignalRecordProgress);
             SignalRecordInformationProperty = Property.Capture(this, () => SignalRecordInformation);
+            FirmwareUpdateStateProperty = Property.Capture(this, () => FirmwareUpdateState);
+            FirmwareUpdateProgressProperty = Property.Capture(this, () => FirmwareUpdateProgress);
 
             this.channel.ChannelStateProperty.HasChangedTo += OnChannelStateChanged;
             channelSubscription = this.channel.SubscribeEx(OnBlockReceived);
@@ -109,10 +111,9 @@ namespace IxsaLor.Session
 
         public ISignalSource SignalSource { get { return this; } }
 
-        // Data transfer and firmware update are not served by this session yet.
-        public IDataTransfer DataTransfer { get { return null; } }
+        public IDataTransfer DataTransfer { get { return this; } }
 
-        public IFirmwareUpdate FirmwareUpdate { get { return null; } }
+        public IFirmwareUpdate FirmwareUpdate { get { return this; } }
 
         /// <summary>
         /// Without a handler every connection error ends the session.
@@ -487,6 +488,17 @@ namespace IxsaLor.Session
                 case MessageType.SignalRecordStatus:
                 case MessageType.SignalRecordInformation:
                     OnSignalMessage(message);
+                    break;
+
+                case MessageType.DataTransferStartResponse:
+                case MessageType.DataTransferReady:
+                case MessageType.DataTransferChunk:
+                case MessageType.DataTransferComplete:
+                    OnTransferMessage(message);
+                    break;
+
+                case MessageType.FirmwareUpdateStatus:
+                    OnFirmwareUpdateStatus(message as FirmwareUpdateStatusMessage);
                     break;
 
                 case MessageType.VariableValues:
