@@ -66,8 +66,8 @@ namespace IxsaLor.Session
             // the captured properties as its enable condition.
             CreateProperties();
             CreateCommands();
-            UpdateProperties();
             this.Signals = new ObservableCollection<SignalSelector>();
+            UpdateProperties();
 
             Session.SessionStateProperty.HasChangedTo += OnSessionStateChanged;
             Session.SignalSource.SignalRecordStatusProperty.HasChangedTo += OnSignalRecordStatusChanged;
@@ -1059,7 +1059,7 @@ namespace IxsaLor.Session
 
                 // The first chosen variable's state decides the direction: if it is subscribing,
                 // all chosen ids are unsubscribed, and otherwise all are subscribed.
-                var _state = Session.SharedVariableSource.SharedVariables[_ids[0]].IsSubscribing;
+                var _state = Session.SharedVariableSource.SharedVariables.First(v => v.Definition.Id == _ids[0]).IsSubscribing;
 
                 await Session.SharedVariableSource.SubscribeSharedVariabesAsync(!_state,
                     variableIds: _ids.ToArray());
