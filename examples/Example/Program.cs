@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading;
 using FrameworkExtensions;
 using IxsaLor;
 using IxsaLor.Session;
@@ -7,7 +9,7 @@ using IxsaLor.Session;
 namespace Example
 {
     /// <summary>
-    /// A simulated Kinnex with three variables and a few properties.
+    /// A simulated Kinnex with three variables, two signals and a few properties.
     /// </summary>
     class Device : SimulatedDevice
     {
@@ -31,9 +33,14 @@ namespace Example
             new IntegerVariable(definitions[0]) { Value = 120 }, new StringVariable(definitions[1]) { Value = "bench" }, new BooleanVariable(definitions[2]),
         });
 
-        protected override IEnumerable<SignalDefinition> GetSignalDefinitions() => new SignalDefinition[0];
+        protected override IEnumerable<SignalDefinition> GetSignalDefinitions() => new[]
+        {
+            new SignalDefinition { Id = 1, Name = "Knee", Length = 2 }, new SignalDefinition { Id = 2, Name = "Load", Length = 2, IsUnsigned = true },
+        };
 
-        protected override IEnumerable<SignalInstance> GetSignals() => new SignalInstance[0];
+        readonly SignalInstance[] signals = { new SignalInstance { Id = 1, Value = -300 }, new SignalInstance { Id = 2, Value = 40000 } };
+
+        protected override IEnumerable<SignalInstance> GetSignals() => signals;
 
         protected override IEnumerable<NameValuePair> GetProperties() => new[]
         {
@@ -76,6 +83,25 @@ namespace Example
                 var speed = variables.GetSharedVariable<long>(1);
                 speed.SetValueAsync((speed.Value + 10) % 1000).Wait();
                 Console.WriteLine("Speed set to {0}", speed.GetValueAsync().Result);
+
+                // Record both signals for a second, download the recording and save it as a diagnostic file.
+                var source = session.SignalSource;
+                source.RequestSignalRecordSettingsAsync(new SignalRecordSettings { Period = 5, SignalIds = new List<byte> { 1, 2 } }).Wait();
+                source.RequestSignalRecordActionAsync(SignalRecordAction.Record).Wait();
+                Thread.Sleep(1000);
+                source.RequestSignalRecordActionAsync(SignalRecordAction.Stop).Wait();
+                Time.WaitFor(() => source.SignalRecordInformation != null, TimeSpan.FromSeconds(5));
+                var information = source.SignalRecordInformation;
+                var download = session.DataTransfer.GetAsync(DataTransferBuffer.Recording, null, CancellationToken.None).Result;
+                var recording = new SignalRecording { StartTimeUtc = information.StartTimeUtc, Period = information.Period };
+                recording.FromRaw(download.Data, information.SampleCount, source.GetSignalDefinitions());
+                var data = new DiagnosticData { Application = "Example", Session = new DiagnosticData.SessionInformation(session) };
+                data.Recordings.Add(recording);
+                var file = Path.Combine(Path.GetTempPath(), "Example.frd");
+                File.WriteAllBytes(file, data.Encode());
+                var saved = new DiagnosticData();
+                saved.Decode(File.ReadAllBytes(file), DiagnosticData.DataType.Frd);
+                Console.WriteLine("Recording  {0} samples of {1} signals in {2}", saved.Recordings[0].Samples, saved.Recordings[0].Signals.Count, file);
 
                 session.IsActive = false;
             }
