@@ -10,58 +10,46 @@ using Xunit;
 
 namespace Tests.Session
 {
-	/// <summary>
-	/// The test product with two 16-bit signals, so that it can record.
-	/// </summary>
-	class SignalledDevice : TestDevice
-	{
-		readonly SignalInstance[] signals = { new SignalInstance { Id = 1, Value = 300 }, new SignalInstance { Id = 2, Value = -40 } };
-
-		protected override IEnumerable<SignalDefinition> GetSignalDefinitions() => new[]
-		{
-			new SignalDefinition { Id = 1, Name = "Knee", Sensor = "knee", Length = 2 },
-			new SignalDefinition { Id = 2, Name = "Load", Sensor = "load", Length = 2 },
-		};
-
-		protected override IEnumerable<SignalInstance> GetSignals() => signals;
-	}
-
 	public class TransferTests
 	{
 		[Fact]
 		public async Task TheRecordingDownloadsWithProgressAndARecordingLoadsIntoTheProduct()
 		{
-			using (var rig = new Rig(device: () => new SignalledDevice()))
+			using (var rig = new Rig(device: () => new SignalDevice()))
 			{
 				var session = rig.Session;
-
-				// Recorded on the product through its own messages.
-				await session.RequestAsync(new SignalRecordSettingsRequestMessage { Period = 1, SignalIds = new byte[] { 1, 2 } }, m => m is SignalRecordSettingsResponseMessage);
-				await session.RequestAsync(new SignalRecordRequestMessage { Request = RecordRequestCode.Record }, m => m is SignalRecordResponseMessage);
+				var source = session.SignalSource;
+				await source.RequestSignalRecordSettingsAsync(new SignalRecordSettings { Period = 1, SignalIds = new byte[] { 1, 4 } });
+				Assert.Equal(TransactionStatus.Completed, (await source.RequestSignalRecordActionAsync(SignalRecordAction.Record)).Status);
 				await Task.Delay(100);
-				await session.RequestAsync(new SignalRecordRequestMessage { Request = RecordRequestCode.Stop }, m => m is SignalRecordResponseMessage);
+				Assert.Equal(TransactionStatus.Completed, (await source.RequestSignalRecordActionAsync(SignalRecordAction.Stop)).Status);
+				Assert.True(Rig.WaitFor(() => source.SignalRecordInformation != null));
+				var information = source.SignalRecordInformation;
 
+				// Decoded as SessionViewModel does, with the recorded signals' definitions.
 				var progress = new List<float>();
 				var got = await session.DataTransfer.GetAsync(DataTransferBuffer.Recording, p => { lock (progress) progress.Add(p); }, CancellationToken.None);
 				Assert.Equal(TransactionStatus.Completed, got.Status);
 				var recorded = new SignalRecording();
-				Assert.Null(recorded.FromRaw(got.Data, (uint)got.Data.Count / 4, null, new byte[] { 1, 2 }));
+				var definitions = information.SignalIds.Select(id => source.GetSignalDefinitions().Single(d => d.Id == id)).ToList();
+				Assert.Null(recorded.FromRaw(got.Data, information.SampleCount, definitions));
 				Assert.True(recorded.Samples > 0);
-				Assert.All(recorded.Signals[0].Samples, v => Assert.Equal(300, v));
-				Assert.All(recorded.Signals[1].Samples, v => Assert.Equal(-40, v));
+				Assert.All(recorded.Signals[0].Samples, v => Assert.Equal(-300, v));
+				Assert.All(recorded.Signals[1].Samples, v => Assert.Equal(40000, v));
 				lock (progress)
 					Assert.True(progress.Count > 0 && progress.All(p => p > 0 && p <= 1));
 
 				// Erased, the product takes a recording from the host.
-				Assert.NotNull(await session.RequestAsync(new SignalRecordRequestMessage { Request = RecordRequestCode.Erase },
-					m => (m as SignalRecordStatusMessage)?.Status == RecordStatusCode.Erased));
+				Assert.Equal(TransactionStatus.Completed, (await source.RequestSignalRecordActionAsync(SignalRecordAction.Erase)).Status);
+				Assert.True(Rig.WaitFor(() => source.SignalRecordStatus == SignalRecordStatus.Erased));
 				var loaded = new SignalRecording { StartTimeUtc = DateTime.UtcNow, Period = 5 };
 				loaded.AddSignal(1);
-				loaded.AddSignal(2);
+				loaded.AddSignal(4);
 				for (var i = 1; i <= 200; i++)
 					loaded.AddSample(new[] { i, -i });
 
 				Assert.Equal(TransactionStatus.Completed, (await session.DataTransfer.SetAsync(loaded, null, CancellationToken.None)).Status);
+				Assert.True(Rig.WaitFor(() => source.SignalRecordInformation?.SampleCount == 200));
 				got = await session.DataTransfer.GetAsync(DataTransferBuffer.Recording, null, CancellationToken.None);
 				Assert.Equal(loaded.ToRaw(), got.Data);
 			}
