@@ -1,3 +1,7 @@
+// WinForms keeps one list of open forms for the process, and the tests that answer message boxes
+// look through it, so test classes run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
 	/// <summary>
