@@ -528,9 +528,11 @@ namespace IxsaLor
         { TimeSpan age = now-info.LastUpdate;
           // Updated resets LastUpdate, so a value changing every cycle is still sent at most once
           // per Period; an unchanged value is never resent, whatever its age.
+          // The flag is cleared before the value is encoded, so a change made meanwhile is sent
+          // next time rather than lost.
           if (age >= info.Period)
-          { Output(new VariableValuesMessage { Variables = new Variable[] { info.Variable } });
-            info.Updated();
+          { info.Updated();
+            Output(new VariableValuesMessage { Variables = new Variable[] { info.Variable } });
           }
         }
       }
