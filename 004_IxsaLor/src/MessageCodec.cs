@@ -837,7 +837,7 @@ namespace IxsaLor
 
 
 		/// <summary>
-		/// Every stream takes the codec's current byte order, so message classes never choose
+		/// Every byte stream takes the codec's current byte order, so message classes never choose
 		/// endianness themselves.
 		/// </summary>
 		public IDataStream CreateByteStream()

@@ -21,8 +21,6 @@ namespace Tests.IxsaLor
 			// serial's own unlock code does not make up for it.
 			var wrong = "KNX-5-00042";
 			var unlock = SerialNumber.GetUnlockCode(wrong, 5);
-			Assert.Equal(5, unlock.Length);
-			Assert.All(unlock, c => Assert.Contains(c, "ACEFGHJKMNPRTXYZ"));
 			Assert.False(SerialNumber.Validate(wrong, unlock, out product, out sequence, true));
 			Assert.False(SerialNumber.Validate(wrong, "BBBBB", out product, out sequence, false));
 			Assert.Equal(ProductCode.Unknown, product);

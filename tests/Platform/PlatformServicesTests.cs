@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using FrameworkExtensions;
 using Xunit;
-using Forms = System.Windows.Forms;
 
 namespace Tests.Platform
 {
@@ -109,8 +108,7 @@ namespace Tests.Platform
 			Assert.Equal(3, named.Level);
 		}
 
-		// The message box runs on its own STA thread; a WinForms timer on that thread presses the
-		// box's button, so nothing is left open.
+		// The box's OK is pressed from its own thread, so nothing is left open.
 		[Theory]
 		[InlineData("OK", new string[0], "OK")]
 		[InlineData("Cancel", new[] { "OK" }, "OK")]
@@ -118,30 +116,7 @@ namespace Tests.Platform
 		public void ModalUserMessageAnswersWithTheButtonPressed(string cancel, string[] options, string expected)
 		{
 			string answer = null;
-			var thread = new Thread(() =>
-			{
-				var timer = new Forms.Timer { Interval = 200 };
-				timer.Tick += (s, e) =>
-				{
-					foreach (Forms.Form form in Forms.Application.OpenForms.Cast<Forms.Form>().ToArray())
-					{
-						var ok = form.Controls.OfType<Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "OK");
-						if (ok != null)
-						{
-							timer.Stop();
-							ok.PerformClick();
-						}
-					}
-				};
-				timer.Start();
-				UserInterface.ModalUserMessage(a => answer = a, "Title", "Message", cancel, options);
-				timer.Dispose();
-			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.IsBackground = true;
-			thread.Start();
-
-			Assert.True(thread.Join(TimeSpan.FromSeconds(20)), "The message box was not closed");
+			Assert.True(TestPlatform.Press("OK", () => UserInterface.ModalUserMessage(a => answer = a, "Title", "Message", cancel, options)), "The message box was not closed");
 			Assert.Equal(expected, answer);
 		}
 	}

@@ -7,7 +7,6 @@ using FrameworkExtensions;
 using IxsaLor;
 using IxsaLor.Session;
 using Xunit;
-using Forms = System.Windows.Forms;
 
 namespace Tests.Session
 {
@@ -86,29 +85,7 @@ namespace Tests.Session
 		/// </summary>
 		static void Answer(ICommand command, string button)
 		{
-			var thread = new Thread(() =>
-			{
-				var timer = new Forms.Timer { Interval = 200 };
-				timer.Tick += (s, e) =>
-				{
-					foreach (var form in Forms.Application.OpenForms.Cast<Forms.Form>().ToArray())
-					{
-						var press = form.Controls.OfType<Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
-						if (press != null)
-						{
-							timer.Stop();
-							press.PerformClick();
-						}
-					}
-				};
-				timer.Start();
-				command.Execute(null);
-				timer.Dispose();
-			});
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.IsBackground = true;
-			thread.Start();
-			Assert.True(thread.Join(TimeSpan.FromSeconds(20)), "the message box was not closed");
+			Assert.True(TestPlatform.Press(button, () => command.Execute(null)), "the message box was not closed");
 		}
 
 		[Fact]

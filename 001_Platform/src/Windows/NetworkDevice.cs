@@ -242,6 +242,7 @@ namespace Platform.Windows
         /// </summary>
         private async void StartReading()
         {
+            var reading = stream;
             try
             {
                 var buffer = new byte[1024];
@@ -275,8 +276,9 @@ namespace Platform.Windows
             }
 
             // The far end closed or the link failed: the device reports Disconnected. After a
-            // DisconnectAsync this finds it Disconnected already and does nothing.
-            DisconnectAsync();
+            // DisconnectAsync, or once a new connection has its own stream, nothing is done.
+            if (stream == reading)
+                DisconnectAsync();
         }
 
         private void OnConnectionError(ConnectionError error)
