@@ -268,7 +268,7 @@ namespace FrameworkExtensions
 		}
 
 		/// <summary>
-		/// Makes every line end (CR LF, a lone CR or a lone LF) Environment.NewLine.
+		/// Makes every line end (CR LF, a lone CR or a lone LF) CR LF, whatever the platform.
 		/// </summary>
 		public static string CleanUpEols(this string s)
 		{
@@ -277,7 +277,7 @@ namespace FrameworkExtensions
 				return null;
 			}
 
-			return s.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", Environment.NewLine);
+			return s.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
 		}
 
 		/// <summary>

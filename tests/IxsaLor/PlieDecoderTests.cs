@@ -98,6 +98,28 @@ namespace Tests.IxsaLor
 		}
 
 		[Fact]
+		public void V6GivesLabelsSignalsAndStateChangesWithCrLfHeader()
+		{
+			var errors = new List<Exception>();
+			var file = Encoding.ASCII.GetBytes("%%PLIE3 Ver 1\r\n -- Gain (g) = 2\r\nnVars 2\r\nLoad 1\r\nAngle\r\n")
+				.Concat(Page(1,
+					2, 0, 2, 2, 12, 100, 12, 200, 4, 0, // 12B: +100 +200, padded to the word
+					2, 2, 4, 2, 10, 10,                 // STATECHG 10
+					2, 0, 2, 0, 4, 1, 4, 15, 4, 0))     // 4B: +1 -1, padded
+				.ToArray();
+
+			var messages = Decode(file, null, errors);
+
+			Assert.Empty(errors);
+			Assert.Equal(new[] { "Load", "Angle" }, ((ProtoLabelsMessage)messages[0]).Labels);
+			var samples = messages.OfType<ProtoSignalsMessage>().Select(m => m.Signals.Select(s => (int)s.Value).ToArray()).ToList();
+			Assert.Equal(new[] { new[] { 100, 200 }, new[] { 101, 199 } }, samples);
+			var stateChange = messages.OfType<ProtoEventMessage>().Single();
+			Assert.Equal("STATECHG10", stateChange.Name);
+			Assert.Equal(10, stateChange.Value);
+		}
+
+		[Fact]
 		public void BadInputsGiveErrorsAndProblems()
 		{
 			var errors = new List<Exception>();
