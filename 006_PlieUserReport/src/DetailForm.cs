@@ -310,7 +310,7 @@ namespace PlieUserReport
             string[] dirEntries = Directory.GetDirectories(this.plieDir, "*");
             foreach (string dir in dirEntries)
             {
-                var words = dir.Split('\\');
+                var words = dir.Split('\\', '/');
                 string sessionName = words[words.Count() - 1];
                 // Only folders whose names do not start with a letter are listed as sessions; all
                 // other folders under the data directory are skipped.
@@ -419,10 +419,6 @@ namespace PlieUserReport
             this.lastName = textBoxLastName.Text;
         }
 
-        /// <summary>
-        /// The date of birth is captured only when the text alignment changes, not when the text
-        /// itself is edited.
-        /// </summary>
         private void textBoxAge_TextAlignChanged(object sender, EventArgs e)
         {
             this.dob = textBoxDob.Text;

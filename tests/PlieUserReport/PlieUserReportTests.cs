@@ -19,7 +19,7 @@ namespace Tests.PlieUserReport
 {
 	/// <summary>
 	/// The dialog set up as MainWindow sets it up in its session-folder mode (culture code and
-	/// session folder on the command line). Needs Xvfb, MONO_IOMAP=all for the Windows paths, and
+	/// session folder on the command line) or its session-list mode (culture code only). Needs Xvfb, MONO_IOMAP=all for the Windows paths, and
 	/// for printing the cups-pdf default printer of start-cups-pdf.sh.
 	/// </summary>
 	public class PlieUserReportTests : IDisposable
@@ -91,10 +91,11 @@ namespace Tests.PlieUserReport
 		/// <summary>
 		/// Makes the dialog as MainWindow does for "PlieUserReport en-US 1234_20240101": the
 		/// form, then every form.SetX(rm.GetString("Key")) call that MainWindow.Localize makes,
-		/// read from its source, then DisplaySerialNumberStatic. Message boxes are closed and
+		/// read from its source, then DisplaySerialNumberStatic; with sessionList as for
+		/// "PlieUserReport en-US", DisplaySerialNumberCombo instead. Message boxes are closed and
 		/// their texts kept. Runs on its own thread; act runs once the dialog is shown.
 		/// </summary>
-		void RunDialog(string culture, Action<DetailForm> act)
+		void RunDialog(string culture, Action<DetailForm> act, bool sessionList = false)
 		{
 			Exception error = null;
 			var thread = new Thread(() =>
@@ -115,8 +116,13 @@ namespace Tests.PlieUserReport
 					Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(culture);
 					foreach (var call in LocalizeCalls())
 						typeof(DetailForm).GetMethod(call.Key).Invoke(form, new object[] { rm.GetString(call.Value) });
-					form.sessionDir = Session;
-					form.DisplaySerialNumberStatic();
+					if (sessionList)
+						form.DisplaySerialNumberCombo();
+					else
+					{
+						form.sessionDir = Session;
+						form.DisplaySerialNumberStatic();
+					}
 					form.Shown += (s, e) =>
 					{
 						try { act(form); }
@@ -181,6 +187,7 @@ namespace Tests.PlieUserReport
 				Assert.True(Control<Button>(form, "PrintBtn").Enabled);
 				Control<TextBox>(form, "textBoxLastName").Text = lastName;
 				Control<TextBox>(form, "textBoxFirstName").Text = "Maria";
+				Control<TextBox>(form, "textBoxDob").Text = "03/15/1961";
 				Control<Button>(form, "PrintBtn").PerformClick();
 			});
 			for (int i = 0; i < 300; i++)
@@ -200,6 +207,7 @@ namespace Tests.PlieUserReport
 			var text = PrintAndRead("Gonzalez");
 			Assert.Empty(messages);
 			Assert.Contains("Gonzalez, Maria", text);
+			Assert.Contains("Date of Birth: 03/15/1961", text);
 			Assert.Contains("Plie Cadence Report", text);
 
 			foreach (var speed in new[] { "Slow Walking: Slow_1.kdfx", "Normal Walking: SelfSelected_1.kdfx", "Fast Walking: Fast_1.kdfx" })
@@ -240,6 +248,24 @@ namespace Tests.PlieUserReport
 			Write("Fast_1.kdfx", 1000, 1000);
 			RunDialog("en-US", form => Assert.True(Control<Button>(form, "PrintBtn").Enabled));
 			Assert.Equal(new[] { rm.GetString("NormalFileMissing") }, messages);
+		}
+
+		[Fact]
+		public void SessionListShowsSessionFoldersAndPickingACompleteOneEnablesPrint()
+		{
+			WriteAll();
+			Directory.CreateDirectory(Path.Combine(root, "PlieWizard", "9012_20261201"));
+			Directory.CreateDirectory(Path.Combine(root, "PlieWizard", "Archive"));
+			RunDialog("en-US", form =>
+			{
+				var list = Control<ComboBox>(form, "SerialNumberComboBox");
+				Assert.Equal(new[] { Session, "9012_20261201" }, list.Items.Cast<string>().OrderBy(name => name));
+				list.SelectedItem = "9012_20261201";
+				Assert.False(Control<Button>(form, "PrintBtn").Enabled);
+				list.SelectedItem = Session;
+				Assert.True(Control<Button>(form, "PrintBtn").Enabled);
+			}, true);
+			Assert.Equal(new[] { "SlowFileMissing", "NormalFileMissing", "FastFileMissing", "TwoFilesRequired" }.Select(rm.GetString), messages);
 		}
 
 		[Fact]
