@@ -19,8 +19,9 @@ namespace Tests.PlieUserReport
 {
 	/// <summary>
 	/// The dialog set up as MainWindow sets it up in its session-folder mode (culture code and
-	/// session folder on the command line) or its session-list mode (culture code only). Needs Xvfb, MONO_IOMAP=all for the Windows paths, and
-	/// for printing the cups-pdf default printer of start-cups-pdf.sh.
+	/// session folder on the command line) or its session-list mode (culture code only). Needs
+	/// Xvfb, MONO_IOMAP=all for the Windows paths, and for printing the cups-pdf default printer
+	/// of start-cups-pdf.sh.
 	/// </summary>
 	public class PlieUserReportTests : IDisposable
 	{
