@@ -31,7 +31,7 @@ namespace GetOS
             return 0;
         }
         /// <summary>
-        /// Returns a code that sorts in release order: 1 for Win 3.1 up to 13 for Win8.1, 0 for Win
+        /// Returns a code that sorts in release order: 1 for Win 3.1 up to 14 for Win10/Win11, 0 for Win
         /// CE and -1 otherwise. Also sets osName to match.
         /// </summary>
         static private int GetOSVersion()
@@ -99,6 +99,9 @@ namespace GetOS
                                     return 13;
                             }
                             break;
+                        case 10:
+                            osName = "Win10/Win11";
+                            return 14;
                     }
                     break;
                 case PlatformID.WinCE:
@@ -107,7 +110,7 @@ namespace GetOS
             }
 
             // Reached for any platform or version pair not listed above, such as an NT major other
-            // than 3 to 6.
+            // than 3 to 6 or 10.
             osName = "Unknown";
             return -1;
         }
