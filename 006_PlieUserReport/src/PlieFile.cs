@@ -215,6 +215,12 @@ namespace PlieUserReport
 
             input.OnCompleted();
 
+            // Fewer than two heel strikes close no interval, so there is no cadence to work out.
+            if ( delta2.Count == 0 && ( error == null || error.Message == "Unexpected frame type: INVALID" ) )
+            {
+                error = new ApplicationException( "Fewer than two heel strikes in the recording" );
+            }
+
             // The decoder reports an INVALID frame type at the end of some recordings; that one
             // error is let through so the samples decoded before it are still used.
             if ( error != null && error.Message != "Unexpected frame type: INVALID" )
@@ -237,8 +243,6 @@ namespace PlieUserReport
 
             List<Double> data2 = new List<Double>();
             double q;
-            // With no interval recorded (fewer than two heel strikes) the median indexing below
-            // throws, since the list is empty.
             int size = delta2.Count();
 
             delta2.Sort();
@@ -263,6 +267,17 @@ namespace PlieUserReport
                 {
                     data2.Add((Int32)delta2[index]);
                 }
+            }
+
+            // Strides so far apart that none lies near their median leave nothing to average.
+            if ( data2.Count == 0 )
+            {
+                mean = 0d;
+                std = 1;
+                data = null;
+                graph = null;
+                steps = 0;
+                return new ApplicationException( "No regular strides in the recording" );
             }
 
             var ave = data2.Average(); //Average of dataset

@@ -238,6 +238,23 @@ namespace Tests.PlieUserReport
 			Assert.Contains("Normal Walking: SelfSelected_1.kdfx", text);
 		}
 
+		// Load returns, not throws, when no stride is left to average: fewer than two heel strikes,
+		// or two strides so far apart that neither lies near their median.
+		[Fact]
+		public void LoadReturnsAnErrorWhenNoStrideIsKept()
+		{
+			foreach (var strides in new[] { new int[0], new[] { 1000, 3000 } })
+			{
+				Write("Slow_1.kdfx", strides);
+				double mean;
+				int std, steps;
+				List<double> data;
+				List<int> graph;
+				Assert.NotNull(new PlieFile().Load(Path.Combine(sessionPath, "Slow_1.kdfx"), out mean, out std, out data, out graph, out steps));
+				Assert.Null(data);
+			}
+		}
+
 		[Fact]
 		public void TwoRecordingsMissingDisablesPrintOneMissingAllowsIt()
 		{
