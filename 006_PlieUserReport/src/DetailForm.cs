@@ -156,14 +156,14 @@ namespace PlieUserReport
             {
                 Object foundDataDir;
 
-                // A missing value gives null and falls back to the fixed public documents path. An
+                // A missing value gives null and falls back to the public documents folder. An
                 // empty string uses the common documents folder instead, and any other value has
                 // "PlieWizard" appended to it.
                 foundDataDir = Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\ IxsaLor\\Plie_Control\\Data", "UserDataDirectory", null);
                 if (foundDataDir == null)
                 {
-                    Directory.CreateDirectory(@"C:\users\public\public documents\PlieWizard");
-                    this.plieDir = @"C:\users\public\public documents\PlieWizard";
+                    Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\PlieWizard");
+                    this.plieDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) + @"\PlieWizard";
                 }
                 else if ((foundDataDir as string) == "")
                 {

@@ -33,12 +33,12 @@ namespace PlieUserReport
         private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
         /// <summary>
-        /// Brings the first running process with this name to the front. With no match, nothing
-        /// happens.
+        /// Brings the first other running process with this name to the front. With no match,
+        /// nothing happens.
         /// </summary>
         private void ActivateApp(string processName)
         {
-            System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcessesByName(processName);
+            System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcessesByName(processName).Where(x => x.Id != System.Diagnostics.Process.GetCurrentProcess().Id).ToArray();
             if (p.Count() > 0)
             {
                 IntPtr hWnd = p[0].MainWindowHandle;
