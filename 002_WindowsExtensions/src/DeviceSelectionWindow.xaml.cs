@@ -117,14 +117,16 @@ namespace WindowsExtensions {
         }
 
         private void OnDisappeared (IDeviceDescriptor descriptor) {
-            // Enumerated from the calling thread while the dispatcher may be adding, and only the
-            // first match is removed.
-            foreach (Selector selector in selectors) {
-                if (selector.Descriptor == descriptor) {
-                    this.InvokeAsync(() => selectors.Remove(selector));
-                    break;
+            // Searched on the dispatcher too, after any add queued before it; only the first match
+            // is removed.
+            this.InvokeAsync(() => {
+                foreach (Selector selector in selectors) {
+                    if (selector.Descriptor == descriptor) {
+                        selectors.Remove(selector);
+                        break;
+                    }
                 }
-            }
+            });
         }
 
         private void ListSelectionChanged (object sender, SelectionChangedEventArgs e) {
