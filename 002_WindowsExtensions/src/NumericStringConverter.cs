@@ -53,14 +53,14 @@ namespace WindowsExtensions
             // Blank text gives 0, as does every text that fails the checks below.
             if (s.IsNullOrBlank())
             {
-                return 0;
+                return 0u;
             }
             s = s.Trim().ToLower();
 
             if (s == "x")
             {
                 isHex = true;
-                return 0;
+                return 0u;
             }
 
             if (s.StartsWith("x") || s.StartsWith("0x"))
@@ -71,7 +71,7 @@ namespace WindowsExtensions
                 {
                     if (s.Length == 1)
                     {
-                        return 0;
+                        return 0u;
                     }
                     s = s.Substring(1);
                 }
@@ -79,21 +79,21 @@ namespace WindowsExtensions
                 {
                     if (s.Length == 2)
                     {
-                        return 0;
+                        return 0u;
                     }
                     s = s.Substring(2);
                 }
 
                 if (!s.HasOnly("0123456789abcdef"))
                 {
-                    return 0;
+                    return 0u;
                 }
 
                 // More than 8 hex digits cannot fit in 32 bits, so "0x1ffffffff" (9 digits) gives
                 // 0.
                 if (s.Length > 8)
                 {
-                    return 0;
+                    return 0u;
                 }
 
                 object x;
@@ -103,7 +103,7 @@ namespace WindowsExtensions
                 }
                 catch
                 {
-                    x = 0;
+                    x = 0u;
                 }
                 return x;
             }
@@ -116,7 +116,7 @@ namespace WindowsExtensions
             {
                 return u;
             }
-            return 0;
+            return 0u;
         }
     }
 }
