@@ -127,7 +127,7 @@ namespace WindowsExtensions
 
 		#region Fields
 
-		public static readonly DependencyProperty ValueExProperty = DependencyProperty.Register ("ValueEx", typeof (Double), typeof (SliderEx), new PropertyMetadata (0.0));
+		public static readonly DependencyProperty ValueExProperty = DependencyProperty.Register ("ValueEx", typeof (Double), typeof (SliderEx), new PropertyMetadata (0.0, (d, e) => ((SliderEx) d).ValueEx = (Double) e.NewValue));
 
 		DispatcherTimer timer;
 		RoutedPropertyChangedEventArgs<Double> lastArgs;
