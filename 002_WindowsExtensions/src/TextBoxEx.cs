@@ -167,9 +167,9 @@ namespace WindowsExtensions
 			base.AppendText (text);
 
 			// Past MaximumLength the older part is dropped, e.g. with a limit of 1000 and 1200
-			// characters, the first 500 go and 700 remain.
+			// characters, the first 500 go and 700 remain; with 5000, the first 4000 go.
 			if (this.MaximumLength > 0 && this.Text.Length > this.MaximumLength)
-				this.Text = this.Text.Substring (this.MaximumLength / 2);
+				this.Text = this.Text.Substring (Math.Max (this.MaximumLength / 2, this.Text.Length - this.MaximumLength));
 
 			if (this.AutoScroll)
 				this.ScrollToEnd ();
