@@ -88,6 +88,7 @@ namespace WindowsExtensions {
 
         private void Start () {
             elapsed.Restart();
+            elapsedEvents.Reset();
             elapsedRecently.Start();
         }
 
