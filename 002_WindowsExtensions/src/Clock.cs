@@ -5,8 +5,8 @@ using FrameworkExtensions;
 
 namespace WindowsExtensions {
     /// <summary>
-    /// Rendering is subscribed in the constructor and never removed, so every instance keeps
-    /// receiving frames for the life of the dispatcher.
+    /// Rendering is subscribed only while the clock runs, so a stopped clock receives no frames and
+    /// is not kept alive by the dispatcher.
     /// </summary>
     public class Clock : INotifyPropertyChanged {
         public event Action Tick;
@@ -16,7 +16,6 @@ namespace WindowsExtensions {
             // Set before the backing field is nonzero, so the setter accepts it and derives
             // ticksPerClock.
             TicksPerSecond               =  30;
-            CompositionTarget.Rendering += OnCompositionTargetRendering;
         }
 
         public long TicksPerSecond {
@@ -90,11 +89,13 @@ namespace WindowsExtensions {
             elapsed.Restart();
             elapsedEvents.Reset();
             elapsedRecently.Start();
+            CompositionTarget.Rendering += OnCompositionTargetRendering;
         }
 
         private void Stop () {
             elapsed.Stop();
             elapsedRecently.Stop();
+            CompositionTarget.Rendering -= OnCompositionTargetRendering;
         }
 
         public void Step () {
