@@ -225,8 +225,8 @@ namespace FrameworkExtensions
 
 		public string PeekTerminatedString(out int bytesOccupied, int position, int maxChars)
 		{
-			int bytes = 1;
-			// One byte more than maxChars is searched so a terminator sitting right after maxChars
+			int bytes = BytesPerChar;
+			// One character more than maxChars is searched so a terminator right after maxChars
 			// characters is still found. If it is not found in that range, an exception is thrown.
 			int count = (maxChars < 0) ? -1 : (maxChars + 1) * bytes;
 			int found = Find(Terminator, bytes, position, count);
@@ -234,7 +234,7 @@ namespace FrameworkExtensions
 			if (found < 0) throw new Exception("String terminator not found");
 
 			int length = (found - position) / bytes;
-			// The terminator byte is counted as occupied, so ReadTerminatedString moves the cursor
+			// The terminator character is counted as occupied, so ReadTerminatedString moves the cursor
 			// past it.
 			bytesOccupied = (length + 1) * bytes;
 
@@ -249,8 +249,8 @@ namespace FrameworkExtensions
 				throw new InvalidOperationException("Input string contains terminator character");
 
 			WriteChars(str);
-			// The terminator is always one byte, whatever BytesPerChar is.
-			WriteByte(Terminator);
+			// The terminator takes BytesPerChar bytes, like every other character.
+			Write(Terminator, BytesPerChar);
 		}
 
 		public int BytesPerChar { get; set; }

@@ -80,6 +80,18 @@ namespace Tests.Extensions
 			Assert.Equal(new long[] { 5, 6, 7 }, stream.ReadArray(3, 2));
 		}
 
+		[Fact]
+		public void ByteStreamTerminatedStringsUseTwoByteChars()
+		{
+			var stream = new ByteStream { BytesPerChar = 2 };
+			stream.WriteTerminatedString("Ab");
+			stream.WriteByte(7);
+			stream.SeekToStart();
+
+			Assert.Equal("Ab", stream.ReadTerminatedString());
+			Assert.Equal(7, stream.ReadByte());
+		}
+
 		class Record : Encodable, IEncodable
 		{
 			public string Name;
