@@ -195,9 +195,8 @@ namespace FrameworkExtensions
                     {
                         if (ti.IsEnum)
                         {
-                            // Unboxing to int only succeeds for enums whose underlying type is
-                            // int.
-                            return ((int)value) == 0;
+                            // Compared with the enum's own zero, whatever its underlying type.
+                            return value.Equals(Enum.ToObject(type, 0));
                         }
                     }
                     break;

@@ -221,5 +221,14 @@ namespace Tests.Extensions
 			Assert.DoesNotContain("Secret", text);
 			Assert.Equal("Count=6", Objects.Dump(new[] { 1, 2, 3, 4, 5, 6 }));
 		}
+
+		enum Small : byte { Zero, One }
+
+		[Fact]
+		public void IsDefaultValueTakesEnumsOfEveryWidth()
+		{
+			Assert.True(Objects.IsDefaultValue(Small.Zero));
+			Assert.False(Objects.IsDefaultValue(Small.One));
+		}
 	}
 }
