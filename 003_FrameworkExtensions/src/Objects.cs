@@ -417,7 +417,8 @@ namespace FrameworkExtensions
 			// reference-type values end up shared.
 			foreach (var pInfo in destination.GetType().GetTypeInfo().DeclaredProperties)
 			{
-                if (pInfo.CanRead && pInfo.CanWrite && pInfo.GetIndexParameters().Length == 0)
+                if (pInfo.CanRead && pInfo.CanWrite && pInfo.GetIndexParameters().Length == 0 &&
+                    (!publicPropertiesOnly || (pInfo.GetMethod.IsPublic && pInfo.SetMethod.IsPublic)))
 				{
 					var pValue = pInfo.GetMethod.Invoke(source, null);
 					pInfo.SetMethod.Invoke(destination, new object[]{ pValue });					

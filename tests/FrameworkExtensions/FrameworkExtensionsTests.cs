@@ -230,5 +230,22 @@ namespace Tests.Extensions
 			Assert.True(Objects.IsDefaultValue(Small.Zero));
 			Assert.False(Objects.IsDefaultValue(Small.One));
 		}
+
+		class Pair
+		{
+			public int Shown { get; set; }
+			public int hidden;
+			int Hidden { get { return hidden; } set { hidden = value; } }
+		}
+
+		[Fact]
+		public void CopyMembersCopiesPublicPropertiesOnlyWhenAsked()
+		{
+			var copy = new Pair();
+			Objects.CopyMembers(copy, new Pair { Shown = 1, hidden = 2 }, true);
+
+			Assert.Equal(1, copy.Shown);
+			Assert.Equal(0, copy.hidden);
+		}
 	}
 }
