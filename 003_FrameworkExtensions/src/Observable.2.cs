@@ -167,9 +167,9 @@ namespace FrameworkExtensions
 			}
 			else
 			{
-				// A snapshot is iterated so observers can subscribe or unsubscribe during
-				// notification without breaking the loop; it is taken without the lock.
-				foreach (var subscription in subscriptions.ToArray())
+				// A snapshot, taken under the lock, is iterated so observers can subscribe or
+				// unsubscribe during notification without breaking the loop.
+				foreach (var subscription in Snapshot())
 				{
 					try
 					{
@@ -192,7 +192,7 @@ namespace FrameworkExtensions
 			}
 			else
 			{
-				foreach (var subscription in subscriptions.ToArray())
+				foreach (var subscription in Snapshot())
 				{
 					try
 					{
@@ -217,7 +217,7 @@ namespace FrameworkExtensions
 			}
 			else
 			{
-				foreach (var subscription in subscriptions.ToArray())
+				foreach (var subscription in Snapshot())
 				{
 					try
 					{
@@ -240,7 +240,7 @@ namespace FrameworkExtensions
 			}
 			else
 			{
-				foreach (var subscription in subscriptions.ToArray())
+				foreach (var subscription in Snapshot())
 				{
 					try
 					{
@@ -292,6 +292,14 @@ namespace FrameworkExtensions
 			lock (subscriptionsLock)
 			{
 				subscriptions.Remove(subscription);
+			}
+		}
+
+		private Subscription[] Snapshot()
+		{
+			lock (subscriptionsLock)
+			{
+				return subscriptions.ToArray();
 			}
 		}
 
