@@ -74,14 +74,16 @@ namespace FrameworkExtensions
 		[DebuggerStepThrough]
 		private static PropertyChangedEventArgs GetArgs(string propertyName)
 		{
-			// The cache is a plain static dictionary with no locking, so concurrent first use of a
-			// name from several threads can collide. A null name throws here, not in the event
-			// arguments.
-			if (changeArgsCache.ContainsKey(propertyName))
-				return changeArgsCache[propertyName];
-			PropertyChangedEventArgs args = new PropertyChangedEventArgs(propertyName);
-			changeArgsCache.Add(propertyName, args);
-			return args;
+			// The cache is shared by every thread, so it is only used under its lock. A null name
+			// throws here, not in the event arguments.
+			lock (changeArgsCache)
+			{
+				if (changeArgsCache.ContainsKey(propertyName))
+					return changeArgsCache[propertyName];
+				PropertyChangedEventArgs args = new PropertyChangedEventArgs(propertyName);
+				changeArgsCache.Add(propertyName, args);
+				return args;
+			}
 		}
 
 		static Dictionary<string, PropertyChangedEventArgs> changeArgsCache = new Dictionary<string, PropertyChangedEventArgs>();
