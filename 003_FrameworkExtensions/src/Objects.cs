@@ -102,9 +102,8 @@ namespace FrameworkExtensions
 			{
 				foreach (var pInfo in type1.GetTypeInfo().DeclaredProperties)
 				{
-					// The publicPropertiesOnly filter reads GetMethod before CanRead is checked,
-					// so a write-only property reaches the getter lookup.
-					if (!publicPropertiesOnly || pInfo.GetMethod.IsPublic)
+					// A write-only property has no getter to test; CanRead leaves it out below too.
+					if (!publicPropertiesOnly || (pInfo.CanRead && pInfo.GetMethod.IsPublic))
 					{
 						if (pInfo.CanRead && pInfo.GetIndexParameters().Length == 0)
 						{
@@ -240,8 +239,11 @@ namespace FrameworkExtensions
 					var list = value as IEnumerable;
 					var enumerator = list.GetEnumerator();
 					// Only the first MoveNext is needed to tell whether any element exists; the
-					// rest of the sequence is never read.
-					return !enumerator.MoveNext();
+					// rest of the sequence is never read, and the enumerator is disposed.
+					using (enumerator as IDisposable)
+					{
+						return !enumerator.MoveNext();
+					}
 				}
 				return false;
 			}
