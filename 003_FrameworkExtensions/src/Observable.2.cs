@@ -305,11 +305,10 @@ namespace FrameworkExtensions
 
 		private void OnThrown(NotificationType type, IObserver<T> observer, Exception e)
 		{
-			// Without any NotifyThrown handler, the observer exception is reduced to a generic
-			// failure and the exception itself is not passed on.
+			// Without any NotifyThrown handler, the observer exception is reported as a failure.
 			if (notifyThrown == null)
 			{
-				Diagnostics.Fail("Notification threw an exception");
+				Diagnostics.Fail("Notification threw an exception", e);
 			}
 			else
 			{
