@@ -147,13 +147,16 @@ namespace FrameworkExtensions
 
         private PropertyChangedEventArgs GetArgs(string propertyName)
         {
-            if (changeArgsCache.ContainsKey(propertyName))
-                return changeArgsCache[propertyName];
+            lock (changeArgsCache)
+            {
+                if (changeArgsCache.ContainsKey(propertyName))
+                    return changeArgsCache[propertyName];
 
-            PropertyChangedEventArgs args = new PropertyChangedEventArgs(propertyName);
-            changeArgsCache.Add(propertyName, args);
+                PropertyChangedEventArgs args = new PropertyChangedEventArgs(propertyName);
+                changeArgsCache.Add(propertyName, args);
 
-            return args;
+                return args;
+            }
         }
     }
 }
