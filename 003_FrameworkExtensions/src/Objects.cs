@@ -102,9 +102,8 @@ namespace FrameworkExtensions
 			{
 				foreach (var pInfo in type1.GetTypeInfo().DeclaredProperties)
 				{
-					// The publicPropertiesOnly filter reads GetMethod before CanRead is checked,
-					// so a write-only property reaches the getter lookup.
-					if (!publicPropertiesOnly || pInfo.GetMethod.IsPublic)
+					// A write-only property has no getter to test; CanRead leaves it out below too.
+					if (!publicPropertiesOnly || (pInfo.CanRead && pInfo.GetMethod.IsPublic))
 					{
 						if (pInfo.CanRead && pInfo.GetIndexParameters().Length == 0)
 						{
@@ -195,9 +194,8 @@ namespace FrameworkExtensions
                     {
                         if (ti.IsEnum)
                         {
-                            // Unboxing to int only succeeds for enums whose underlying type is
-                            // int.
-                            return ((int)value) == 0;
+                            // Compared with the enum's own zero, whatever its underlying type.
+                            return value.Equals(Enum.ToObject(type, 0));
                         }
                     }
                     break;
@@ -241,8 +239,11 @@ namespace FrameworkExtensions
 					var list = value as IEnumerable;
 					var enumerator = list.GetEnumerator();
 					// Only the first MoveNext is needed to tell whether any element exists; the
-					// rest of the sequence is never read.
-					return !enumerator.MoveNext();
+					// rest of the sequence is never read, and the enumerator is disposed.
+					using (enumerator as IDisposable)
+					{
+						return !enumerator.MoveNext();
+					}
 				}
 				return false;
 			}
@@ -418,7 +419,8 @@ namespace FrameworkExtensions
 			// reference-type values end up shared.
 			foreach (var pInfo in destination.GetType().GetTypeInfo().DeclaredProperties)
 			{
-                if (pInfo.CanRead && pInfo.CanWrite && pInfo.GetIndexParameters().Length == 0)
+                if (pInfo.CanRead && pInfo.CanWrite && pInfo.GetIndexParameters().Length == 0 &&
+                    (!publicPropertiesOnly || (pInfo.GetMethod.IsPublic && pInfo.SetMethod.IsPublic)))
 				{
 					var pValue = pInfo.GetMethod.Invoke(source, null);
 					pInfo.SetMethod.Invoke(destination, new object[]{ pValue });					

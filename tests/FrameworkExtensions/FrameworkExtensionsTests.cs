@@ -80,6 +80,18 @@ namespace Tests.Extensions
 			Assert.Equal(new long[] { 5, 6, 7 }, stream.ReadArray(3, 2));
 		}
 
+		[Fact]
+		public void ByteStreamTerminatedStringsUseTwoByteChars()
+		{
+			var stream = new ByteStream { BytesPerChar = 2 };
+			stream.WriteTerminatedString("Ab");
+			stream.WriteByte(7);
+			stream.SeekToStart();
+
+			Assert.Equal("Ab", stream.ReadTerminatedString());
+			Assert.Equal(7, stream.ReadByte());
+		}
+
 		class Record : Encodable, IEncodable
 		{
 			public string Name;
@@ -208,6 +220,32 @@ namespace Tests.Extensions
 			Assert.Contains("Shown=7", text);
 			Assert.DoesNotContain("Secret", text);
 			Assert.Equal("Count=6", Objects.Dump(new[] { 1, 2, 3, 4, 5, 6 }));
+		}
+
+		enum Small : byte { Zero, One }
+
+		[Fact]
+		public void IsDefaultValueTakesEnumsOfEveryWidth()
+		{
+			Assert.True(Objects.IsDefaultValue(Small.Zero));
+			Assert.False(Objects.IsDefaultValue(Small.One));
+		}
+
+		class Pair
+		{
+			public int Shown { get; set; }
+			public int hidden;
+			int Hidden { get { return hidden; } set { hidden = value; } }
+		}
+
+		[Fact]
+		public void CopyMembersCopiesPublicPropertiesOnlyWhenAsked()
+		{
+			var copy = new Pair();
+			Objects.CopyMembers(copy, new Pair { Shown = 1, hidden = 2 }, true);
+
+			Assert.Equal(1, copy.Shown);
+			Assert.Equal(0, copy.hidden);
 		}
 	}
 }
