@@ -269,7 +269,8 @@ namespace IxsaLor
 
 			// Packets build up until Unpacket reports a whole block. On failure the expected
 			// sequence is rolled back and the buffered packets are kept, so the next packet
-			// triggers a retry over the same list.
+			// triggers a retry over the same list; once the block's last packet is in, a failed
+			// block is dropped and the next block sets the sequence afresh.
 			var result = HermesPacket.Unpacket(incomingHermesPackets, ref inseq);
 			if (result.Success)
 			{
@@ -280,6 +281,11 @@ namespace IxsaLor
 			{
 				result.Problem.Message.ToLog();
 				inseq = oldInseq;
+				if (value.Length == 0 || HermesPacket.IsLastPacket(value))
+				{
+					incomingHermesPackets.Clear();
+					inseq = null;
+				}
 			}
 		}
 

@@ -81,6 +81,11 @@ namespace Tests.IxsaLor
 				incoming.Receive(packet);
 			Assert.Equal(inverted, Assert.Single(received));
 
+			// A block that lost its first packet is dropped, and the next block still comes through.
+			foreach (var packet in HermesPacket.Enpacket(block, ref outSequence, 20).Skip(1).Concat(HermesPacket.Enpacket(block, ref outSequence, 20)))
+				incoming.Receive(packet);
+			Assert.Equal(block, received[1]);
+
 			// With the Kinnex stream up too, blocks go as checked frames cut to the characteristic length.
 			gatt.Services["KinnexStream"].IsOperational = true;
 			Assert.True(channel.Send(new byte[] { 1, 2, 3, 4, 5, 6, 7 }));
@@ -88,7 +93,7 @@ namespace Tests.IxsaLor
 			Assert.Equal(new[] { 8, 1 }, gatt.Characteristics["Outgoing"].Written.Concat(gatt.Characteristics["OutgoingLast"].Written).Select(p => p.Length));
 			gatt.Characteristics["Incoming"].Receive(frame.Take(8).ToList());
 			gatt.Characteristics["IncomingLast"].Receive(frame.Skip(8).ToList());
-			Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7 }, received[1]);
+			Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7 }, received[2]);
 
 			Assert.False(channel.Send(new byte[0]));
 			gatt.Characteristics["IncomingLast"].Receive(new byte[] { 9 });
