@@ -118,6 +118,9 @@ namespace IxsaLor
                   for ( var j = 0; j < delimiter.Count; j++ )
                     if ( buffer[i++] != delimiter[j] )
                       {
+                      // The scan goes on from the byte after this try's start, so a delimiter
+                      // that begins inside the partly matched bytes is still found.
+                      i -= j;
                       match = false;
                       break;
                       }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using FrameworkExtensions;
 using IxsaLor;
 using Xunit;
@@ -92,6 +93,17 @@ namespace Tests.IxsaLor
 			Assert.Null(codec.Decode(new byte[] { 1, 2 }, false));
 			Assert.Throws<NotSupportedException>(() => codec.Encode(block, true, true));
 			Assert.Equal(new[] { "Bad checksum", "Frame length too short", "Encoding not supported" }, problems.Select(p => p.Message));
+		}
+
+		[Fact]
+		public void BufferSplitFindsADelimiterThatStartsInsideAPartMatch()
+		{
+			TestPlatform.Ensure();
+			var slices = new List<byte[]>();
+			var done = new ManualResetEventSlim();
+			new byte[] { 9, 8, 1, 2, 9, 9, 8, 3, 9, 8 }.Split(new byte[] { 9, 8 }).SubscribeEx(s => slices.Add(s.ToArray()), onCompleted: done.Set);
+			Assert.True(done.Wait(5000));
+			Assert.Equal(new[] { new byte[] { 1, 2, 9 }, new byte[] { 3 } }, slices);
 		}
 
 		[Fact]
