@@ -358,18 +358,18 @@ namespace IxsaLor
         {
         case MessageProtocolCode.HermesPrototype:
 
-          // Truncation to short on the wire: 1.005 becomes 100, decoding to 1.0.
-          stream.WriteShort((short)(CalibrationScale * 100));
+          // Rounded to hundredths on the wire: 1.004 becomes 100, decoding to 1.0.
+          stream.WriteShort((short)Math.Round(CalibrationScale * 100));
           stream.WriteShort((short)CalibrationOffset);
 
-          stream.WriteShort((short)(DisplayScale * 100));
+          stream.WriteShort((short)Math.Round(DisplayScale * 100));
           stream.WriteShort((short)DisplayOffset);
           stream.WriteByte(Flags);
           break;
 
         case MessageProtocolCode.Kinnex:
 
-          stream.WriteInt((int)(DisplayScale * 100));
+          stream.WriteInt((int)Math.Round(DisplayScale * 100));
           stream.WriteInt(DisplayOffset);
           stream.WriteTerminatedString(Categories);
           break;

@@ -59,6 +59,8 @@ namespace Tests.IxsaLor
 				new FirmwareUpdateStatusMessage { State = FirmwareStateCode.Erasing, Progress = 50 },
 				new VariableDefinitionMessage { Definition = speed },
 				new SignalDefinitionMessage { Definition = TestDevice.SignalDefs[1] },
+				// 0.29 times 100 falls just below 29 in binary.
+				new SignalDefinitionMessage { Definition = new SignalDefinition { Id = 3, Name = "Hip", Sensor = "hip", Length = 2, DisplayScale = 0.29 } },
 				new VariableValuesRequestMessage { VariableIds = new byte[] { 1 } },
 				new VariableSubscribeRequestMessage { Request = new SubscribeRequest { Id = 1, Period = 250 } },
 				new SignalRecordSettingsRequestMessage { Period = 2, SignalIds = new byte[] { 1, 2 } },
