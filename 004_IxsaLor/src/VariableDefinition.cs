@@ -224,7 +224,8 @@ namespace IxsaLor
       stream.WriteByte(Id);
       // Length and the enums are cut to one byte, so values over 255 wrap silently.
       stream.WriteByte((byte)Length);
-      stream.WriteByte((byte)Type);
+      // Hermes codes Timestamp7 and Timespan one step lower, as DecodeFrom reads them.
+      stream.WriteByte((byte)(IsHermes && (Type == VariableTypeCode.Timestamp7 || Type == VariableTypeCode.Timespan) ? Type - 1 : Type));
       stream.WriteByte((byte)Units);
       stream.WriteByte(Decimals);
 

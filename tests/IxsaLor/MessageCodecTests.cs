@@ -96,6 +96,13 @@ namespace Tests.IxsaLor
 
 			var signals = (ProtoSignalsMessage)codec.DecodeMessage(codec.EncodeMessage(new ProtoSignalsMessage { Signals = { new ProtoSignalsMessage.Signal(0, 20, true), new ProtoSignalsMessage.Signal(20, 17) } })).Message;
 			Assert.Equal(new[] { 20, -3 }, signals.Signals.Select(s => s.Value));
+
+			// A Hermes variable definition sends its timestamp type one code lower and reads it back.
+			var stream = codec.CreateByteStream();
+			new VariableDefinition { IsHermes = true, Id = 4, Name = "Stamp", Type = VariableTypeCode.Timestamp7, Length = 7 }.EncodeTo(stream);
+			var stamp = new VariableDefinition { IsHermes = true };
+			Assert.Null(stamp.DecodeFrom(codec.CreateByteStream(stream.ToArray())));
+			Assert.Equal(VariableTypeCode.Timestamp7, stamp.Type);
 		}
 	}
 }
