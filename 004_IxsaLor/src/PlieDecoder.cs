@@ -361,11 +361,10 @@ namespace IxsaLor
                             }
 
                             //Not a value - must be a setting name
-                            if (!settings.Keys.Contains(names[i]))
+                            if (!settings.Keys.Contains(nameAndAdjust[1]))
                                 throw new Exception("Could not match setting in header");
 
-                            // The setting is looked up by the variable's own name.
-                            decimals[i] = settings[names[i]];
+                            decimals[i] = settings[nameAndAdjust[1]];
                         }
 
                         //Now we have our array of labels we can send it the message decoder

@@ -101,7 +101,7 @@ namespace Tests.IxsaLor
 		public void V6GivesLabelsSignalsAndStateChangesWithCrLfHeader()
 		{
 			var errors = new List<Exception>();
-			var file = Encoding.ASCII.GetBytes("%%PLIE3 Ver 1\r\n -- Gain (g) = 2\r\nnVars 2\r\nLoad 1\r\nAngle\r\n")
+			var file = Encoding.ASCII.GetBytes("%%PLIE3 Ver 1\r\n -- Gain (g) = 2\r\nnVars 2\r\nLoad 1\r\nAngle Gain\r\n")
 				.Concat(Page(1,
 					2, 0, 2, 2, 12, 100, 12, 200, 4, 0, // 12B: +100 +200, padded to the word
 					2, 2, 4, 2, 10, 10,                 // STATECHG 10
