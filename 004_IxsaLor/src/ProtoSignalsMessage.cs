@@ -111,8 +111,8 @@ namespace IxsaLor
 
       while ( !stream.IsAtEnd )
         {
-        // Short-form values are read without sign extension, so a negative delta comes back as its
-        // raw 7-bit pattern, e.g. -1 reads as 127.
+        // Both forms are read signed (ReadBits' second argument means unsigned), so a short form
+        // of seven 1 bits reads as -1.
         if ( stream.ReadBit() == 0 ) // short form
           Signals.Add ( new Signal { Value = (int)stream.ReadBits( 7, false ), IsDelta = true } );
         else
