@@ -342,6 +342,7 @@ namespace IxsaLor
               foreach (var label in labels.Labels) recording.Signals.Add(new SignalRecording.Signal { Name = label });
               sample = new int[labels.Labels.Count];
               sync = new bool[labels.Labels.Count];
+              synced = false;
               break;
             case MessageType.ProtoSignalDefinitions:
               var definitions = message as ProtoSignalDefinitionsMessage;
@@ -351,6 +352,7 @@ namespace IxsaLor
 
               sample = new int[definitions.Signals.Count];
               sync = new bool[definitions.Signals.Count];
+              synced = false;
               break;
             case MessageType.ProtoSignals:
               var signals = message as ProtoSignalsMessage;
