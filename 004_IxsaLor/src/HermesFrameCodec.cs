@@ -74,10 +74,9 @@ namespace IxsaLor
                 // decoded cleanly, then resynchronises to the sequence after it.
                 if (decodeSequence != result.Sequence)
                 {
-                    // The byte operands promote to int, so the gap can be negative when the
-                    // received sequence is below the expected one, for example after a wrap: 2 -
-                    // 250 gives -248.
-                    Problems.Fire(new MissingFrameProblem(result.Sequence - decodeSequence));
+                    // The gap is counted modulo 256, so it stays positive across a wrap: 2 - 250
+                    // gives 8.
+                    Problems.Fire(new MissingFrameProblem((byte)(result.Sequence - decodeSequence)));
                     decodeSequence = (byte)(result.Sequence + 1);
                     return null;
                 }
