@@ -102,9 +102,8 @@ namespace IxsaLor
             };
           }
 
-        // Splitting on every '=' means a value that itself contains '=' gives more than two parts
-        // and is rejected.
-        var parts = line.Split ( '=' );
+        // Split on the first '=' only, so a value that itself contains '=' is kept whole.
+        var parts = line.Split ( new[] { '=' }, 2 );
 
         if ( parts.Length != 2 )
           {
