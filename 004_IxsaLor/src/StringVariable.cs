@@ -81,9 +81,12 @@ namespace IxsaLor
 
     public override MessageProblem DecodeValueFrom(IDataStream stream)
     {
-      // The read is capped at 256 characters. A decoded string longer than MaximumLength throws in
-      // the setter instead of returning a problem.
-      Value= stream.ReadTerminatedString(256);
+      // The read is capped at 256 characters. A decoded string longer than MaximumLength is a
+      // problem, not a throw from the setter.
+      var text= stream.ReadTerminatedString(256);
+      if(text != null && text.Length > MaximumLength)
+        return new MessageProblem{Message= "String is too long"};
+      Value= text;
 
       // A null read means no terminator was found within the cap.
       if(Value == null)
