@@ -140,8 +140,10 @@ namespace IxsaLor
 
       Requests.Clear();
 
-      // A trailing fragment shorter than 3 bytes is still read as a request, not reported as a
-      // problem.
+      // Each request takes 3 bytes, so a length that is not a multiple of 3 is a problem.
+      if(buffer.Count % 3 != 0)
+        return new MessageProblem{Message= "Invalid buffer length"};
+
       while(stream.RemainingBytes > 0)
         Requests.Add(new SubscribeRequest {Period= stream.ReadUShort(),
                                             Id    = stream.ReadByte()});
