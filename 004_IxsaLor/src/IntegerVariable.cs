@@ -39,9 +39,8 @@ namespace IxsaLor
             {
             this.Units = definition.Units;
             this.Decimals = definition.Decimals;
-            // These casts truncate the definition's values to int, while Value itself is a long.
-            this.Minimum = (int)definition.ActualMinimum;
-            this.Maximum = (int)definition.ActualMaximum;
+            this.Minimum = definition.ActualMinimum;
+            this.Maximum = definition.ActualMaximum;
             this.IsReadOnly = definition.IsReadOnly;
             this.IsWriteOnly = definition.IsWriteOnly;
             this.IsUnsigned = definition.IsUnsigned;
@@ -122,9 +121,9 @@ namespace IxsaLor
 
         public int Decimals { get; set; }
 
-        public int Minimum { get; set; }
+        public long Minimum { get; set; }
 
-        public int Maximum { get; set; }
+        public long Maximum { get; set; }
 
         public bool IsReadOnly { get; set; }
 
