@@ -59,6 +59,8 @@ namespace Tests.IxsaLor
 				new FirmwareUpdateStatusMessage { State = FirmwareStateCode.Erasing, Progress = 50 },
 				new VariableDefinitionMessage { Definition = speed },
 				new SignalDefinitionMessage { Definition = TestDevice.SignalDefs[1] },
+				// 0.29 times 100 falls just below 29 in binary.
+				new SignalDefinitionMessage { Definition = new SignalDefinition { Id = 3, Name = "Hip", Sensor = "hip", Length = 2, DisplayScale = 0.29 } },
 				new VariableValuesRequestMessage { VariableIds = new byte[] { 1 } },
 				new VariableSubscribeRequestMessage { Request = new SubscribeRequest { Id = 1, Period = 250 } },
 				new SignalRecordSettingsRequestMessage { Period = 2, SignalIds = new byte[] { 1, 2 } },
@@ -94,6 +96,13 @@ namespace Tests.IxsaLor
 
 			var signals = (ProtoSignalsMessage)codec.DecodeMessage(codec.EncodeMessage(new ProtoSignalsMessage { Signals = { new ProtoSignalsMessage.Signal(0, 20, true), new ProtoSignalsMessage.Signal(20, 17) } })).Message;
 			Assert.Equal(new[] { 20, -3 }, signals.Signals.Select(s => s.Value));
+
+			// A Hermes variable definition sends its timestamp type one code lower and reads it back.
+			var stream = codec.CreateByteStream();
+			new VariableDefinition { IsHermes = true, Id = 4, Name = "Stamp", Type = VariableTypeCode.Timestamp7, Length = 7 }.EncodeTo(stream);
+			var stamp = new VariableDefinition { IsHermes = true };
+			Assert.Null(stamp.DecodeFrom(codec.CreateByteStream(stream.ToArray())));
+			Assert.Equal(VariableTypeCode.Timestamp7, stamp.Type);
 		}
 	}
 }
