@@ -243,6 +243,16 @@ namespace Tests.Session
 		}
 
 		[Fact]
+		public void ADisposedModelNoLongerFollowsTheSessionsVariables()
+		{
+			new SessionViewModel(rig.Session, action => action()).Dispose();
+			// The product gives another definition of Count, and the session replaces the variable.
+			rig.Session.Define(new VariableDefinition { Id = 5, Name = "Count", Length = 2, Type = VariableTypeCode.Integer, IsReadOnly = true });
+			Assert.True(WaitFor(() => model.Variables.Count == 5));
+			Assert.Equal(2, model.Variables.Single(variable => variable.Variable.Definition.Id == 5).Variable.Definition.Length);
+		}
+
+		[Fact]
 		public void TheVariableListKeepsTheVariablesThatMatchAnyFilterWord()
 		{
 			Assert.True(WaitFor(() => model.Variables.Count == 5));

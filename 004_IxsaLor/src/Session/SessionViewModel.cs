@@ -75,7 +75,7 @@ namespace IxsaLor.Session
             Session.SignalSource.SignalRecordInformationProperty.HasChangedTo += OnSignalRecordInformationChanged;
             Session.FirmwareUpdate.FirmwareUpdateStateProperty.HasChangedTo += OnFirmwareUpdateStateChanged;
             Session.FirmwareUpdate.FirmwareUpdateProgressProperty.HasChangedTo += OnFirmwareUpdateProgressChanged;
-            Session.SharedVariableSource.SharedVariables.CollectionChanged += (s, e) =>
+            Session.SharedVariableSource.SharedVariables.CollectionChanged += sharedVariablesChanged = (s, e) =>
             {
                 // An Add appends only the new items that pass the filter. Any other change
                 // rebuilds the whole filtered list.
@@ -102,6 +102,7 @@ namespace IxsaLor.Session
                 Session.SignalSource.SignalRecordInformationProperty.HasChangedTo -= OnSignalRecordInformationChanged;
                 Session.FirmwareUpdate.FirmwareUpdateStateProperty.HasChangedTo -= OnFirmwareUpdateStateChanged;
                 Session.FirmwareUpdate.FirmwareUpdateProgressProperty.HasChangedTo -= OnFirmwareUpdateProgressChanged;
+                Session.SharedVariableSource.SharedVariables.CollectionChanged -= sharedVariablesChanged;
                 Session = null;
             }
         }
@@ -298,6 +299,7 @@ namespace IxsaLor.Session
         private float firmwareUpdateProgress;
         private CancellationTokenSource cancellation;
         private bool canCancel;
+        private System.Collections.Specialized.NotifyCollectionChangedEventHandler sharedVariablesChanged;
 
         public bool IsOperational
         {
