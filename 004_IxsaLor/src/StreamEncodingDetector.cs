@@ -124,7 +124,8 @@ namespace IxsaLor
                         device.SendAsync(new Byte[] {0xDD, 0xDD});  
                         }
                     // Reopening goes through Opening again, where Subscribe makes a fresh buffer
-                    // and subscription, because Closing or Closed dropped them.
+                    // and subscription, because Closing or Closed dropped them, and starts again
+                    // from the greeting stage.
                     break;
 
                 case ConnectionState.Closed:
@@ -152,6 +153,7 @@ namespace IxsaLor
                     return;
                     }
                 received     = new List<byte>();
+                detecting    = Target.Preamble;
                 subscription = device.SubscribeEx( OnReceivedFromDevice );
                 }
             }
