@@ -216,7 +216,11 @@ namespace IxsaLor
                     {
                     return;
                     }
-                // Each stage makes a new timer; the one it replaces is not disposed here.
+                // Each stage makes a new timer, and the one it replaces is disposed.
+                if ( timer != null )
+                    {
+                    timer.Dispose();
+                    }
                 timer         = Threads.CreateTimer();
                 timer.Elapsed = OnTimedOut;
                 timer.DueTime = timeout;
