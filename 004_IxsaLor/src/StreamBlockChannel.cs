@@ -53,10 +53,6 @@ namespace IxsaLor
          {
             if (IsDisposed == false)
             {
-               // Setting Disposed first makes later SendAsync calls return false and repeated
-               // Dispose calls do nothing.
-               ChannelState = ChannelState.Disposed;
-
                Device.ConnectionStateProperty.HasChangedTo -= OnDeviceConnectionStateChanged;
                if (deviceSubscription != null)
                {
@@ -73,6 +69,10 @@ namespace IxsaLor
                }
 
                ShutDown();
+
+               // Setting Disposed after ShutDown, which tears down only an Operational channel,
+               // makes later SendAsync calls return false and repeated Dispose calls do nothing.
+               ChannelState = ChannelState.Disposed;
 
                if (Device != null)
                {
