@@ -303,9 +303,8 @@ namespace IxsaLor
 			if (Signals.Count == 0)
 				return new Exception("CSV input contains no matching sensor names");
 
-			// This compares the column count with the signal count, so a column mapped twice can
-			// make up for a column that was not mapped.
-			if (matchAllSensors && columns.Length != Signals.Count)
+			// Every column must be mapped at least once; a column mapped twice counts once.
+			if (matchAllSensors && columns.Length != columnIndexes.Distinct().Count())
 				return new Exception("One or more columns could not be mapped to a signal");
 
 			for (var line = 1; line < lines.Length; line ++)
