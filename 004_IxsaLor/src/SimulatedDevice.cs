@@ -620,7 +620,7 @@ namespace IxsaLor
           int[] trackerValues = new int[recordInformation.SignalIds.Count];
           int index = 0;
           // Samples are taken in recordInformation.SignalIds order, the same order the recording's
-          // signals were added in; every id must be in Signals or the lookup throws.
+          // signals were added in; Record refuses ids that are not in Signals.
           foreach (byte id in recordInformation.SignalIds)
           { trackerValues[index++] = Signals[id].Signal.Value;
           }
@@ -1222,6 +1222,13 @@ namespace IxsaLor
           // future recordings.
           if (recordSettings==null)
           { OnProblem("Recording is not set up");
+            Output(new SignalRecordResponseMessage { Response = RecordResponseCode.Ignored});
+            return;
+          }
+
+          // ServiceRecording samples each signal every cycle, so every id must be simulated.
+          if (recordSettings.SignalIds.Any(id => !Signals.ContainsKey(id)))
+          { OnProblem("Recording names an unknown signal");
             Output(new SignalRecordResponseMessage { Response = RecordResponseCode.Ignored});
             return;
           }
