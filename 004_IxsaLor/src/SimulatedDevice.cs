@@ -1049,7 +1049,12 @@ namespace IxsaLor
 
       // send streaming prep query response and fill out SS
       foreach(var id in message.SignalIds)
-      { var tracker = Signals[id];
+      { if (!Signals.ContainsKey(id))
+        { OnProblem("Invalid signal id {0}".Using(id));
+          continue;
+        }
+
+        var tracker = Signals[id];
         tracker.IsSubscribed=true;
 
         signals.Add(new SignalInfo {Id = id, Shift = signalShift});
