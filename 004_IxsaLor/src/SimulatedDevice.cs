@@ -1132,9 +1132,9 @@ namespace IxsaLor
             // Application storage may be null until the host uploads some, which gives an empty
             // download.
             case DataTransferBufferCode.ApplicationStorage: TransferBuffer.Clear(); if (ApplicationStorage!=null) TransferBuffer.AddRange(ApplicationStorage); break;
-            // Recording is null before anything is recorded or loaded, so this case throws in that
-            // state.
-            case DataTransferBufferCode.Recording : TransferBuffer.Clear();  TransferBuffer.AddRange(Recording.ToRaw()); break;
+            // Recording is null before anything is recorded or loaded; the host is then told so
+            // and gets an empty download.
+            case DataTransferBufferCode.Recording : TransferBuffer.Clear();  if (Recording!=null) TransferBuffer.AddRange(Recording.ToRaw()); else Output(new Exception("No recording")); break;
 
             default:
               TransferBuffer.Clear();
