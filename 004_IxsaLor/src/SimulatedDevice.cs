@@ -1490,16 +1490,21 @@ namespace IxsaLor
         { while(stream.RemainingBytes > 0)
           { byte id = stream.ReadByte();
             var type = (VariableTypeCode)stream.ReadByte();
-            // Entries for unknown ids are skipped without reading their value bytes, so the ids
-            // that follow are read from the wrong place.
+            // The store holds no value lengths, so an entry for an unknown id or of another type
+            // cannot be stepped over; loading stops there and the variables after it keep their
+            // defaults rather than values read from the wrong place.
             if (Variables.ContainsKey(id))
             { var variable = Variables[id].Variable;
               if (variable.Type == type)
               { var problem = variable.DecodeValueFrom(stream);
                 if (problem!=null) OnProblem(problem);
               }
-              else OnLog("Variable {0} type does not match".Using(variable.Name));
+              else
+              { OnLog("Variable {0} type does not match".Using(variable.Name));
+                return;
+              }
             }
+            else return;
           }
 
           Diagnostics.Assert(stream.RemainingBytes == 0,"Extra bytes in variables data file");
