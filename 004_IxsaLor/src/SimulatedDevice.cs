@@ -620,7 +620,7 @@ namespace IxsaLor
           int[] trackerValues = new int[recordInformation.SignalIds.Count];
           int index = 0;
           // Samples are taken in recordInformation.SignalIds order, the same order the recording's
-          // signals were added in; every id must be in Signals or the lookup throws.
+          // signals were added in; Record refuses ids that are not in Signals.
           foreach (byte id in recordInformation.SignalIds)
           { trackerValues[index++] = Signals[id].Signal.Value;
           }
@@ -1049,7 +1049,12 @@ namespace IxsaLor
 
       // send streaming prep query response and fill out SS
       foreach(var id in message.SignalIds)
-      { var tracker = Signals[id];
+      { if (!Signals.ContainsKey(id))
+        { OnProblem("Invalid signal id {0}".Using(id));
+          continue;
+        }
+
+        var tracker = Signals[id];
         tracker.IsSubscribed=true;
 
         signals.Add(new SignalInfo {Id = id, Shift = signalShift});
@@ -1127,9 +1132,9 @@ namespace IxsaLor
             // Application storage may be null until the host uploads some, which gives an empty
             // download.
             case DataTransferBufferCode.ApplicationStorage: TransferBuffer.Clear(); if (ApplicationStorage!=null) TransferBuffer.AddRange(ApplicationStorage); break;
-            // Recording is null before anything is recorded or loaded, so this case throws in that
-            // state.
-            case DataTransferBufferCode.Recording : TransferBuffer.Clear();  TransferBuffer.AddRange(Recording.ToRaw()); break;
+            // Recording is null before anything is recorded or loaded; the host is then told so
+            // and gets an empty download.
+            case DataTransferBufferCode.Recording : TransferBuffer.Clear();  if (Recording!=null) TransferBuffer.AddRange(Recording.ToRaw()); else Output(new Exception("No recording")); break;
 
             default:
               TransferBuffer.Clear();
@@ -1222,6 +1227,13 @@ namespace IxsaLor
           // future recordings.
           if (recordSettings==null)
           { OnProblem("Recording is not set up");
+            Output(new SignalRecordResponseMessage { Response = RecordResponseCode.Ignored});
+            return;
+          }
+
+          // ServiceRecording samples each signal every cycle, so every id must be simulated.
+          if (recordSettings.SignalIds.Any(id => !Signals.ContainsKey(id)))
+          { OnProblem("Recording names an unknown signal");
             Output(new SignalRecordResponseMessage { Response = RecordResponseCode.Ignored});
             return;
           }
@@ -1478,16 +1490,21 @@ namespace IxsaLor
         { while(stream.RemainingBytes > 0)
           { byte id = stream.ReadByte();
             var type = (VariableTypeCode)stream.ReadByte();
-            // Entries for unknown ids are skipped without reading their value bytes, so the ids
-            // that follow are read from the wrong place.
+            // The store holds no value lengths, so an entry for an unknown id or of another type
+            // cannot be stepped over; loading stops there and the variables after it keep their
+            // defaults rather than values read from the wrong place.
             if (Variables.ContainsKey(id))
             { var variable = Variables[id].Variable;
               if (variable.Type == type)
               { var problem = variable.DecodeValueFrom(stream);
                 if (problem!=null) OnProblem(problem);
               }
-              else OnLog("Variable {0} type does not match".Using(variable.Name));
+              else
+              { OnLog("Variable {0} type does not match".Using(variable.Name));
+                return;
+              }
             }
+            else return;
           }
 
           Diagnostics.Assert(stream.RemainingBytes == 0,"Extra bytes in variables data file");

@@ -124,7 +124,8 @@ namespace IxsaLor
                         device.SendAsync(new Byte[] {0xDD, 0xDD});  
                         }
                     // Reopening goes through Opening again, where Subscribe makes a fresh buffer
-                    // and subscription, because Closing or Closed dropped them.
+                    // and subscription, because Closing or Closed dropped them, and starts again
+                    // from the greeting stage.
                     break;
 
                 case ConnectionState.Closed:
@@ -152,6 +153,7 @@ namespace IxsaLor
                     return;
                     }
                 received     = new List<byte>();
+                detecting    = Target.Preamble;
                 subscription = device.SubscribeEx( OnReceivedFromDevice );
                 }
             }
@@ -214,7 +216,11 @@ namespace IxsaLor
                     {
                     return;
                     }
-                // Each stage makes a new timer; the one it replaces is not disposed here.
+                // Each stage makes a new timer, and the one it replaces is disposed.
+                if ( timer != null )
+                    {
+                    timer.Dispose();
+                    }
                 timer         = Threads.CreateTimer();
                 timer.Elapsed = OnTimedOut;
                 timer.DueTime = timeout;
