@@ -237,13 +237,19 @@ namespace Platform
             if (!Overlaped && Period != TimeSpan.Zero)
             {
                 // The field is copied to a local because disabling on another thread can set it to
-                // null between the check and the call. A Change on a timer that has just been
-                // disposed can still throw.
+                // null between the check and the call. It can also dispose the timer just before
+                // the call, and then there is nothing to reschedule.
                 var timer = this.timer;
                 if (timer != null)
                 {
-                    // Next tick is scheduled after all the timed-out event handlers complete.
-                    timer.Change((int)Period.TotalMilliseconds, 0);
+                    try
+                    {
+                        // Next tick is scheduled after all the timed-out event handlers complete.
+                        timer.Change((int)Period.TotalMilliseconds, 0);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                    }
                 }
             }
         }
