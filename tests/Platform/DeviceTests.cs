@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using FrameworkExtensions;
 using Platform.Windows;
 using WindowsExtensions;
@@ -110,8 +111,32 @@ namespace Tests.Platform
 				Assert.Equal(ConnectionState.Disconnected, device.ConnectionState);
 				Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));
 
-				// So does Dispose.
+				// An observer that echoes while Disconnect waits for the reader is not locked out,
+				// and a Connect meanwhile waits until the old link is closed, then opens its own.
 				remote = Connect(device, listener);
+				ManualResetEventSlim reading = new ManualResetEventSlim(), disconnecting = new ManualResetEventSlim();
+				using (device.SubscribeEx(list =>
+				{
+					reading.Set();
+					disconnecting.Wait(Wait);
+					Time.WaitFor(() => device.ConnectionState == ConnectionState.Connected, TimeSpan.FromMilliseconds(500));
+					device.SendAsync(list).Wait();
+				}))
+				{
+					remote.GetStream().WriteByte(2);
+					Assert.True(reading.Wait(Wait));
+					var disconnected = device.DisconnectAsync();
+					Assert.True(Time.WaitFor(() => device.ConnectionState == ConnectionState.Disconnecting, Wait));
+					disconnecting.Set();
+					var connecting = Task.Run(() => Connect(device, listener));
+					Assert.True(disconnected.Wait(Wait) && connecting.Wait(Wait));
+					var end = remote.GetStream().ReadAsync(new byte[1], 0, 1);
+					Assert.True(end.Wait(Wait) && end.Result == 0);
+					remote = connecting.Result;
+				}
+				Exchange(device, remote.GetStream(), 3);
+
+				// So does Dispose.
 				device.Dispose();
 				Assert.Equal(ConnectionState.Disconnected, device.ConnectionState);
 				Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));

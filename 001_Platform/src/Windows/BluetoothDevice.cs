@@ -236,6 +236,13 @@ namespace Platform.Windows
     {
       lock (workingLock)
       {
+        // A disconnection under way, by Disconnect or by the reader after a read error, is waited
+        // out first, so that the reader's teardown cannot take a new connection with it.
+        while (ConnectionState == ConnectionState.Disconnecting)
+        {
+          Monitor.Wait(workingLock, DisconnectDelay);
+        }
+
         // A call after disposal returns a problem result instead of throwing, because callers such
         // as ConnectAsync may run late.
         if (IsDisposed)
@@ -250,8 +257,8 @@ namespace Platform.Windows
           return new ConnectionResult();
         }
 
-        // Because state changes happen under workingLock, a previous connection must already have
-        // been torn down by the reader thread.
+        // After the wait above, a previous connection has already been torn down by the reader
+        // thread.
         Diagnostics.Assert(this.connection == null);
         ConnectionState = ConnectionState.Connecting;
 
@@ -345,11 +352,12 @@ namespace Platform.Windows
         readSemaphore.Release();
 
         // Disconnect never closes the link itself. It only waits until the reader thread's finally
-        // block sets Disconnected. It holds workingLock the whole time, so the reader thread must
-        // never take that lock, or both threads would wait forever.
-        while (IsConnectedOrWorking)
+        // block sets Disconnected. Monitor.Wait lets go of workingLock meanwhile, so an observer
+        // that writes from the reader thread is not locked out, and the reader can finish. A
+        // Connect waiting for this may have connected again by the time the lock is back.
+        while (ConnectionState == ConnectionState.Disconnecting)
         {
-          Thread.Sleep(DisconnectDelay);
+          Monitor.Wait(workingLock, DisconnectDelay);
         }
 
         return new ConnectionResult();
