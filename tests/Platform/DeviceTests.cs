@@ -149,6 +149,31 @@ namespace Tests.Platform
 			}
 		}
 
+		// A scan that fails to start (here the stand-in's list is malformed) is started again on the
+		// next pass.
+		[Fact]
+		public void BluetoothDiscoveryStartsAgainAfterAScanFailedToStart()
+		{
+			var manager = BluetoothDeviceManager.Instance;
+			int scans = 0;
+			Action<string> onLog = message => { if (message == "Discovering") Interlocked.Increment(ref scans); };
+			Environment.SetEnvironmentVariable("BLUETOOTH_STUB_DEVICES", "PlatformTestRetry=00:11:22:33:44:66:none");
+			manager.LogMessage += onLog;
+			manager.IsLogging = true;
+			try
+			{
+				manager.IsDiscovering = true;
+				Assert.True(Time.WaitFor(() => scans >= 2, Wait));
+			}
+			finally
+			{
+				manager.IsDiscovering = false;
+				manager.IsLogging = false;
+				manager.LogMessage -= onLog;
+				Environment.SetEnvironmentVariable("BLUETOOTH_STUB_DEVICES", null);
+			}
+		}
+
 		// Mono's serial helper before 6.12 (Debian 12 ships 6.8) refuses a pseudo-terminal: setting DTR
 		// asks for modem lines, which Linux ptys do not have (mono/mono#21203). Such a runtime skips
 		// this test; stubs/mono-pty lets it run.

@@ -239,6 +239,7 @@ namespace Platform.Windows
 						OnLog("Radio has been removed");
 						component.Dispose();
 						component = null; // because device has been removed
+						discoveryInProgress = false; // its scan may never complete
 						break;
 					}
 					if (!discoveryInProgress)
@@ -256,7 +257,8 @@ namespace Platform.Windows
 						{
 							// there are no apparent events raised when this throws
 							// hence no real way to let the user know there was a problem
-							// but we can let developers know
+							// but we can let developers know, and try again next pass
+							discoveryInProgress = false;
 							Diagnostics.Fail(problem);
 						}
 					}
