@@ -51,6 +51,13 @@ namespace Tests.Platform
 			return accepted.Result;
 		}
 
+		// Whether the far end reads the end of the stream in time.
+		static bool Closed(TcpClient remote)
+		{
+			var end = remote.GetStream().ReadAsync(new byte[1], 0, 1);
+			return end.Wait(Wait) && end.Result == 0;
+		}
+
 		[Fact]
 		public void NetworkDeviceTalksToTheOfferedEndpoint()
 		{
@@ -72,12 +79,31 @@ namespace Tests.Platform
 				lock (states)
 					Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Connected, ConnectionState.Disconnecting, ConnectionState.Disconnected }.Cast<int>(), states);
 
-				// So does disconnecting from this end, which closes the link.
+				// So does disconnecting from this end, which closes the link and tells observers of
+				// no problem.
+				int problems = 0;
+				device.SubscribeEx(onProblem: problem => Interlocked.Increment(ref problems));
 				remote = Connect(device, listener);
 				Exchange(device, remote.GetStream(), 2);
 				Assert.True(device.DisconnectAsync().Result.Success);
 				Assert.Equal(ConnectionState.Disconnected, device.ConnectionState);
 				Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));
+				Assert.False(Time.WaitFor(() => problems > 0, TimeSpan.FromMilliseconds(500)));
+
+				// A caller whose continuation runs as the connect completes (held back here until it
+				// is attached) can disconnect at once.
+				var attached = new ManualResetEventSlim();
+				descriptor.ConnectionStateProperty.HasChangedTo += state => { if (state == ConnectionState.Connected) attached.Wait(Wait); };
+				var accepted = listener.AcceptTcpClientAsync();
+				var disconnected = device.ConnectAsync().ContinueWith(connected => device.DisconnectAsync().Result, TaskContinuationOptions.ExecuteSynchronously);
+				attached.Set();
+				Assert.True(disconnected.Wait(Wait) && disconnected.Result.Success);
+				Assert.True(accepted.Wait(Wait) && Closed(accepted.Result));
+
+				// Dispose closes the link too.
+				remote = Connect(device, listener);
+				device.Dispose();
+				Assert.True(Closed(remote));
 			}
 			finally
 			{
@@ -130,8 +156,7 @@ namespace Tests.Platform
 					disconnecting.Set();
 					var connecting = Task.Run(() => Connect(device, listener));
 					Assert.True(disconnected.Wait(Wait) && connecting.Wait(Wait));
-					var end = remote.GetStream().ReadAsync(new byte[1], 0, 1);
-					Assert.True(end.Wait(Wait) && end.Result == 0);
+					Assert.True(Closed(remote));
 					remote = connecting.Result;
 				}
 				Exchange(device, remote.GetStream(), 3);

@@ -26,6 +26,7 @@ namespace Platform.Windows
 
         protected override void DisposeManaged()
         {
+            DisconnectAsync();
         }
 
         public string Name
@@ -119,11 +120,11 @@ namespace Platform.Windows
                         return Task.FromResult<IConnectionResult>(result);
                 }
 
-                // The connect callback completes this source and clears the field, so it stays
+                // The connect callback clears the field and completes this source, so it stays
                 // non-null only while BeginConnect is outstanding. The callback may run before
-                // BeginConnect returns, so the task is kept aside for the return below.
+                // BeginConnect returns, so the source is kept aside for it and the return below.
                 pendingOperation = new TaskCompletionSource<IConnectionResult>();
-                var connecting = pendingOperation.Task;
+                var connecting = pendingOperation;
 
                 try
                 {
@@ -132,6 +133,10 @@ namespace Platform.Windows
                     // change and the clearing of pendingOperation happen unlocked there.
                     client.BeginConnect(HostName, Port, result =>
                         {
+                            // Cleared first, as a caller's continuation may run inside SetResult
+                            // and connect or disconnect at once; until then both report
+                            // "Operation is pending".
+                            pendingOperation = null;
                             if (client.Connected)
                             {
                                 // The stream must be assigned before StartReading, which reads
@@ -140,19 +145,16 @@ namespace Platform.Windows
                                 stream = client.GetStream();
                                 StartReading();
                                 ConnectionState = ConnectionState.Connected;
-                                pendingOperation.SetResult(new ConnectionResult());
+                                connecting.SetResult(new ConnectionResult());
                             }
                             else
                             {
                                 ConnectionState = ConnectionState.Disconnected;
-                                pendingOperation.SetResult(new ConnectionResult { Problem = new Problem { Message = "Socket connection failed" } });
+                                connecting.SetResult(new ConnectionResult { Problem = new Problem { Message = "Socket connection failed" } });
                             }
-                            // Clearing this last lets the next ConnectAsync or DisconnectAsync
-                            // proceed; until then both report "Operation is pending".
-                            pendingOperation = null;
                         }, (object)null);
 
-                    return connecting;
+                    return connecting.Task;
                 }
                 catch (Exception e)
                 {
@@ -272,7 +274,9 @@ namespace Platform.Windows
             }
             catch (Exception e)
             {
-                base.NotifyProblem(e.ToProblem());
+                // A read ended by DisconnectAsync closing the client is no problem.
+                if (stream == reading && ConnectionState != ConnectionState.Disconnecting)
+                    base.NotifyProblem(e.ToProblem());
             }
 
             // The far end closed or the link failed: the device reports Disconnected. After a
