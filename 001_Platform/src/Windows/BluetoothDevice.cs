@@ -307,8 +307,17 @@ namespace Platform.Windows
       public Connection(BluetoothAddress address)
       {
         Client = new BluetoothClient();
-        Client.Connect(address, BluetoothService.SerialPort);
-        Stream = Client.GetStream();
+        try
+        {
+          Client.Connect(address, BluetoothService.SerialPort);
+          Stream = Client.GetStream();
+        }
+        catch
+        {
+          // Connect only reports the failure, so nothing else would dispose the client.
+          Client.Dispose();
+          throw;
+        }
       }
       public void Dispose()
       {
@@ -445,6 +454,13 @@ namespace Platform.Windows
       catch (Exception e)
       {
         OnConnectionError(ConnectionError.Unknown, e);
+
+        // A failure before the teardown above leaves the connection to be disposed here.
+        if (this.connection != null)
+        {
+          this.connection.Dispose();
+          this.connection = null;
+        }
       }
       finally
       {
