@@ -96,10 +96,14 @@ namespace Platform.Windows
 
 		public void DiscoverOnly(params BluetoothDeviceClass[] classes)
 		{
-			ClassesToInclude.Clear();
-			foreach (var entry in classes)
+			// AddDevice reads the filter under this lock.
+			lock (descriptorsLock)
 			{
-				ClassesToInclude.Add(ToDeviceClass(entry));
+				ClassesToInclude.Clear();
+				foreach (var entry in classes)
+				{
+					ClassesToInclude.Add(ToDeviceClass(entry));
+				}
 			}
 		}
 
@@ -263,6 +267,13 @@ namespace Platform.Windows
 						}
 					}
 					discoverSemaphore.Wait(DiscoverDelay);
+				}
+				// Discovery was switched off, or the manager disposed: the component goes with its
+				// handlers, and its scan is not waited for.
+				if (component != null)
+				{
+					component.Dispose();
+					discoveryInProgress = false;
 				}
 			}
 		}
