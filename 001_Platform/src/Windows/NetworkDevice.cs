@@ -137,6 +137,15 @@ namespace Platform.Windows
                             // and connect or disconnect at once; until then both report
                             // "Operation is pending".
                             pendingOperation = null;
+                            Exception error = null;
+                            try
+                            {
+                                client.EndConnect(result);
+                            }
+                            catch (Exception e)
+                            {
+                                error = e;
+                            }
                             if (client.Connected)
                             {
                                 // The stream must be assigned before StartReading, which reads
@@ -149,8 +158,9 @@ namespace Platform.Windows
                             }
                             else
                             {
+                                client.Close();
                                 ConnectionState = ConnectionState.Disconnected;
-                                connecting.SetResult(new ConnectionResult { Problem = new Problem { Message = "Socket connection failed" } });
+                                connecting.SetResult(new ConnectionResult { Problem = new Problem { Message = "Socket connection failed", Exception = error } });
                             }
                         }, (object)null);
 
@@ -227,6 +237,8 @@ namespace Platform.Windows
         {
             sendSpy.Fire(bytes);
 
+            // Copied, as a DisconnectAsync on another thread may clear the field meanwhile.
+            var stream = this.stream;
             if (stream != null)
             {
                 stream.WriteAsync(bytes.ToArray(), 0, bytes.Count);
