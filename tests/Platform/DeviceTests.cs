@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using FrameworkExtensions;
 using Platform.Windows;
 using WindowsExtensions;
@@ -50,6 +51,13 @@ namespace Tests.Platform
 			return accepted.Result;
 		}
 
+		// Whether the far end reads the end of the stream in time.
+		static bool Closed(TcpClient remote)
+		{
+			var end = remote.GetStream().ReadAsync(new byte[1], 0, 1);
+			return end.Wait(Wait) && end.Result == 0;
+		}
+
 		[Fact]
 		public void NetworkDeviceTalksToTheOfferedEndpoint()
 		{
@@ -71,12 +79,31 @@ namespace Tests.Platform
 				lock (states)
 					Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Connected, ConnectionState.Disconnecting, ConnectionState.Disconnected }.Cast<int>(), states);
 
-				// So does disconnecting from this end, which closes the link.
+				// So does disconnecting from this end, which closes the link and tells observers of
+				// no problem.
+				int problems = 0;
+				device.SubscribeEx(onProblem: problem => Interlocked.Increment(ref problems));
 				remote = Connect(device, listener);
 				Exchange(device, remote.GetStream(), 2);
 				Assert.True(device.DisconnectAsync().Result.Success);
 				Assert.Equal(ConnectionState.Disconnected, device.ConnectionState);
 				Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));
+				Assert.False(Time.WaitFor(() => problems > 0, TimeSpan.FromMilliseconds(500)));
+
+				// A caller whose continuation runs as the connect completes (held back here until it
+				// is attached) can disconnect at once.
+				var attached = new ManualResetEventSlim();
+				descriptor.ConnectionStateProperty.HasChangedTo += state => { if (state == ConnectionState.Connected) attached.Wait(Wait); };
+				var accepted = listener.AcceptTcpClientAsync();
+				var disconnected = device.ConnectAsync().ContinueWith(connected => device.DisconnectAsync().Result, TaskContinuationOptions.ExecuteSynchronously);
+				attached.Set();
+				Assert.True(disconnected.Wait(Wait) && disconnected.Result.Success);
+				Assert.True(accepted.Wait(Wait) && Closed(accepted.Result));
+
+				// Dispose closes the link too.
+				remote = Connect(device, listener);
+				device.Dispose();
+				Assert.True(Closed(remote));
 			}
 			finally
 			{
@@ -110,8 +137,31 @@ namespace Tests.Platform
 				Assert.Equal(ConnectionState.Disconnected, device.ConnectionState);
 				Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));
 
-				// So does Dispose.
+				// An observer that echoes while Disconnect waits for the reader is not locked out,
+				// and a Connect meanwhile waits until the old link is closed, then opens its own.
 				remote = Connect(device, listener);
+				ManualResetEventSlim reading = new ManualResetEventSlim(), disconnecting = new ManualResetEventSlim();
+				using (device.SubscribeEx(list =>
+				{
+					reading.Set();
+					disconnecting.Wait(Wait);
+					Time.WaitFor(() => device.ConnectionState == ConnectionState.Connected, TimeSpan.FromMilliseconds(500));
+					device.SendAsync(list).Wait();
+				}))
+				{
+					remote.GetStream().WriteByte(2);
+					Assert.True(reading.Wait(Wait));
+					var disconnected = device.DisconnectAsync();
+					Assert.True(Time.WaitFor(() => device.ConnectionState == ConnectionState.Disconnecting, Wait));
+					disconnecting.Set();
+					var connecting = Task.Run(() => Connect(device, listener));
+					Assert.True(disconnected.Wait(Wait) && connecting.Wait(Wait));
+					Assert.True(Closed(remote));
+					remote = connecting.Result;
+				}
+				Exchange(device, remote.GetStream(), 3);
+
+				// So does Dispose.
 				device.Dispose();
 				Assert.Equal(ConnectionState.Disconnected, device.ConnectionState);
 				Assert.Equal(0, remote.GetStream().Read(new byte[1], 0, 1));
@@ -121,6 +171,31 @@ namespace Tests.Platform
 				manager.IsDiscovering = false;
 				Environment.SetEnvironmentVariable("BLUETOOTH_STUB_DEVICES", null);
 				listener.Stop();
+			}
+		}
+
+		// A scan that fails to start (here the stand-in's list is malformed) is started again on the
+		// next pass.
+		[Fact]
+		public void BluetoothDiscoveryStartsAgainAfterAScanFailedToStart()
+		{
+			var manager = BluetoothDeviceManager.Instance;
+			int scans = 0;
+			Action<string> onLog = message => { if (message == "Discovering") Interlocked.Increment(ref scans); };
+			Environment.SetEnvironmentVariable("BLUETOOTH_STUB_DEVICES", "PlatformTestRetry=00:11:22:33:44:66:none");
+			manager.LogMessage += onLog;
+			manager.IsLogging = true;
+			try
+			{
+				manager.IsDiscovering = true;
+				Assert.True(Time.WaitFor(() => scans >= 2, Wait));
+			}
+			finally
+			{
+				manager.IsDiscovering = false;
+				manager.IsLogging = false;
+				manager.LogMessage -= onLog;
+				Environment.SetEnvironmentVariable("BLUETOOTH_STUB_DEVICES", null);
 			}
 		}
 

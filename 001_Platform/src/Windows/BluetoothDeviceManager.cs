@@ -96,10 +96,14 @@ namespace Platform.Windows
 
 		public void DiscoverOnly(params BluetoothDeviceClass[] classes)
 		{
-			ClassesToInclude.Clear();
-			foreach (var entry in classes)
+			// AddDevice reads the filter under this lock.
+			lock (descriptorsLock)
 			{
-				ClassesToInclude.Add(ToDeviceClass(entry));
+				ClassesToInclude.Clear();
+				foreach (var entry in classes)
+				{
+					ClassesToInclude.Add(ToDeviceClass(entry));
+				}
 			}
 		}
 
@@ -239,6 +243,7 @@ namespace Platform.Windows
 						OnLog("Radio has been removed");
 						component.Dispose();
 						component = null; // because device has been removed
+						discoveryInProgress = false; // its scan may never complete
 						break;
 					}
 					if (!discoveryInProgress)
@@ -256,11 +261,19 @@ namespace Platform.Windows
 						{
 							// there are no apparent events raised when this throws
 							// hence no real way to let the user know there was a problem
-							// but we can let developers know
+							// but we can let developers know, and try again next pass
+							discoveryInProgress = false;
 							Diagnostics.Fail(problem);
 						}
 					}
 					discoverSemaphore.Wait(DiscoverDelay);
+				}
+				// Discovery was switched off, or the manager disposed: the component goes with its
+				// handlers, and its scan is not waited for.
+				if (component != null)
+				{
+					component.Dispose();
+					discoveryInProgress = false;
 				}
 			}
 		}
