@@ -95,13 +95,26 @@ namespace Tests.IxsaLor
 			Assert.Equal(new[] { "Bad checksum", "Frame length too short", "Encoding not supported" }, problems.Select(p => p.Message));
 		}
 
+		/// <summary>
+		/// Bytes whose Count waits for Open. Split's Create starts the scan before anyone can
+		/// subscribe, so the test holds the scan until it has subscribed.
+		/// </summary>
+		class GatedBytes : List<byte>, IList<byte>
+		{
+			public readonly ManualResetEventSlim Open = new ManualResetEventSlim();
+			public GatedBytes(params byte[] bytes) : base(bytes) { }
+			int ICollection<byte>.Count { get { Open.Wait(); return Count; } }
+		}
+
 		[Fact]
 		public void BufferSplitFindsADelimiterThatStartsInsideAPartMatch()
 		{
 			TestPlatform.Ensure();
 			var slices = new List<byte[]>();
 			var done = new ManualResetEventSlim();
-			new byte[] { 9, 8, 1, 2, 9, 9, 8, 3, 9, 8 }.Split(new byte[] { 9, 8 }).SubscribeEx(s => slices.Add(s.ToArray()), onCompleted: done.Set);
+			var bytes = new GatedBytes(9, 8, 1, 2, 9, 9, 8, 3, 9, 8);
+			bytes.Split(new byte[] { 9, 8 }).SubscribeEx(s => slices.Add(s.ToArray()), onCompleted: done.Set);
+			bytes.Open.Set();
 			Assert.True(done.Wait(5000));
 			Assert.Equal(new[] { new byte[] { 1, 2, 9 }, new byte[] { 3 } }, slices);
 		}
