@@ -124,7 +124,7 @@ namespace IxsaLor
 
         //>>>> EVENTS
 
-		private Action<string> es;
+		private Action<string> dump;
 		/// <summary>
 		/// Lock-free subscribe: retries the compare-exchange until no other thread has replaced the
 		/// delegate in between. Remove works the same way.
@@ -134,54 +134,54 @@ namespace IxsaLor
 			add
 			{
 				Action<string> prev;
-				Action<string> current = es;
+				Action<string> current = dump;
 				
 				do
 				{
 					prev = current;
-                    current = Interlocked.CompareExchange<Action<string>>(ref es, Delegate.Combine(prev, value) as Action<string>, prev);
+                    current = Interlocked.CompareExchange<Action<string>>(ref dump, Delegate.Combine(prev, value) as Action<string>, prev);
 				}
 				while (current != prev);
 			}
 			remove 
 			{
 				Action<string> prev;
-				Action<string> current = es;
+				Action<string> current = dump;
 				
 				do
 				{
 					prev = current;
-					current = Interlocked.CompareExchange<Action<string>>(ref es, Delegate.Remove(prev, value) as Action<string>, prev);
+					current = Interlocked.CompareExchange<Action<string>>(ref dump, Delegate.Remove(prev, value) as Action<string>, prev);
 				}
 				while (current != prev);
 			}
 		}
 
 
-		private Action<string> et;
+		private Action<string> info;
 		public event Action<string> Info
 		{
 			add
 			{
 				Action<string> prev;
-				Action<string> current = et;
+				Action<string> current = info;
 				
 				do
 				{
 					prev = current;
-                    current = Interlocked.CompareExchange<Action<string>>(ref et, Delegate.Combine(prev, value) as Action<string>, prev);
+                    current = Interlocked.CompareExchange<Action<string>>(ref info, Delegate.Combine(prev, value) as Action<string>, prev);
 				}
 				while (current != prev);
 			}
 			remove 
 			{
 				Action<string> prev;
-				Action<string> current = et;
+				Action<string> current = info;
 				
 				do
 				{
 					prev = current;
-					current = Interlocked.CompareExchange<Action<string>>(ref et, Delegate.Remove(prev, value) as Action<string>, prev);
+					current = Interlocked.CompareExchange<Action<string>>(ref info, Delegate.Remove(prev, value) as Action<string>, prev);
 				}
 				while (current != prev);
 			}
@@ -252,7 +252,7 @@ namespace IxsaLor
             if (!header.HasAllPrintable(true))
                 throw new Exception("Invalid file format. Header is not text.");
 
-            et.Fire(header);
+            info.Fire(header);
 
             //>>> Process header text
 
@@ -320,7 +320,7 @@ namespace IxsaLor
 
                         //Dump set up values
                         foreach (var setting in settings)
-                            et.Fire(string.Format("{0}={1}", setting.Key, setting.Value));
+                            info.Fire(string.Format("{0}={1}", setting.Key, setting.Value));
 
                         //Find the signal count
                         signalCount = ParseInteger(header, @"\snVars\s(\d+)\s", 0);
@@ -420,18 +420,18 @@ namespace IxsaLor
             if (!int.TryParse(rawnumbers, out pageNumber))
                 throw new Exception("Could not parse page number");
 
-            es.Fire("Decoding page: " + pageNumber);
+            dump.Fire("Decoding page: " + pageNumber);
 
             // Data starts after the page-number line feed plus the four bytes that follow it.
             var offset = pageNumberEnd + 5;
 
             // The per-byte binary dump is built only when a Dump subscriber exists, to avoid the
             // cost otherwise.
-            if (es != null)
+            if (dump != null)
             {
                 foreach (var bytes in buffer.DumpBinaryDigits())
-                    es(bytes);
-                es("");
+                    dump(bytes);
+                dump("");
             }
 
             //Decode data
@@ -442,10 +442,10 @@ namespace IxsaLor
             //Frame is made of 16 bit values - and presented in reverse order to what we now expect
             buffer.SwapPairs();
 
-            if (es != null)
+            if (dump != null)
             {
                 foreach (var bytes in buffer.DumpBinaryDigits())
-                    es(bytes);
+                    dump(bytes);
             }
 
             var stream = new BitStream(buffer);
@@ -509,7 +509,7 @@ namespace IxsaLor
                         break;
 
                     case FrameType.Time:
-                        es.Fire("ABS TIME");
+                        dump.Fire("ABS TIME");
                         // A time frame is 2 type bits plus 30 time bits, which is two words. The
                         // time value is discarded and does not reset the running tick count.
                         stream.ReadBits(30);
@@ -523,7 +523,7 @@ namespace IxsaLor
                         var eventType = (EventType) stream.ReadBits(4, true);
                         var eventValue = (int) stream.ReadBits(10, true);
 
-                        es.Fire(string.Format("EVENT {0} {1}", eventType, eventValue));
+                        dump.Fire(string.Format("EVENT {0} {1}", eventType, eventValue));
 
                         switch (eventType)
                         {
@@ -601,12 +601,12 @@ namespace IxsaLor
                     break;
 
                 default:
-                    es.Fire("Unsupported encoding type: " + (int)diffType);
+                    dump.Fire("Unsupported encoding type: " + (int)diffType);
                     Diagnostics.Fail("Unsupported encoding type");
                     break;
             }
 
-            es.Fire(CurrentValues(diffType.ToString(), syncOut));
+            dump.Fire(CurrentValues(diffType.ToString(), syncOut));
 
             // A 3WS frame only loads the running values. Nothing is emitted and time does not
             // advance until the next non-sync frame completes the sample.
@@ -676,12 +676,12 @@ namespace IxsaLor
                     break;
 
                 default:
-                    es.Fire("Unsupported encoding type: " + (int)diffType);
+                    dump.Fire("Unsupported encoding type: " + (int)diffType);
                     Diagnostics.Fail("Unsupported encoding type");
                     break;
             }
 
-            es.Fire(CurrentValues(diffType.ToString(), syncOut));
+            dump.Fire(CurrentValues(diffType.ToString(), syncOut));
 
             if (!syncOut)
             {
@@ -749,7 +749,7 @@ namespace IxsaLor
                     break;
 
                 default:
-                    es.Fire("Unsupported encoding type: " + (int)diffType);
+                    dump.Fire("Unsupported encoding type: " + (int)diffType);
                     Diagnostics.Fail("Unsupported encoding type");
                     break;
             }
@@ -757,7 +757,7 @@ namespace IxsaLor
             // starts word-aligned.
             stream.SeekToNextBits(16);
 
-            es.Fire(CurrentValues(diffType.ToString(), syncOut));
+            dump.Fire(CurrentValues(diffType.ToString(), syncOut));
 
             if (!syncOut)
             {
@@ -783,10 +783,10 @@ namespace IxsaLor
         {
             // Reports the gap between the expected and received tick counts.
             if (time.HasValue && (time != newTime))
-                es.Fire(string.Format("Ticks lost: {0}",  newTime - time));
+                dump.Fire(string.Format("Ticks lost: {0}",  newTime - time));
 
             time = newTime;
-            es.Fire("TIME: " + time);
+            dump.Fire("TIME: " + time);
         }
 
         private string CurrentValues(string type, bool sync)
@@ -944,7 +944,7 @@ namespace IxsaLor
         {
             NotifyProblem(new Problem { Message = message });
 
-            es.Fire(message);
+            dump.Fire(message);
         }
     }
 }
