@@ -529,10 +529,10 @@ namespace IxsaLor
                         {
                             case EventType.STATECHG: //state change event
                                 //Remember new state
-                                values[signalCount] = (int) eventValue; //Recall this is an extra value
+                                values[signalCount] = eventValue; //Recall this is an extra value
                                 // The state value is stored before the message is sent, so later
                                 // value frames report the new state.
-                                NotifyNext(new ProtoEventMessage {Name = eventType.ToString() + eventValue, Value = (int) eventValue});
+                                NotifyNext(new ProtoEventMessage {Name = eventType.ToString() + eventValue, Value = eventValue});
                                 break;
 
                             case EventType.SOLFIRE:
@@ -878,9 +878,7 @@ namespace IxsaLor
 
                     var pc = (double)pos / d;
 
-                    var cvt = c1 + (c * pc);
-
-                    return cvt;
+                    return c1 + (c * pc);
                 }
             }
 
