@@ -763,7 +763,7 @@ namespace IxsaLor
       }
         
       VariableDefinition definitionCheck;
-      VariableInfo handler;
+      VariableInfo info;
 
       foreach (var variable in variables)
       { if (!VariableDefinitions.ContainsKey(variable.Id)) throw new Exception("Undefined variable");
@@ -771,11 +771,11 @@ namespace IxsaLor
         if (variable.Type != definitionCheck.Type || variable.Length != definitionCheck.Length) throw new Exception("Variable and definition do not match");
 
         // now encapsulate the variable and its definition
-        handler = new VariableInfo
-                  { Definition = definitionCheck,
-                    Variable = variable
-                  };
-        Variables.Add(variable.Id,handler);
+        info = new VariableInfo
+               { Definition = definitionCheck,
+                 Variable = variable
+               };
+        Variables.Add(variable.Id,info);
       }
     }
 
@@ -800,7 +800,7 @@ namespace IxsaLor
         SignalDefinitions.Add(definition.Id,definition);
 
       SignalDefinition definitionCheck;
-      SignalTracker handler;
+      SignalTracker tracker;
 
       // encapsulate the variable and its definition
       foreach(var instance in signals)
@@ -808,12 +808,12 @@ namespace IxsaLor
         definitionCheck = SignalDefinitions[instance.Id];
 
         // create a convenient simulated signal object that encandulates the definition, signal, and state of the signal
-        handler = new SignalTracker
+        tracker = new SignalTracker
                   { Definition = definitionCheck,
                     Signal = instance
                   };
 
-        Signals.Add(instance.Id,handler);
+        Signals.Add(instance.Id,tracker);
       }      
     }
     #endregion
