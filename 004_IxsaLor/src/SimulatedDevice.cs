@@ -926,13 +926,11 @@ namespace IxsaLor
     }
 
     private ProductSummaryMessage GetSummary()
-    { var summary = new ProductSummaryMessage
+    { return new ProductSummaryMessage
       { Product = Product,
         Protocol = MessageProtocol,
         Info = GetSummaryInfo()
       };
-
-      return summary;
     }
 
     // OnVariableValuesRequest
