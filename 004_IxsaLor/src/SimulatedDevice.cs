@@ -686,9 +686,9 @@ namespace IxsaLor
           PendingTransfer = null;
         }
         else
-        { int remaining = Math.Min(128, TransferBuffer.Count);
-          var chunk = TransferBuffer.Slice(0,remaining,false);
-          TransferBuffer.RemoveRange(0,remaining);
+        { int length = Math.Min(128, TransferBuffer.Count);
+          var chunk = TransferBuffer.Slice(0,length,false);
+          TransferBuffer.RemoveRange(0,length);
           Output(new DataTransferChunkMessage { Chunk = chunk.ToList() });
         }
       }
