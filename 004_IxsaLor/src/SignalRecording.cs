@@ -309,8 +309,8 @@ namespace IxsaLor
 
 			for (var line = 1; line < lines.Length; line ++)
 			{
-				var data1 = lines[line];
-				var sample = TryParseCsvLine(data1);
+				var lineText = lines[line];
+				var sample = TryParseCsvLine(lineText);
 				if (sample == null)
 				{
 					if (!skipBadSamples)
