@@ -187,8 +187,8 @@ namespace IxsaLor.Session
                     // A missing, unparsable or zero maximum gives 0, which is read as "no limit".
                     // For example, "4" allows one to four selected signals, while "" or "0"
                     // becomes Int32.MaxValue.
-                    int i; Int32.TryParse(Session.GetProductProperty(ProductPropertyName.MaxRecordSignals), out i);
-                    MaximumRecordSignals = (i == 0 ? Int32.MaxValue : i);
+                    int maximum; Int32.TryParse(Session.GetProductProperty(ProductPropertyName.MaxRecordSignals), out maximum);
+                    MaximumRecordSignals = (maximum == 0 ? Int32.MaxValue : maximum);
 
                     IsOperational = true;
                     break;
@@ -1042,10 +1042,10 @@ namespace IxsaLor.Session
             {
                 // Up to MaxSubscriptions volatile, subscribable variables are toggled together. An
                 // unparsable value allows 10.
-                var _id = Session.GetProductProperty(ProductPropertyName.MaxSubscriptions);
+                var _maxText = Session.GetProductProperty(ProductPropertyName.MaxSubscriptions);
                 int _max = 0;
 
-                if (!Int32.TryParse(_id, out _max))
+                if (!Int32.TryParse(_maxText, out _max))
                     _max = 10;
 
                 var _ids = new List<byte>();
