@@ -40,7 +40,7 @@ namespace IxsaLor
       {
         Encode(working, (byte)ElementCode.Application, Application);
         Encode(working, (byte)ElementCode.Notes, Notes);
-        Encode(working, (byte)ElementCode.Session, (IEncodable)Session);
+        Encode(working, (byte)ElementCode.Session, Session);
         Encode(working, (byte)ElementCode.Recordings, Recordings);
       });
 
