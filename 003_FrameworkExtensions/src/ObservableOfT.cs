@@ -25,28 +25,28 @@ namespace FrameworkExtensions
 			add
 			{
 				// Safe add using Interlocked.CompareExchange
-				Action<NotifyThrownException> a = notifyThrown;
-				Action<NotifyThrownException> b;
+				Action<NotifyThrownException> current = notifyThrown;
+				Action<NotifyThrownException> comparand;
 				do
 				{
-					b = a;
-					var c = (Action<NotifyThrownException>)Delegate.Combine(b, value);
-					a = Interlocked.CompareExchange(ref notifyThrown, c, b);
+					comparand = current;
+					var updated = (Action<NotifyThrownException>)Delegate.Combine(comparand, value);
+					current = Interlocked.CompareExchange(ref notifyThrown, updated, comparand);
 				}
-				while (a != b);
+				while (current != comparand);
 			}
 			remove
 			{
 				// Safe remove using Interlocked.CompareExchange
-				Action<NotifyThrownException> a = notifyThrown;
-				Action<NotifyThrownException> b;
+				Action<NotifyThrownException> current = notifyThrown;
+				Action<NotifyThrownException> comparand;
 				do
 				{
-					b = a;
-					var c = (Action<NotifyThrownException>)Delegate.Remove(b, value);
-					a = Interlocked.CompareExchange(ref notifyThrown, c, b);
+					comparand = current;
+					var updated = (Action<NotifyThrownException>)Delegate.Remove(comparand, value);
+					current = Interlocked.CompareExchange(ref notifyThrown, updated, comparand);
 				}
-				while (a != b);
+				while (current != comparand);
 			}
 		}
         
