@@ -14,9 +14,9 @@ namespace FrameworkExtensions
 		public static string ToBase64(Guid guid, bool noPadding)
 		{
 			// 16 bytes encode to 24 characters ending in "==", so 22 remain without padding.
-			var decoded = Convert.ToBase64String(guid.ToByteArray());
-			if (noPadding) decoded = decoded.Replace("=", "");
-			return decoded;
+			var encoded = Convert.ToBase64String(guid.ToByteArray());
+			if (noPadding) encoded = encoded.Replace("=", "");
+			return encoded;
 		}
 
 		// Creates a guid whose unpadded base64 form avoids ambiguous and/or non-alphanumeric characters as requested.
