@@ -184,7 +184,7 @@ namespace FrameworkExtensions
 					// original cause are reported together.
 					if (exceptionHandler != null)
 						try { exceptionHandler.DynamicInvoke(handler, ex); }
-						catch (Exception xx) { Diagnostics.Fail("Delegate invokation exception handler failed: " + xx.Messages("  ") + "-> Caused by: " + ex.Messages("  ")); }
+						catch (Exception handlerException) { Diagnostics.Fail("Delegate invokation exception handler failed: " + handlerException.Messages("  ") + "-> Caused by: " + ex.Messages("  ")); }
 					else
 						Diagnostics.Fail("Delegate invokation failed.", ex);
 				}
