@@ -18,13 +18,12 @@ namespace FrameworkExtensions
 			// enumerated three times, so a one-shot sequence must be materialized first. Average
 			// throws on an empty sequence.
 			double avg = source.Average();
-			double d = 0.0d;
-			foreach (double num in source)
+			double sumOfSquares = 0.0d;
+			foreach (double val in source)
 			{
-				double val = (double)num;
-				d += ((val - avg) * (val - avg));
+				sumOfSquares += ((val - avg) * (val - avg));
 			}
-			return d / (double)source.Count();
+			return sumOfSquares / (double)source.Count();
 		}
 
 		/// <summary>
