@@ -28,11 +28,11 @@ namespace FrameworkExtensions
 		/// </summary>
 		protected void Decode(IDataStream stream, int limit, ref int value, Action wasChanged)
 		{
-			int value1;
-			Decode(stream, limit, out value1);
-			if(value1 != value)
+			int decoded;
+			Decode(stream, limit, out decoded);
+			if(decoded != value)
 			{
-				value = value1;
+				value = decoded;
 				wasChanged.Fire();
 			}
 		}		
