@@ -220,8 +220,8 @@ namespace FrameworkExtensions
             {
                 // Byte span up to limit, divided into chars. With 2 bytes per char, a span of 8
                 // bytes reads 4 chars.
-                var charCount = limit - stream.Cursor;
-                value = stream.ReadChars(charCount / stream.BytesPerChar);
+                var byteCount = limit - stream.Cursor;
+                value = stream.ReadChars(byteCount / stream.BytesPerChar);
             }
             else
             {
