@@ -681,8 +681,7 @@ namespace FrameworkExtensions
 		public char PeekChar(int position = -1)
 		{
 			int bitsOccupied;
-			char ch = this.PeekChar(out bitsOccupied, position);
-			return ch;
+			return this.PeekChar(out bitsOccupied, position);
 		}
 
 		/// <summary>

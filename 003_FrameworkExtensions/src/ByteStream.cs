@@ -266,8 +266,7 @@ namespace FrameworkExtensions
 		public char PeekChar(int position = -1)
 		{
 			int bytesOccupied;
-			var chr = PeekChar(out bytesOccupied, position);
-			return chr;
+			return PeekChar(out bytesOccupied, position);
 		}
 
 		public char PeekChar(out int bytesOccupied, int position = -1)
