@@ -788,9 +788,9 @@ namespace FrameworkExtensions
 			char[] array = new char[count];
 			for (int i = 0; i < count; i++)
 			{
-				int bl;
-				array[i] = this.PeekChar(out bl, position);
-				position += bl;
+				int charBits;
+				array[i] = this.PeekChar(out charBits, position);
+				position += charBits;
 			}
 
 			// Always count * BitsPerChar, because every character occupies the same width.
