@@ -47,12 +47,12 @@ namespace FrameworkExtensions
 			{
 				this.InsureByteCapacity(streamToCopy.Count);
 
-				for (int i = 0, bitOffset = 0; i < streamToCopy.Count; i++, bitOffset += 8)
+				for (int i = 0, bitOffset = 0; i < streamToCopy.Count; i++, bitOffset += BitsPerByte)
 				{
 					// The backing array was just allocated by InsureByteCapacity with every bit
 					// false, so setting only the 1 bits reproduces each byte exactly. The cursor
 					// stays at 0, so reads start at the copied data.
-					this.PokeBitsUnsafe(bitOffset, streamToCopy[i], 8);
+					this.PokeBitsUnsafe(bitOffset, streamToCopy[i], BitsPerByte);
 				}
 			}
 		}
@@ -1211,13 +1211,13 @@ namespace FrameworkExtensions
 		public byte[] ToArray()
 		{
 			// Rounds up to whole bytes: 12 bits give 2 bytes, and 0 bits give an empty array.
-			int bytes = (this.Count / 8) + (((this.Count % 8) == 0) ? 0 : 1);
+			int bytes = (this.Count / BitsPerByte) + (((this.Count % BitsPerByte) == 0) ? 0 : 1);
 
 			byte[] array = new byte[bytes];
 
-			for (int i = 0, start = 0; i < array.Length; i++, start += 8)
+			for (int i = 0, start = 0; i < array.Length; i++, start += BitsPerByte)
 			{
-				array[i] = (byte)this.PeekBits(start, 8, true);
+				array[i] = (byte)this.PeekBits(start, BitsPerByte, true);
 			}
 
 			return array;
@@ -1475,15 +1475,15 @@ namespace FrameworkExtensions
 			{
 				// Nibbles are separated by "-" and bytes by two spaces, each completed byte
 				// followed by its hex value in parentheses, as in "1010-0101(A5)  ".
-				if ((i != 0) && ((i % 4) == 0))
+				if ((i != 0) && ((i % BitsPerNibble) == 0))
 				{
-					if ((i % 8) == 0)
+					if ((i % BitsPerByte) == 0)
 					{
-						if ((i > start) && (i >= 8))
+						if ((i > start) && (i >= BitsPerByte))
 						{
 							// Reads bits i - 8 to i - 1; since i is at most stop + 1 and stop is
 							// at most Count - 1, the read stays within Count.
-							sb.AppendFormat("({0,2:X2})", (byte)this.PeekBits(i - 8, 8, true));
+							sb.AppendFormat("({0,2:X2})", (byte)this.PeekBits(i - BitsPerByte, BitsPerByte, true));
 						}
 
 						sb.Append("  ");
