@@ -63,8 +63,8 @@ namespace FrameworkExtensions
                         int d = delimiter.Count - 2;
                         while (d >= 0)
                         {
-                            T q = buffer[b--];
-                            if (!q.Equals(delimiter[d]))
+                            T item = buffer[b--];
+                            if (!item.Equals(delimiter[d]))
                             {
                                 break;
                             }
