@@ -122,8 +122,8 @@ namespace PlieUserReport
                                             // A positive decimals count shifts the calibrated
                                             // value down by that many places before display
                                             // scaling; e.g. decimals=2 turns 1234 into 12.34.
-                                            var expections = 1d / Math.Pow( 10.0, decimals );
-                                            proto = (proto*expections)*scale + offset;
+                                            var decimalFactor = 1d / Math.Pow( 10.0, decimals );
+                                            proto = (proto*decimalFactor)*scale + offset;
                                             
                                             
                                         }
