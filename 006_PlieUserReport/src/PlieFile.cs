@@ -325,9 +325,7 @@ namespace PlieUserReport
             
             foreach ( var d in delta )
             {
-                var x3 = (Int32)d;
-
-                Log.Fire( "\n {0}".Using( x3 ) );
+                Log.Fire( "\n {0}".Using( (Int32)d ) );
             }
 
             // mean is strides per minute from the filtered sample gaps; std comes from the
