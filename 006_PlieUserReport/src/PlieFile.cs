@@ -8,10 +8,8 @@ using System.Windows.Forms;
 using System.Windows;
 using PlieUserReport.Properties;
 
-using System.Linq;
 using FrameworkExtensions;
 using WindowsExtensions;
-using System.IO;
 using System.Windows.Ink;
 
 
