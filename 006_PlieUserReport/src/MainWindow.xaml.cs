@@ -276,14 +276,14 @@ namespace PlieUserReport
 				try
 				{
 					#region Load
-					double totalStrides = 0;
-					int cadenceType = 1;
-					List<double> MarkerDistance = null;
-					List<int> MarkerTime = null;
-					int iSteps = 0;
+					double mean = 0;
+					int std = 1;
+					List<double> data = null;
+					List<int> graph = null;
+					int steps = 0;
 
                     // The outputs are held only in this block and are dropped once it finishes.
-                    Exception ex = plieFile.Load(fileName, out totalStrides, out cadenceType, out MarkerDistance, out MarkerTime, out iSteps);
+                    Exception ex = plieFile.Load(fileName, out mean, out std, out data, out graph, out steps);
                     if (ex != null)
                     {
                         throw ex;
