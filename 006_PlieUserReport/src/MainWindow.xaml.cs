@@ -38,10 +38,10 @@ namespace PlieUserReport
         /// </summary>
         private void ActivateApp(string processName)
         {
-            System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcessesByName(processName).Where(x => x.Id != System.Diagnostics.Process.GetCurrentProcess().Id).ToArray();
-            if (p.Count() > 0)
+            System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(processName).Where(x => x.Id != System.Diagnostics.Process.GetCurrentProcess().Id).ToArray();
+            if (processes.Count() > 0)
             {
-                IntPtr hWnd = p[0].MainWindowHandle;
+                IntPtr hWnd = processes[0].MainWindowHandle;
                 // The window is shown normally and then restored, so a minimized window comes back
                 // before it is given the foreground.
                 ShowWindow(hWnd, SW_SHOWNORMAL);
