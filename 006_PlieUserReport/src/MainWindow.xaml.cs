@@ -52,7 +52,7 @@ namespace PlieUserReport
 
         public DetailForm form;
         public bool bCreatedNew;
-        public System.Threading.Mutex m;
+        public System.Threading.Mutex mutex;
 
         static MainWindow()
         {
@@ -63,7 +63,7 @@ namespace PlieUserReport
         {
             // The mutex is held for the window's lifetime. Only the first instance gets
             // bCreatedNew true; a second launch hands focus to the running copy and closes.
-            m = new Mutex(true, "PlieUserReport", out bCreatedNew);
+            mutex = new Mutex(true, "PlieUserReport", out bCreatedNew);
             if (!bCreatedNew)
             {
                 ActivateApp("PlieUserReport");
