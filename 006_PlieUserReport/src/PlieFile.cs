@@ -240,24 +240,24 @@ namespace PlieUserReport
 
 
             List<Double> data2 = new List<Double>();
-            double q;
+            double median;
             int size = delta2.Count();
 
             delta2.Sort();
 
             if ( size % 2 == 0)
             {
-                q = (delta2[size / 2 - 1] + delta2[size / 2])/2d; //Median of dataset
+                median = (delta2[size / 2 - 1] + delta2[size / 2])/2d; //Median of dataset
             }
             else
             {
-                q = delta2[size / 2]; //Median of dataset
+                median = delta2[size / 2]; //Median of dataset
             }
 
             // Intervals outside 65% to 135% of the median are dropped as outliers; with a median
             // of 1200 samples only gaps from 780 to 1620 are kept.
-            var upperFence = 1.35d*q;
-            var lowerFence = .65d*q;
+            var upperFence = 1.35d*median;
+            var lowerFence = .65d*median;
 
             for (int index = 0; index < delta2.Count(); index++)
             {
@@ -298,16 +298,16 @@ namespace PlieUserReport
 
             if ( size%2 == 0 )
             {
-                q = (delta[size/2 - 1] + delta[size/2])/2d;
+                median = (delta[size/2 - 1] + delta[size/2])/2d;
             }
             else
             {
-                q = delta[size/2];
+                median = delta[size/2];
             }
             
             for ( int index = 0; index < delta.Count(); index++ )
             {
-                if ( (delta[index] <= 1.35*q) && (delta[index] >= 0.65*q) )
+                if ( (delta[index] <= 1.35*median) && (delta[index] >= 0.65*median) )
                 {
                     data3.Add( delta[index] );
                 }
