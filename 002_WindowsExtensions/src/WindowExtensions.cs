@@ -9,11 +9,11 @@ namespace WindowsExtensions {
         public static void SizeToFitScreen(this Window that, int defaultWidth, int defaultHeight) {
 
             if (that.Width == 0) {
-                that.Width = (double)defaultWidth;
+                that.Width = defaultWidth;
             }
 
             if (that.Height == 0) {
-                that.Height = (double)defaultHeight;
+                that.Height = defaultHeight;
             }
 
             if (that.Height > SystemParameters.VirtualScreenHeight) {
