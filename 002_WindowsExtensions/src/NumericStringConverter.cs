@@ -28,18 +28,18 @@ namespace WindowsExtensions
             {
                 return null;
             }
-            var UInt32 = (UInt32)value;
+            var number = (UInt32)value;
 
 
             if (isHex)
             {
                 // Zero shows as a bare "0x", the same text ConvertBack accepts as zero, so typing
                 // just the prefix is not rewritten to "0x0".
-                if (UInt32 == 0)
+                if (number == 0)
                 {
                     return "0x";
                 }
-                return "0x{0:x}".Using((UInt32)value);
+                return "0x{0:x}".Using(number);
             }
 
             return value.ToString();
