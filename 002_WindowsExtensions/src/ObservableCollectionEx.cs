@@ -26,17 +26,17 @@ namespace WindowsExtensions
                 var delegates = eventHandler.GetInvocationList();
                 foreach (var eventDelegate in delegates)
                 {
-                    var observedChange = (NotifyCollectionChangedEventHandler)eventDelegate;
-                    var dispatcherObject = observedChange.Target as DispatcherObject;
+                    var handler = (NotifyCollectionChangedEventHandler)eventDelegate;
+                    var dispatcherObject = handler.Target as DispatcherObject;
                     // Handlers whose target is a DispatcherObject on another thread run
                     // synchronously through its dispatcher; all others run on the raising thread.
                     if (dispatcherObject != null && !dispatcherObject.CheckAccess())
                     {
-                        dispatcherObject.Dispatcher.Invoke(DispatcherPriority.DataBind, observedChange, this, e);
+                        dispatcherObject.Dispatcher.Invoke(DispatcherPriority.DataBind, handler, this, e);
                     }
                     else
                     {
-                        observedChange(this, e);
+                        handler(this, e);
                     }
                 }
             }
