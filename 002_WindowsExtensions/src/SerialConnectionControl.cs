@@ -49,8 +49,8 @@ namespace WindowsExtensions
 
 					while (true)
 					{
-						var getNames = SerialPort.GetPortNames ().ToList ().OrderBy(each => each.ExtractNumber(0));
-						var newNames = getNames.ToArray ();
+						var sortedNames = SerialPort.GetPortNames ().ToList ().OrderBy(each => each.ExtractNumber(0));
+						var newNames = sortedNames.ToArray ();
 
 						if (!names.HaveSameValue (newNames, false))
 						{
