@@ -37,7 +37,7 @@ namespace WindowsExtensions
 			this.ports.SelectedIndex = 0;
 			this.flows.SelectedIndex = 0;
 
-			this.bauds.SelectedValue = 115200;
+			this.bauds.SelectedValue = (Int32)SerialBaudRate.Baud115200;
 			this.bauds.ScrollIntoView (this.bauds.SelectedValue);
 
 			// The port watcher thread only runs outside the designer.
