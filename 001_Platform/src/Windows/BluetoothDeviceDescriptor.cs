@@ -66,7 +66,7 @@ namespace Platform.Windows {
 
 		internal bool HasName { get {
 			if (Name == null)                           { return false; }
-			if (DeviceAddress == (BluetoothAddress)null) { return false; }
+			if (DeviceAddress == null)                  { return false; }
 
 			// True only when the name differs from the address with colons removed.
 			return Name.Replace(":", "") != DeviceAddress.ToString();
