@@ -162,7 +162,7 @@ namespace Platform.Windows
                                 ConnectionState = ConnectionState.Disconnected;
                                 connecting.SetResult(new ConnectionResult { Problem = new Problem { Message = "Socket connection failed", Exception = error } });
                             }
-                        }, (object)null);
+                        }, null);
 
                     return connecting.Task;
                 }
