@@ -146,9 +146,9 @@ namespace Tests.PlieUserReport
 		static List<KeyValuePair<string, string>> LocalizeCalls()
 		{
 			var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-			while (!File.Exists(Path.Combine(dir.FullName, "006_PlieUserReport", "src", "MainWindow.xaml.cs")))
+			while (!File.Exists(Path.Combine(dir.FullName, "PlieUserReport", "src", "MainWindow.xaml.cs")))
 				dir = dir.Parent;
-			var source = File.ReadAllText(Path.Combine(dir.FullName, "006_PlieUserReport", "src", "MainWindow.xaml.cs"));
+			var source = File.ReadAllText(Path.Combine(dir.FullName, "PlieUserReport", "src", "MainWindow.xaml.cs"));
 			return Regex.Matches(source, @"form\.(\w+)\(rm\.GetString\(""(\w+)""\)\)").Cast<Match>()
 				.Select(m => new KeyValuePair<string, string>(m.Groups[1].Value, m.Groups[2].Value)).ToList();
 		}
