@@ -8,10 +8,8 @@ using System.Windows.Forms;
 using System.Windows;
 using PlieUserReport.Properties;
 
-using System.Linq;
 using FrameworkExtensions;
 using WindowsExtensions;
-using System.IO;
 using System.Windows.Ink;
 
 
@@ -122,8 +120,8 @@ namespace PlieUserReport
                                             // A positive decimals count shifts the calibrated
                                             // value down by that many places before display
                                             // scaling; e.g. decimals=2 turns 1234 into 12.34.
-                                            var expections = 1d / Math.Pow( 10.0, decimals );
-                                            proto = (proto*expections)*scale + offset;
+                                            var decimalFactor = 1d / Math.Pow( 10.0, decimals );
+                                            proto = (proto*decimalFactor)*scale + offset;
                                             
                                             
                                         }
@@ -242,24 +240,24 @@ namespace PlieUserReport
 
 
             List<Double> data2 = new List<Double>();
-            double q;
+            double median;
             int size = delta2.Count();
 
             delta2.Sort();
 
             if ( size % 2 == 0)
             {
-                q = (delta2[size / 2 - 1] + delta2[size / 2])/2d; //Median of dataset
+                median = (delta2[size / 2 - 1] + delta2[size / 2])/2d; //Median of dataset
             }
             else
             {
-                q = delta2[size / 2]; //Median of dataset
+                median = delta2[size / 2]; //Median of dataset
             }
 
             // Intervals outside 65% to 135% of the median are dropped as outliers; with a median
             // of 1200 samples only gaps from 780 to 1620 are kept.
-            var upperFence = 1.35d*q;
-            var lowerFence = .65d*q;
+            var upperFence = 1.35d*median;
+            var lowerFence = .65d*median;
 
             for (int index = 0; index < delta2.Count(); index++)
             {
@@ -300,16 +298,16 @@ namespace PlieUserReport
 
             if ( size%2 == 0 )
             {
-                q = (delta[size/2 - 1] + delta[size/2])/2d;
+                median = (delta[size/2 - 1] + delta[size/2])/2d;
             }
             else
             {
-                q = delta[size/2];
+                median = delta[size/2];
             }
             
             for ( int index = 0; index < delta.Count(); index++ )
             {
-                if ( (delta[index] <= 1.35*q) && (delta[index] >= 0.65*q) )
+                if ( (delta[index] <= 1.35*median) && (delta[index] >= 0.65*median) )
                 {
                     data3.Add( delta[index] );
                 }
@@ -325,9 +323,7 @@ namespace PlieUserReport
             
             foreach ( var d in delta )
             {
-                var x3 = (Int32)d;
-
-                Log.Fire( "\n {0}".Using( x3 ) );
+                Log.Fire( "\n {0}".Using( (Int32)d ) );
             }
 
             // mean is strides per minute from the filtered sample gaps; std comes from the

@@ -38,10 +38,10 @@ namespace PlieUserReport
         /// </summary>
         private void ActivateApp(string processName)
         {
-            System.Diagnostics.Process[] p = System.Diagnostics.Process.GetProcessesByName(processName).Where(x => x.Id != System.Diagnostics.Process.GetCurrentProcess().Id).ToArray();
-            if (p.Count() > 0)
+            System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcessesByName(processName).Where(x => x.Id != System.Diagnostics.Process.GetCurrentProcess().Id).ToArray();
+            if (processes.Count() > 0)
             {
-                IntPtr hWnd = p[0].MainWindowHandle;
+                IntPtr hWnd = processes[0].MainWindowHandle;
                 // The window is shown normally and then restored, so a minimized window comes back
                 // before it is given the foreground.
                 ShowWindow(hWnd, SW_SHOWNORMAL);
@@ -52,7 +52,7 @@ namespace PlieUserReport
 
         public DetailForm form;
         public bool bCreatedNew;
-        public System.Threading.Mutex m;
+        public System.Threading.Mutex mutex;
 
         static MainWindow()
         {
@@ -63,7 +63,7 @@ namespace PlieUserReport
         {
             // The mutex is held for the window's lifetime. Only the first instance gets
             // bCreatedNew true; a second launch hands focus to the running copy and closes.
-            m = new Mutex(true, "PlieUserReport", out bCreatedNew);
+            mutex = new Mutex(true, "PlieUserReport", out bCreatedNew);
             if (!bCreatedNew)
             {
                 ActivateApp("PlieUserReport");
@@ -276,14 +276,14 @@ namespace PlieUserReport
 				try
 				{
 					#region Load
-					double totalStrides = 0;
-					int cadenceType = 1;
-					List<double> MarkerDistance = null;
-					List<int> MarkerTime = null;
-					int iSteps = 0;
+					double mean = 0;
+					int std = 1;
+					List<double> data = null;
+					List<int> graph = null;
+					int steps = 0;
 
                     // The outputs are held only in this block and are dropped once it finishes.
-                    Exception ex = plieFile.Load(fileName, out totalStrides, out cadenceType, out MarkerDistance, out MarkerTime, out iSteps);
+                    Exception ex = plieFile.Load(fileName, out mean, out std, out data, out graph, out steps);
                     if (ex != null)
                     {
                         throw ex;
