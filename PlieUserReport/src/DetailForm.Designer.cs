@@ -132,7 +132,7 @@ namespace PlieUserReport
             this.textBoxDob.Name = "textBoxDob";
             this.textBoxDob.Size = new System.Drawing.Size(150, 20);
             this.textBoxDob.TabIndex = 2;
-            this.textBoxDob.TextChanged += new System.EventHandler(this.textBoxAge_TextAlignChanged);
+            this.textBoxDob.TextChanged += new System.EventHandler(this.textBoxDob_TextChanged);
             // 
             // labelHeight
             // 

@@ -419,7 +419,7 @@ namespace PlieUserReport
             this.lastName = textBoxLastName.Text;
         }
 
-        private void textBoxAge_TextAlignChanged(object sender, EventArgs e)
+        private void textBoxDob_TextChanged(object sender, EventArgs e)
         {
             this.dob = textBoxDob.Text;
         }
