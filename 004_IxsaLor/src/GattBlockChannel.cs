@@ -215,9 +215,9 @@ namespace IxsaLor
 			{
 				query = () =>
 					{
-						Byte[] gatt;
-						if (GattVersion.Get(out gatt, TimeSpan.FromSeconds(2)))
-							"GATT VERSION: {0}".Using(gatt.ToHex()).ToLog();
+						Byte[] version;
+						if (GattVersion.Get(out version, TimeSpan.FromSeconds(2)))
+							"GATT VERSION: {0}".Using(version.ToHex()).ToLog();
 						else
 							"ERROR GETTING GATT VERSION".ToLog();
 					};
