@@ -370,7 +370,7 @@ namespace IxsaLor
 				{
 					Problem = new MessageProblem
 					{
-						Message = StringExtensions.Using("Message length is not within expected range ({0})", message.MessageType),
+						Message = "Message length is not within expected range ({0})".Using(message.MessageType),
 						DiagnosticBytes = block
 					}
 				};
