@@ -114,8 +114,7 @@ namespace IxsaLor
       public static Color GetNextColor()
       {
          if (colorIndex >= Colors.Length) colorIndex = 0;
-         var result = Colors[colorIndex++];
-         return result;
+         return Colors[colorIndex++];
       }
 
       private static Int32 colorIndex = 0;

@@ -42,7 +42,7 @@ namespace IxsaLor
 			{
 				// Reading as signed keeps negative samples negative, e.g. byte 0xFF decodes to -1
 				// rather than 255.
-				Signals.Add((int)stream.ReadSByte());
+				Signals.Add(stream.ReadSByte());
 			}
 
 			return null;
