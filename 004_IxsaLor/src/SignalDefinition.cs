@@ -359,17 +359,17 @@ namespace IxsaLor
         case MessageProtocolCode.HermesPrototype:
 
           // Rounded to hundredths on the wire: 1.004 becomes 100, decoding to 1.0.
-          stream.WriteShort((short)Math.Round(CalibrationScale * 100));
+          stream.WriteShort((short)Math.Round(CalibrationScale * ScaleMultiple));
           stream.WriteShort((short)CalibrationOffset);
 
-          stream.WriteShort((short)Math.Round(DisplayScale * 100));
+          stream.WriteShort((short)Math.Round(DisplayScale * ScaleMultiple));
           stream.WriteShort((short)DisplayOffset);
           stream.WriteByte(Flags);
           break;
 
         case MessageProtocolCode.Kinnex:
 
-          stream.WriteInt((int)Math.Round(DisplayScale * 100));
+          stream.WriteInt((int)Math.Round(DisplayScale * ScaleMultiple));
           stream.WriteInt(DisplayOffset);
           stream.WriteTerminatedString(Categories);
           break;
