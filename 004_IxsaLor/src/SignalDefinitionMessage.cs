@@ -10,11 +10,11 @@ namespace IxsaLor
 	{
 		public override MessageType MessageType { get { return MessageType.SignalDefinition; } }
 
-		public override int MinimumCodedLength { get { return 9; } }
+		public override int MinimumCodedLength { get { return SignalDefinition.MinLength; } }
 		/// <summary>
 		/// Kept in step with what SignalDefinition encodes.
 		/// </summary>
-		public override int MaximumCodedLength { get { return 1 + 7 + 255 + 8; } }
+		public override int MaximumCodedLength { get { return SignalDefinition.MaxLength; } }
 
 		public SignalDefinition Definition { get; set; }
 

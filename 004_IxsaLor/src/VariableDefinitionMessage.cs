@@ -10,11 +10,11 @@ namespace IxsaLor
 	{
 		public override MessageType MessageType { get { return MessageType.VariableDefinition; } }
 
-		public override int MinimumCodedLength { get { return 16; } }
+		public override int MinimumCodedLength { get { return VariableDefinition.MinLength; } }
 		/// <summary>
 		/// Kept in step with what VariableDefinition encodes.
 		/// </summary>
-		public override int MaximumCodedLength { get { return 1 + 362 + 2; } }
+		public override int MaximumCodedLength { get { return VariableDefinition.MaxLength; } }
 
 		public VariableDefinition Definition { get; set; }
 
