@@ -5,7 +5,7 @@
 namespace Tests
 {
 	/// <summary>
-	/// Assigns the platform services as 006's MainWindow does, once for all tests.
+	/// Assigns the platform services as PlieUserReport's MainWindow does, once for all tests.
 	/// </summary>
 	public static class TestPlatform
 	{

@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # The test command: builds the pseudo-terminal preload (stubs/mono-pty) that the serial test needs
-# under Debian's Mono, starts the printer stand-in where it can (006's report tests need root for
-# it), then runs every test under Xvfb.
+# under Debian's Mono, starts the printer stand-in where it can (PlieUserReport's report tests need
+# root for it), then runs every test under Xvfb.
 set -u
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all

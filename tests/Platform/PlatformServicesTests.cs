@@ -15,7 +15,7 @@ namespace Tests.Platform
 			TestPlatform.Ensure();
 		}
 
-		// Both kinds of store: Cache, and System as 004's SimulatedDevice uses.
+		// Both kinds of store: Cache, and System as IxsaLor's SimulatedDevice uses.
 		[Theory]
 		[InlineData(StorageType.Cache)]
 		[InlineData(StorageType.System)]

@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# The printer's stand-in for 006's report tests: starts CUPS (as root) and makes a cups-pdf queue
+# The printer's stand-in for PlieUserReport's report tests: starts CUPS (as root) and makes a cups-pdf queue
 # "PDF" the default printer. cups-pdf writes each job as a PDF to $HOME/PDF (/etc/cups/cups-pdf.conf
 # "Out"). Needs Debian's cups, printer-driver-cups-pdf and, for Mono's printing, libgdiplus.
 set -eu
